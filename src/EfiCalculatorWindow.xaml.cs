@@ -758,7 +758,7 @@ public partial class EfiCalculatorWindow : Window
             // term moves the result. For example, 43.5 → 58 psi gives √(58/43.5) ≈ 1.155, about
             // +15.5% flow.
             var result = EfiCalc.FlowChange(1, 1, oldPress, newPress,
-                manifold: manifold, null, null);
+                manifoldGauge: manifold, null, null);
             // The pressure units of this tab all follow the old-pressure combo; the new-pressure
             // and manifold boxes have no unit control of their own.
             var unit = Sel(c, "OldPress.Unit");
@@ -908,7 +908,7 @@ public partial class EfiCalculatorWindow : Window
             var result = EfiCalc.FuelSwitch(
                 from.Stoich, from.Density, from.Name,
                 to.Stoich, to.Density, to.Name,
-                targetAfrOnOldFuel: lambda * from.Stoich);
+                currentAfr: lambda * from.Stoich);
             var o = new Output();
             o.Row("Lambda", Fmt(lambda, 3), big: true);
             o.Row($"AFR on {from.Name} (stoich {Fmt(from.Stoich, 3)})",
@@ -1542,8 +1542,8 @@ public partial class EfiCalculatorWindow : Window
                     // values instead.
                     var bin = bins?.Count > 0 ? NearestBin(bins, avgRpm) : null;
                     amps = EfiCalc.ElectricalAt(spec, avgRpm,
-                        volts: bin?.Volts, injPulseMs: bin?.InjPulseMs, injSaturated: null,
-                        dwellMs: bin?.DwellMs, injDutyPct: bin?.InjDutyPct, fanOnPct: bin?.FanOnPct).TotalAmps;
+                        volts: bin?.Volts, injPulseMs: bin?.InjPulseMs, fanOn: null,
+                        dwellMs: bin?.DwellMs, injDutyPct: bin?.InjDutyPct, fanDutyPct: bin?.FanOnPct).TotalAmps;
                     forWhat = $"at {avgRpm.ToString("N0", CultureInfo.InvariantCulture)} RPM";
                 }
                 else if (logRes != null)

@@ -170,6 +170,34 @@ public partial class LogSetupWindow : Window
     private Brush Res(string key) => (Brush)FindResource(key);
 
     /// <summary>
+    /// One line per linked signal, from the right edge of its log column's row to the left edge of
+    /// its signal row: green when set, amber while still a guess, and heavier in the selection
+    /// colour for the highlighted signal. Unlinked signals and rows out of view get none.
+    /// </summary>
+    private void DrawLinks()
+    {
+        LinkCanvas.Children.Clear();
+        // The list view has no column side to draw from.
+        if (_setup.ListView) return;
+        foreach (var item in _setup.SignalRows)
+        {
+            if (item.Column is null || item.State == LinkState.None) continue;
+            if (ColumnList.ItemContainerGenerator.ContainerFromItem(item.Column) is not FrameworkElement from ||
+                SignalList.ItemContainerGenerator.ContainerFromItem(item) is not FrameworkElement to ||
+                !from.IsVisible || !to.IsVisible) continue;
+            var a = from.TranslatePoint(new Point(from.ActualWidth, from.ActualHeight / 2), LinkCanvas);
+            var b = to.TranslatePoint(new Point(0, to.ActualHeight / 2), LinkCanvas);
+            bool selected = ReferenceEquals(item, _setup.Selected);
+            LinkCanvas.Children.Add(new System.Windows.Shapes.Line
+            {
+                X1 = a.X, Y1 = a.Y, X2 = b.X, Y2 = b.Y,
+                Stroke = Res(selected ? "App.LinkSelected" : "App.Link" + item.State),
+                StrokeThickness = selected ? 3 : 1.5,
+            });
+        }
+    }
+
+    /// <summary>
     /// While a row is dragged near the top or bottom edge of the connections area, that area
     /// scrolls, faster the closer the pointer is to the edge.
     /// </summary>

@@ -157,7 +157,7 @@ public partial class MainWindow : Window
             if (DataContext is MainViewModel conversionVm)
                 conversionVm.SignalConversionSuggested += () =>
                     Dispatcher.BeginInvoke(new Action(() =>
-                        SignalConversionWindow.ShowFor(this, conversionVm, suggesting: true)),
+                        SignalConversionWindow.ShowFor(this, conversionVm, offered: true)),
                         DispatcherPriority.ApplicationIdle);
 
             if (DataContext is MainViewModel configVm)
@@ -1925,7 +1925,7 @@ public partial class MainWindow : Window
             if (addedSteps == 0)
                 System.Windows.MessageBox.Show(this, $"Nothing was recorded, so \"{stopped.Name}\" is unchanged.",
                     "Record macro", MessageBoxButton.OK, MessageBoxImage.Information);
-            MacroEditorWindow.ShowFor(this, vm, stopped, highlightUnnamed: false, highlightFrom: addedSteps);
+            MacroEditorWindow.ShowFor(this, vm, stopped, justRecorded: false, addedSteps: addedSteps);
             return;
         }
         if (stopped is null || stopped.Steps.Count == 0)
@@ -1936,7 +1936,7 @@ public partial class MainWindow : Window
             return;
         }
         vm.AddMacro(stopped);
-        MacroEditorWindow.ShowFor(this, vm, stopped, highlightUnnamed: true);
+        MacroEditorWindow.ShowFor(this, vm, stopped, justRecorded: true);
     }
 
     /// <summary>Macros → Add pause — drop a human checkpoint INTO the macro being
@@ -1993,7 +1993,7 @@ public partial class MainWindow : Window
     {
         if (DataContext is not MainViewModel vm) return;
         if (!RequireFeature("macros", "Macros")) return;
-        MacroEditorWindow.ShowFor(this, vm);
+        MacroEditorWindow.ShowFor(this, vm, null);
     }
 
     /// <summary>The ▶ Run button beside each macro: runs that macro and reports a failure.</summary>
@@ -2289,7 +2289,7 @@ public partial class MainWindow : Window
     {
         await System.Threading.Tasks.Task.Delay(TimeSpan.FromSeconds(3));
         var check = await Services.UpdateService.CheckAndStageAsync();
-        if (check.Outcome != Services.UpdateService.Outcome.Ready) return;
+        if (check.Outcome != Services.UpdateService.UpdateOutcome.Ready) return;
         // Skip quietly if the window is no longer showing.
         if (!IsLoaded || !IsVisible) return;
         UpdateWindow.ShowStaged(this, check.Version);

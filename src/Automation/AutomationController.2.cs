@@ -249,6 +249,9 @@ public sealed partial class AutomationController
         _ => null,
     };
 
+    /// <summary>The text trimmed, or null when it is blank.</summary>
+    private static string? Has(string? text) => string.IsNullOrWhiteSpace(text) ? null : text.Trim();
+
     private static string? JoinText(DependencyObject root)
     {
         var words = new List<string>();

@@ -110,7 +110,7 @@ public sealed partial class AutomationController
                                    // Controls that share an id are shown once, described by the
                                    // first of them.
                                    var fe   = a.Items.First(f => TargetId(f) == id);
-                                   string type = Kind(fe);
+                                   string type = KindWord(fe);
                                    string name = DescribedBy(fe);
                                    var cb = fe as ComboBox;
                                    return new
@@ -125,6 +125,39 @@ public sealed partial class AutomationController
                                })
                                .ToArray(),
             }).ToArray());
+
+        // Files every nameable control under content into one area, in tree order. A control
+        // already filed elsewhere stays there, and a node is walked once, so an area gathered
+        // later gets only what the earlier ones left. skip keeps a control and all under it out.
+        void Gather(string name, object? content, Func<FrameworkElement, bool>? skip = null)
+        {
+            var items = new List<FrameworkElement>();
+            void Walk(DependencyObject node)
+            {
+                if (node is FrameworkElement f && skip?.Invoke(f) == true) return;
+                if (!walked.Add(node)) return;
+                if (node is FrameworkElement fe && TargetId(fe) is not null && seen.Add(fe)) items.Add(fe);
+                // The logical tree reaches pages that are not shown; the visual tree reaches
+                // what templates draw.
+                foreach (var child in LogicalTreeHelper.GetChildren(node).OfType<DependencyObject>()) Walk(child);
+                if (node is System.Windows.Media.Visual)
+                    for (int i = 0; i < System.Windows.Media.VisualTreeHelper.GetChildrenCount(node); i++)
+                        Walk(System.Windows.Media.VisualTreeHelper.GetChild(node, i));
+            }
+            if (content is DependencyObject root) Walk(root);
+            if (items.Count > 0) areas.Add((name, items));
+        }
+
+        // Lists every leaf of the menu as a path ui_click_menu takes, e.g. "Workspace/Filters…".
+        void FlattenMenu(ItemsControl level, string prefix)
+        {
+            foreach (var mi in level.Items.OfType<MenuItem>())
+            {
+                var path = prefix.Length == 0 ? StripMnemonic(mi.Header) : prefix + "/" + StripMnemonic(mi.Header);
+                if (mi.Items.Count > 0) FlattenMenu(mi, path);
+                else menuPaths.Add(path);
+            }
+        }
     }
 
     private static T? FindLogical<T>(DependencyObject root) where T : DependencyObject
@@ -437,6 +470,29 @@ public sealed partial class AutomationController
     // =============================================================================================
     // OTHER HELPERS
     // =============================================================================================
+
+    /// <summary>What a control says it does: its tooltip, else its accessible help text or name,
+    /// else the text it shows or the label before it.</summary>
+    private static string DescribedBy(FrameworkElement fe)
+        => ShownText(fe.ToolTip)
+           ?? Has(System.Windows.Automation.AutomationProperties.GetHelpText(fe))
+           ?? Has(System.Windows.Automation.AutomationProperties.GetName(fe))
+           ?? ShownTextOf(fe)
+           ?? LabelBefore(fe)
+           ?? "";
+
+    /// <summary>A menu header as it reads on screen: "_File" gives "File", and "__" a single '_'.</summary>
+    private static string StripMnemonic(object? header)
+    {
+        var text = header as string ?? ShownText(header) ?? "";
+        var sb = new StringBuilder(text.Length);
+        for (int i = 0; i < text.Length; i++)
+        {
+            if (text[i] != '_') { sb.Append(text[i]); continue; }
+            if (i + 1 < text.Length && text[i + 1] == '_') { sb.Append('_'); i++; }
+        }
+        return sb.ToString().Trim();
+    }
 
     private static void InvokeLater(System.Windows.Automation.Peers.AutomationPeer? peer, Action fallback)
     {

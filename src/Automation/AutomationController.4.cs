@@ -3,7 +3,6 @@ using System.Windows;
 using System.Windows.Input;
 using FuelMapTuner;
 using FuelMapTuner.Models;
-using FuelMapTuner.Renderer;
 using FuelMapTuner.Services;
 using FuelMapTuner.ViewModels;
 using WpfMouse = System.Windows.Input.Mouse;
@@ -164,6 +163,22 @@ public sealed partial class AutomationController
         "macro_run" => "Macros",
         _ => "This feature",
     };
+    /// <summary>
+    /// Commands that leave the workspace as it is (reads, reports, views, pacing, loading and
+    /// saving files), so they stay available while editing is not allowed.
+    /// </summary>
+    private static readonly HashSet<string> AllowedWhileReadOnly = new(StringComparer.Ordinal)
+    {
+        "ping", "ui_get_state", "set_pacing", "set_ui_mode", "ui_open", "ui_select_tab", "ui_cancel",
+        "ui_history", "map_read", "ui_select_cells", "list_signal_mappings", "signals_match_report",
+        "signals_list", "log_setup_read", "grid_list", "prompt_user_save", "get_config_path",
+        "get_workspace_notes", "draft_ai_steps", "macro_list", "delay_align_get", "load_csv",
+        "get_log_info", "provide_log_to_ai", "read_log_series", "get_log_path", "analyze_data_map_loaded",
+        "ui_show_view", "set_timeline", "graph_channels", "load_config", "close_csv", "check_setup",
+        "export_ai_snapshot", "set_theme", "ui_show_efi_calculator", "log_electrical_usage",
+        "health_scan", "health_rules_list", "ui_show_health_scan", "ui_list_targets", "ui_close_window",
+    };
+
     /// <summary>Runs on the UI thread. Marshal every command here.</summary>
     public async Task<AutoResponse> ExecuteAsync(AutoRequest req)
     {
@@ -352,7 +367,7 @@ public sealed partial class AutomationController
     {
         var vm = Vm ?? throw new InvalidOperationException("The app isn't ready.");
         return Ok("Undo/redo history.", GetState(),
-            data: new { canUndo = vm.UndoHistory.CanUndo, canRedo = vm.UndoHistory.CanRedo,
+            result: new { canUndo = vm.UndoHistory.CanUndo, canRedo = vm.UndoHistory.CanRedo,
                 undo = vm.UndoHistory.UndoLabels, redo = vm.UndoHistory.RedoLabels });
     }
 
@@ -373,7 +388,7 @@ public sealed partial class AutomationController
         // Not a failure: with no dialog open there is nothing pending to commit.
         if (_mgr == null)
             return Ok("No settings dialog is open to commit (scatter/map edits apply live).", GetState());
-        await Highlight("Dialog.OK", force: true);
+        await Highlight("Dialog.OK", click: true);
         // Clearing the rollback list first makes the edits permanent: a later ui_cancel finds no
         // dialog and no pending actions, so it cannot undo what OK accepted.
         _rollback.Clear();
@@ -387,7 +402,7 @@ public sealed partial class AutomationController
         // The OK button is always highlighted, but the highlight is forced only in auto-commit
         // mode; otherwise the step stops here and leaves the dialog open for the user or a later
         // ui_commit.
-        await Highlight("Dialog.OK", force: AutomationSettings.AutoCommit);
+        await Highlight("Dialog.OK", click: AutomationSettings.AutoCommit);
         // A null manager with auto-commit on falls through to the paused result, so a caller must
         // not assume "committed" merely because auto-commit is on.
         if (AutomationSettings.AutoCommit && _mgr != null)
@@ -401,6 +416,115 @@ public sealed partial class AutomationController
         steps.Add("PAUSED at OK — review, then click OK (or call ui_commit).");
         return "paused at OK";
     }
+
+    /// <summary>
+    /// Works a control with the real pointer, for what ui_click can't reach: surfaces that react to
+    /// where they are pressed (the timeline, the 3-D views, plots), a right-click, a double-click,
+    /// a drag or the wheel. id is a ui_list_targets id or the control's name; x/y say where on it,
+    /// 0-1 from its left/top (default the centre); action is click | right_click | double_click |
+    /// move | drag (to to_x/to_y) | wheel (delta, +120 = one notch away from you); ctrl/shift hold
+    /// that key down meanwhile (e.g. Ctrl+wheel zooms the map).
+    /// </summary>
+    private async Task<AutoResponse> MouseAsync(JsonElement a)
+    {
+        string? id = ArgStr(a, "id");
+        if (string.IsNullOrWhiteSpace(id)) return AutoResponse.Fail("id is required (see ui_list_targets, or the control's name).");
+        var (el, win) = FindTarget(id, ArgStr(a, "window"));
+        // Drawing surfaces such as the timeline canvas have no target id, so they are found by name.
+        if (el is null)
+            foreach (var w in WindowsFor(ArgStr(a, "window")))
+                if (w.FindName(id) is FrameworkElement named && named.IsVisible) { (el, win) = (named, w); break; }
+        if (el is null) return AutoResponse.Fail($"No visible control '{id}'. Call ui_list_targets to see what's on screen.");
+        if (!el.IsEnabled) return AutoResponse.Fail($"'{id}' is disabled right now.");
+
+        var action = (ArgStr(a, "action") ?? "click").Trim().ToLowerInvariant().Replace(' ', '_').Replace('-', '_');
+        double x = ArgDouble(a, "x") ?? 0.5, y = ArgDouble(a, "y") ?? 0.5;
+        double toX = ArgDouble(a, "to_x") ?? x, toY = ArgDouble(a, "to_y") ?? y;
+        if (new[] { x, y, toX, toY }.Any(v => v < 0 || v > 1))
+            return AutoResponse.Fail("x, y, to_x and to_y are fractions of the control, 0 (left/top) to 1 (right/bottom).");
+        if (action is not ("click" or "right_click" or "double_click" or "move" or "drag" or "wheel"))
+            return AutoResponse.Fail($"Unknown action '{action}'. Use click | right_click | double_click | move | drag | wheel.");
+
+        UiAutomationHelpers.BringToFront(win);
+        await UiAutomationHelpers.HighlightAsync(el, engage: action != "move");
+        var keys = new List<byte>();
+        if (ArgBool(a, "ctrl") == true) keys.Add(VkControl);
+        if (ArgBool(a, "shift") == true) keys.Add(VkShift);
+
+        // Real input, so the control sees it exactly as a person's: where the pointer is, which
+        // button is down, a double-click's count and the keys held.
+        foreach (var k in keys) keybd_event(k, 0, 0, UIntPtr.Zero);
+        try
+        {
+            await PointerTo(el, x, y);
+            switch (action)
+            {
+                case "click":
+                    await Buttons(MouseLeftDown, MouseLeftUp, 1);
+                    break;
+                case "right_click":
+                    await Buttons(MouseRightDown, MouseRightUp, 1);
+                    break;
+                case "double_click":
+                    await Buttons(MouseLeftDown, MouseLeftUp, 2);
+                    break;
+                case "wheel":
+                    mouse_event(MouseWheel, 0, 0, ArgInt(a, "delta") ?? 120, UIntPtr.Zero);
+                    break;
+                case "drag":
+                    mouse_event(MouseLeftDown, 0, 0, 0, UIntPtr.Zero);
+                    // Moved in steps, so a drag handler sees the pointer travel rather than jump.
+                    for (int i = 1; i <= 10; i++)
+                        await PointerTo(el, x + (toX - x) * i / 10, y + (toY - y) * i / 10);
+                    mouse_event(MouseLeftUp, 0, 0, 0, UIntPtr.Zero);
+                    break;
+            }
+        }
+        finally
+        {
+            foreach (var k in keys) keybd_event(k, 0, KeyUp, UIntPtr.Zero);
+        }
+        // The delay lets the input queue reach the control before the state is read back.
+        await Task.Delay(150);
+        UiAutomationHelpers.Pump();
+        var at = WpfMouse.GetPosition(el);
+        return Ok($"Mouse {action.Replace('_', ' ')} on '{id}'{(win != null ? $" in '{win.Title}'" : "")}. If it opened a window, call ui_list_targets.",
+            GetState(), new { id, action, at = new { x = Math.Round(at.X), y = Math.Round(at.Y) } });
+    }
+
+    /// <summary>Puts the pointer on the point of el that lies fx/fy across it, and lets the move arrive.</summary>
+    private static async Task PointerTo(FrameworkElement el, double fx, double fy)
+    {
+        var screen = el.PointToScreen(new Point(el.ActualWidth * fx, el.ActualHeight * fy));
+        SetCursorPos((int)Math.Round(screen.X), (int)Math.Round(screen.Y));
+        await Task.Delay(30);
+        UiAutomationHelpers.Pump();
+    }
+
+    /// <summary>Presses and releases a button count times, quickly enough to count as one double-click.</summary>
+    private static async Task Buttons(uint down, uint up, int count)
+    {
+        for (int i = 0; i < count; i++)
+        {
+            mouse_event(down, 0, 0, 0, UIntPtr.Zero);
+            mouse_event(up, 0, 0, 0, UIntPtr.Zero);
+            await Task.Delay(40);
+        }
+        UiAutomationHelpers.Pump();
+    }
+
+    private const uint MouseLeftDown = 0x0002, MouseLeftUp = 0x0004, MouseRightDown = 0x0008, MouseRightUp = 0x0010, MouseWheel = 0x0800;
+    private const uint KeyUp = 0x0002;
+    private const byte VkShift = 0x10, VkControl = 0x11;
+
+    [System.Runtime.InteropServices.DllImport("user32.dll")]
+    private static extern bool SetCursorPos(int x, int y);
+
+    [System.Runtime.InteropServices.DllImport("user32.dll")]
+    private static extern void mouse_event(uint flags, int dx, int dy, int data, UIntPtr extraInfo);
+
+    [System.Runtime.InteropServices.DllImport("user32.dll")]
+    private static extern void keybd_event(byte vk, byte scan, uint flags, UIntPtr extraInfo);
 
     private AutoResponse Cancel()
     {

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Text.Json;
 using System.Threading.Tasks;
 using System.Windows;
-using FuelMapTuner.Charting.Rendering;
 using FuelMapTuner.Models;
 using FuelMapTuner.Models.Workspace;
 using FuelMapTuner.Services;
@@ -22,8 +21,8 @@ public sealed partial class AutomationController
     {
         var vm = Vm ?? throw new InvalidOperationException("The app isn't ready (no workspace loaded).");
         var kindText = ArgStr(a, "kind") ?? "RateOfChange";
-        // Parsing ignores case, so "delay" and "Delay" both select TimeChannelKind.Delay. When
-        // kind is omitted, RateOfChange is used.
+        // Parsing ignores case, so "timedelay" and "TimeDelay" both select TimeChannelKind.TimeDelay.
+        // When kind is omitted, RateOfChange is used.
         if (!Enum.TryParse<TimeChannelKind>(kindText, true, out var kind))
             return AutoResponse.Fail($"Invalid kind '{kindText}'. Valid: {string.Join(", ", Enum.GetNames<TimeChannelKind>())}.");
         var source = ArgStr(a, "source");
@@ -35,7 +34,7 @@ public sealed partial class AutomationController
         if (!overwrite && string.IsNullOrWhiteSpace(name)) return AutoResponse.Fail("name is required when overwrite_source is false.");
         var window = ArgDouble(a, "window_ms").GetValueOrDefault(50d);
         var delay = ArgDouble(a, "delay_ms").GetValueOrDefault(250d);
-        var isDelay = kind == TimeChannelKind.Delay;
+        var isDelay = kind == TimeChannelKind.TimeDelay;
         // The window range is enforced only for non-Delay kinds, because Delay channels never use
         // window_ms. For example, kind=Delay with window_ms=0 is accepted.
         if (!isDelay && (window < 1d || window > 60000d))

@@ -1,7 +1,6 @@
 using FuelMapTuner.Models;
 using FuelMapTuner.Services;
 using FuelMapTuner.ViewModels;
-using FuelMapTuner.Views;
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -184,7 +183,7 @@ public sealed partial class AutomationController
         => Vm ?? throw new InvalidOperationException("The app isn't ready (no workspace loaded).");
 
     /// <summary>Convert a <see cref="MainViewModel.MapOpResult"/> MODEL result into a failed-or-passed response — a model failure is the agent's answer, never a transport error.</summary>
-    private static AutoResponse ToResponse(MainViewModel.MapOpResult r, object state)
+    private static AutoResponse ToResponse(MainViewModel.MapOpResult r, object? state = null)
         => r.Ok
             ? new AutoResponse { Ok = true, Narration = r.Message, Result = r.Data, State = state }
             : new AutoResponse { Ok = false, Error = r.Message, State = state };

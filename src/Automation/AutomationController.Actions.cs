@@ -387,7 +387,7 @@ public sealed partial class AutomationController
         // The count is inclusive on both axes. For example, x 2-4 and y 1-3 gives 3 × 3 = 9 cells.
         var count = (Math.Abs(x1 - x0) + 1) * (Math.Abs(y1 - y0) + 1);
         return Ok($"Selected {count} cell{(count == 1 ? "" : "s")} (x {Math.Min(x0, x1)}-{Math.Max(x0, x1)}, y {Math.Min(y0, y1)}-{Math.Max(y0, y1)}) " +
-                  $"of {vm.WorkspaceMaps.FirstOrDefault(m => m.Id == vm.ActiveMapId)?.Name ?? "the map"}. " +
+                  $"of {vm.WorkspaceMaps.FirstOrDefault(m => m.MapId == vm.ActiveMapId)?.Name ?? "the map"}. " +
                   "Click a ribbon tool (Ribbon.Smooth, Ribbon.Multiply, Copy…) to work on them.", GetState());
     }
 

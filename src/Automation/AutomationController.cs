@@ -16,6 +16,12 @@ public sealed partial class AutomationController
 {
     private FilterManagerWindow? _mgr;
 
+    /// <summary>
+    /// Undo actions for the edits made through the open dialog; ui_cancel runs them, and OK
+    /// (ui_commit) or closing the dialog clears them.
+    /// </summary>
+    private readonly List<Action> _rollback = new();
+
     private static Window? Main => Application.Current?.MainWindow;
 
     /// <summary>
@@ -36,6 +42,30 @@ public sealed partial class AutomationController
             return AutoResponse.Fail("view must be one of: map | data_graph | scatter | scatter3d.");
         await SelectView(match.Header);
         return Ok($"Showing the {ActiveViewHeader()} view.", GetState());
+    }
+
+    /// <summary>
+    /// The main views by the key ui_show_view matches and the AutoId of their tab. scatter3d comes
+    /// before scatter, because "scatter3d" also contains "scatter".
+    /// </summary>
+    private static readonly (string Key, string Header)[] Views =
+    {
+        ("map", "View.MapView"),
+        ("datagraph", "View.DataGraph"),
+        ("scatter3d", "View.Scatter3D"),
+        ("scatter", "View.Scatter"),
+    };
+
+    /// <summary>Brings the main-view tab with this AutoId forward, highlighting it first.</summary>
+    private async Task SelectView(string autoId)
+    {
+        UiAutomationHelpers.BringToFront(Main);
+        if (UiAutomationHelpers.FindByAutoId(Main, autoId) is not TabItem tab || tab.IsSelected) return;
+        await UiAutomationHelpers.HighlightAsync(tab, engage: true);
+        tab.IsSelected = true;
+        // The pump lets the view lay itself out before the pause, so the person sees it.
+        UiAutomationHelpers.Pump();
+        await UiAutomationHelpers.StepPause();
     }
 
     private static string? ActiveViewHeader()
@@ -455,11 +485,11 @@ public sealed partial class AutomationController
             // only for a name that matched nothing.
             if (string.IsNullOrWhiteSpace(name)) return null;
             var match = choices.FirstOrDefault(c =>
-                string.Equals(c.Id, name, StringComparison.OrdinalIgnoreCase)
+                string.Equals(c.MapId, name, StringComparison.OrdinalIgnoreCase)
                 || string.Equals(c.Name, name, StringComparison.OrdinalIgnoreCase));
-            // choices holds value tuples, so a no-match gives a default with a null Id.
-            if (match.Id == null) { bad = true; return null; }
-            return match.Id;
+            // choices holds value tuples, so a no-match gives a default with a null MapId.
+            if (match.MapId == null) { bad = true; return null; }
+            return match.MapId;
         }
         var baseId = Resolve(ArgStr(a, "base_map"), out var bB);
         var editedId = Resolve(ArgStr(a, "edited_map"), out var bE);

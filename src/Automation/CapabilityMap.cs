@@ -209,10 +209,14 @@ public static class CapabilityMap
                     "Undoable. The user edits them in Workspace -> Cell Filters... Current values: ui_get_state -> cellFilters.",
                 fields = new object[]
                 {
-                    Field("enable_sigma", "bool", null, notes: "Reject outlier samples per cell."),
-                    Field("sigma_k", "number", null, min: 0, max: 10, notes: "Outlier threshold in standard deviations from the cell mean (e.g. 2)."),
-                    Field("enable_min_samples", "bool", null, notes: "Blank cells with too few samples."),
-                    Field("min_samples", "number", null, min: 1, max: 100000, notes: "Minimum samples per cell."),
+                    Field("rules", "array", null, required: true,
+                          notes: "The FULL list in run order, one object per filter with the fields below; [] clears them."),
+                    Field("kind", "enum", null, enums: System.Enum.GetNames<CellFilterKind>(), required: true,
+                          notes: "Per filter: which test it makes."),
+                    Field("value", "number", null, min: 0, notes: "Per filter: its limit (every kind but Condition), e.g. 2 for sigma outliers."),
+                    Field("formula", "string", null, notes: "Per filter, Condition only: a cell-stat formula, e.g. [StdErr] <= 0.01."),
+                    Field("map", "map", null, notes: "Per filter: narrows it to one map (id or name)."),
+                    Field("enabled", "bool", true),
                 },
             },
 

@@ -36,8 +36,8 @@ public sealed partial class AutomationController
         // An absent rpm_channel argument keeps the channel's existing RPM channel, so a channel
         // that already has one passes the check.
         string? resolvedRpm = ArgStr(a, "rpm_channel") ?? ch.RpmChannelId;
-        // Only a Frequency channel is checked for the RPM channel.
-        if (resolvedKind == FuelMapTuner.Models.TimeChannelKind.Frequency
+        // Only a TimeDelay channel is checked for the RPM channel.
+        if (resolvedKind == FuelMapTuner.Models.TimeChannelKind.TimeDelay
             && resolvedMode == TimeDelayMode.RpmBased && string.IsNullOrWhiteSpace(resolvedRpm))
             return AutoResponse.Fail("RpmBased delay needs an rpm_channel (else the Actual Lambda map comes out empty). Pass rpm_channel=..., or use delay_mode=FixedMilliseconds.");
 

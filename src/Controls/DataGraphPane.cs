@@ -196,7 +196,7 @@ namespace FuelMapTuner.Controls
                     item.Fixed = "u:" + row.DisplayUnit;                            // one virtual axis per display unit
                 else
                 {
-                    item.Cat = ChannelGrouping.Classify(row.DisplayName).category;
+                    item.Cat = ChannelGrouping.Classify(row.DisplayName).Id;
                     var (smin, smax) = vm.GetChannelStats(row.ChannelKey);
                     // Rep is the larger absolute record extreme, taken from the channel stats
                     // before unit conversion. A missing min or max counts as 0.

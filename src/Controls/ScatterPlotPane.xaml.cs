@@ -443,7 +443,7 @@ namespace FuelMapTuner.Controls
             PreparedLog log = _viewModel.GetScatterSource();
             RowFilterSet filters = _viewModel.GetScatterFilters();
 
-            ScatterRenderResult render = ScatterPlotRenderer.Render(log, plot, filters, width, height, colors: null);
+            ScatterRenderResult render = ScatterPlotRenderer.Render(log, plot, filters, width, height);
             _lastRender = render;
             // The readout belongs to the previous mapping, so it is hidden until the mouse moves
             // again.

@@ -4,7 +4,7 @@ using System.Linq;
 
 namespace FuelMapTuner.Models
 {
-    public enum ChannelDataType { Numeric, Enumeration }
+    public enum ChannelDataType { Numeric, Enumeration, Boolean }
 
     /// <summary>
     /// This holds one log column's metadata: its header, whether its values are numbers or named

@@ -349,7 +349,7 @@ public sealed class CsvLog
 
     /// <summary>
     /// Decides what shape a categorical column is — Boolean when the distinct values
-    /// fit on/off polarity, Categorical otherwise — and lays out the value→code map
+    /// fit on/off polarity, Enumeration otherwise — and lays out the value→code map
     /// in a stable order.
     /// </summary>
     private static ChannelMeta ClassifyColumn(string header, RawRows raw, int c, bool decimalComma)
@@ -385,7 +385,7 @@ public sealed class CsvLog
             return meta;
         }
 
-        meta.DataType = ChannelDataType.Categorical;
+        meta.DataType = ChannelDataType.Enumeration;
         // Stable alphabetical ordering — the same label always gets the same
         // code regardless of which row trips the scanner first.
         foreach (var label in distinct.OrderBy(x => x, StringComparer.OrdinalIgnoreCase))

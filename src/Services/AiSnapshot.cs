@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using FuelMapTuner.Models.Workspace;
 
 namespace FuelMapTuner.Services;
 
@@ -34,6 +36,9 @@ public sealed class SnapGrid
     /// </summary>
     public int[][] SampleCounts { get; set; } = Array.Empty<int[]>();
     public List<SnapMap> Maps { get; set; } = new();
+
+    /// <summary>The first map holding a report role, or null when none does.</summary>
+    public SnapMap? MapOf(MapReportRole role) => Maps.FirstOrDefault(m => m.Role == role);
 }
 
 public sealed class AxisInfo
@@ -50,6 +55,7 @@ public sealed class SnapMap
 {
     public string Id { get; set; } = "";
     public string Name { get; set; } = "";
+    public MapReportRole Role { get; set; }
     /// <summary>
     /// Null marks a cell with no value, as opposed to a zero value.
     /// </summary>

@@ -5,18 +5,6 @@ namespace FuelMapTuner.Services;
 /// </summary>
 public static partial class EfiCalc
 {
-    public sealed partial record FlowChangeResult(
-        double FlowRatio,
-        double FlowChangePct,
-        double MapMultiplier,
-        double MapChangePct,
-        double InjectorRatio,
-        double PressureRatio,
-        double? OldDeltaP,
-        double? NewDeltaP,
-        double? NewPulseWidthMs,
-        string[] Notes);
-
     /// <summary>
     /// Result of the injector duty-cycle calculation at one RPM. PulseWidthMs and DutyPct are
     /// nullable, so a result can carry cycle timing and the 80/85/90 percent pulse-width limits
@@ -54,17 +42,5 @@ public static partial class EfiCalc
         double GallonsPerHr,
         double LitersPerHrWithMargin,
         double GallonsPerHrWithMargin,
-        string[] Notes);
-
-    public sealed partial record FuelSwitchResult(
-        string From,
-        string To,
-        double FromStoich,
-        double ToStoich,
-        double FuelMassChangePct,
-        double FuelVolumeChangePct,
-        double MapMultiplier,
-        double MapChangePct,
-        double TargetAfrOnNewFuel,
         string[] Notes);
 }

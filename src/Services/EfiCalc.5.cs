@@ -20,24 +20,24 @@ public static partial class EfiCalc
         double? RpmAtTargetSpeed,
         double? TargetSpeedMph);
 
-    public sealed partial record AirDensityResult;
-
-    public sealed partial record ElectricalSpec(
-        double DwellMs,
-        double CoilAmps,
-        bool CoilAmpsIsPeak,
-        SparkMode Spark,
-        int Cylinders,
-        double Volts,
-        int Injectors,
-        InjectionMode Injection,
-        double? InjPulseMs,
-        double? InjDutyPct,
-        double? InjOhms,
-        double InjPeakAmps,
-        double InjPeakMs,
-        double InjHoldAmps,
-        double FanAmps,
-        double FanDutyPct,
-        double OtherAmps);
+    public sealed record ElectricalSpec
+    {
+        public double DwellMs { get; init; }
+        public double CoilAmps { get; init; }
+        public bool CoilAmpsIsPeak { get; init; }
+        public SparkMode Spark { get; init; }
+        public int Cylinders { get; init; }
+        public double Volts { get; init; }
+        public int Injectors { get; init; }
+        public InjectionMode Injection { get; init; }
+        public double? InjPulseMs { get; init; }
+        public double? InjDutyPct { get; init; }
+        public double? InjOhms { get; init; }
+        public double InjPeakAmps { get; init; }
+        public double InjPeakMs { get; init; }
+        public double InjHoldAmps { get; init; }
+        public double FanAmps { get; init; }
+        public double FanDutyPct { get; init; }
+        public double OtherAmps { get; init; }
+    }
 }

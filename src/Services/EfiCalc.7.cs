@@ -8,9 +8,6 @@ public static partial class EfiCalc
 {
     public sealed partial record ElectricalLogSeries
     {
-        public IReadOnlyList<double?>? Volts { get => drz; init => drz = value; }  // battery volts (optional channel)
-        public IReadOnlyList<double?>? FanOn { get => dsa; init => dsa = value; }  // >0 = cooling fan commanded on (optional)
-
         /// <summary>
         /// The usable length is the shorter of Times and Rpm, so a longer channel is cut off at
         /// that length.

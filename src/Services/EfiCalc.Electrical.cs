@@ -53,7 +53,7 @@ public static partial class EfiCalc
     /// <summary>
     /// Time-series log channels; optional channels default to null when absent.
     /// </summary>
-    public sealed record ElectricalLogSeries(
+    public sealed partial record ElectricalLogSeries(
         IReadOnlyList<double> Times,
         IReadOnlyList<double?> Rpm,
         IReadOnlyList<double?>? DwellMs = null,

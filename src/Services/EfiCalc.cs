@@ -170,16 +170,16 @@ public static partial class EfiCalc
         caveats.Add("If your ECU has injector-flow / dead-time tables, update those instead of (not as well as) scaling the fuel map.");
 
         return new FlowChangeResult(
-            TotalFactor: totalFactor,
-            TotalChangePct: (totalFactor - 1) * 100,
-            FuelMultiplier: fuelMultiplier,
-            FuelChangePct: (fuelMultiplier - 1) * 100,
-            FlowFactor: flowFactor,
-            PressureFactor: pressureFactor,
-            OldDelta: oldDelta,
-            NewDelta: newDelta,
-            PulseWidthNewMs: pwNew,
-            Caveats: caveats.ToArray());
+            FlowRatio: totalFactor,
+            FlowChangePct: (totalFactor - 1) * 100,
+            MapMultiplier: fuelMultiplier,
+            MapChangePct: (fuelMultiplier - 1) * 100,
+            InjectorRatio: flowFactor,
+            PressureRatio: pressureFactor,
+            OldDeltaP: oldDelta,
+            NewDeltaP: newDelta,
+            NewPulseWidthMs: pwNew,
+            Notes: caveats.ToArray());
     }
 
     /// <summary>Injector flow at a different pressure: Q₂ = Q₁ · √(P₂ ÷ P₁).</summary>
@@ -264,13 +264,13 @@ public static partial class EfiCalc
         return new DutyResult(
             Rpm: rpm,
             PulseWidthMs: pw,
-            DutyCyclePct: duty,
-            MsPerInjection: msPerInjection,
-            MsPerRevolution: msPerInjection,
-            MsAt80Pct: msPerInjection * 0.80,
-            MsAt85Pct: msPerInjection * 0.85,
-            MsAt90Pct: msPerInjection * 0.90,
-            Caveats: caveats.ToArray());
+            DutyPct: duty,
+            CycleTimeMs: msPerInjection,
+            MaxPulseWidthMs: msPerInjection,
+            Pw80Ms: msPerInjection * 0.80,
+            Pw85Ms: msPerInjection * 0.85,
+            Pw90Ms: msPerInjection * 0.90,
+            Notes: caveats.ToArray());
     }
 
     // ------------------------------------------------------------------
@@ -481,7 +481,7 @@ public static partial class EfiCalc
             AbsoluteKpa: absoluteKpa,
             GaugeKpa: gaugeKpa,
             PressureRatio: ratio,
-            Caveats: new[]
+            Notes: new[]
             {
                 "Pressure ratio ignores intake/intercooler losses; real compressor PR is a little higher.",
                 "A MAP sensor reads absolute pressure. Boost gauges read gauge pressure (above the local barometer)."
@@ -548,9 +548,9 @@ public static partial class EfiCalc
             TempC: tempC,
             BaroKpa: baroKpa,
             HumidityPct: humidityPct,
-            VapourKpa: vapourKpa,
+            VaporKpa: vapourKpa,
             DryAirKpa: dryKpa,
-            AirDensityKgM3: totalDensity,
+            DensityKgM3: totalDensity,
             DryAirDensityKgM3: dryDensity,
             DensityAltitudeM: DensityAltitudeM(totalDensity));
     }

@@ -30,6 +30,10 @@ public sealed class PreparedLog
 
     public int Count => Rows.Count;
 
+    /// <summary>A channel's value in one of these rows (keys are normalised), or null when absent.</summary>
+    public double? ValueOrNull(string channel, Dictionary<string, double?> row)
+        => row.TryGetValue(ChannelKey.Normalize(channel), out var v) ? v : null;
+
     public static readonly PreparedLog Empty = new(
         [],
         []);
@@ -405,8 +409,8 @@ public sealed class PreparedLogCache
                 var value = _evaluator.Evaluate(
                     channel.Expression,
                     row,
-                    treatMissingAsNull: false,
-                    formulaNullHandling: FormulaNullHandling.TreatAsZero);
+                    expectBoolean: false,
+                    nullHandling: FormulaNullHandling.TreatAsZero);
                 if (value is null)
                 {
                     continue;
@@ -454,8 +458,8 @@ public sealed class RowFilterSet
             var value = _evaluator.Evaluate(
                 filter.Expression,
                 row,
-                treatMissingAsNull: true,
-                formulaNullHandling: FormulaNullHandling.TreatAsZero);
+                expectBoolean: true,
+                nullHandling: FormulaNullHandling.TreatAsZero);
             // A filter that cannot be evaluated rejects the row, whichever way ExcludeWhenTrue is
             // set.
             if (value is null)

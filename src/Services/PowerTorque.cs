@@ -78,7 +78,7 @@ public static class PowerTorque
         bool hasTps = rows.Any(r => r.Tps != null);
         bool hasPressure = rows.Any(r => r.FuelPressPsi is > 0);
         // Manifold-referenced rail: the gauge is relative to the boost, so the true pressure diff is gauge − boost (absolute MAP − absolute baro).
-        bool boostRef = s.Induction != Induction.Natural;
+        bool boostRef = s.Induction != Induction.NaturallyAspirated;
         bool hasBaro = rows.Any(r => r.BaroKpa != null && r.BaroKpa >= 50);
         bool hasIat = rows.Any(r => r.IatC != null);
 

@@ -108,4 +108,44 @@ public static class SignalMigration
     }
 
     private static readonly Regex Token = new(@"\[([^\[\]]+)\]", RegexOptions.Compiled);
+
+    /// <summary>Plans the rewrite of one stored value that refers to signals: a formula with
+    /// [tokens], or a bare channel id.</summary>
+    public static class ReferenceMigration
+    {
+        /// <summary>
+        /// The planned change for <paramref name="raw"/>, or null when nothing changes. A value
+        /// with [tokens] has its tokens renamed and its numbers compared with a renamed signal
+        /// proposed in the new unit; any other value is renamed as a whole id, unless only its
+        /// spelling would change. A picker's placeholder entry (pickerHints) names no channel and
+        /// is left alone. The label, when given, is added to where.
+        /// </summary>
+        public static FuelMapTuner.ViewModels.SignalMigrationItem? PlanValue(string? raw,
+            Dictionary<string, SignalRename> renames, string where, string? label,
+            IReadOnlyCollection<string> pickerHints)
+        {
+            if (string.IsNullOrWhiteSpace(raw) || renames.Count == 0 || pickerHints.Contains(raw)) return null;
+            string after;
+            var numbers = new List<NumberChange>();
+            if (Token.IsMatch(raw))
+            {
+                after = RewriteTokens(raw, renames);
+                // Only renames whose old name the value itself uses can have numbers beside them.
+                var used = Token.Matches(raw).Select(m => ChannelKey.Normalize(m.Groups[1].Value))
+                    .ToHashSet(StringComparer.OrdinalIgnoreCase);
+                numbers = FindNumberChanges(after, renames.Values.Where(r => used.Contains(r.FromKey)));
+            }
+            else
+            {
+                after = RewriteId(raw, renames);
+                if (ChannelKey.Normalize(after) == ChannelKey.Normalize(raw)) return null;
+            }
+            if (after == raw && numbers.Count == 0) return null;
+            return new FuelMapTuner.ViewModels.SignalMigrationItem
+            {
+                Where = label == null ? where : $"{where} ({label})",
+                Before = raw, After = after, Numbers = numbers
+            };
+        }
+    }
 }

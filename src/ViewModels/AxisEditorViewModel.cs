@@ -16,8 +16,8 @@ namespace FuelMapTuner.ViewModels {
         private bool _columnsHighestAtLeft;
         private bool _interpolate;
 
-        public AxisDraftViewModel X { get; } = new(isYAxis: false);
-        public AxisDraftViewModel Y { get; } = new(isYAxis: true);
+        public AxisDraftViewModel X { get; } = new(isY: false);
+        public AxisDraftViewModel Y { get; } = new(isY: true);
 
         public IReadOnlyList<int> DecimalChoices { get; } = [0, 1, 2, 3];
 
@@ -238,7 +238,7 @@ namespace FuelMapTuner.ViewModels {
 
         private void Swap() {
             // X is overwritten before Y reads from it, so X has to be copied out first.
-            var oldX = new AxisDraftViewModel(isYAxis: false);
+            var oldX = new AxisDraftViewModel(isY: false);
             oldX.CopyFrom(X);
 
             X.CopyFrom(Y);

@@ -1,6 +1,5 @@
 using System.Globalization;
 using System.Text;
-using FuelMapTuner.Models.Log;
 using FuelMapTuner.Services;
 
 namespace FuelMapTuner.ViewModels {

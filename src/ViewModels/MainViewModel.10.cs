@@ -21,8 +21,6 @@ using System.Windows.Input;
 using System.Windows.Media.Media3D;
 using FuelMapTuner.Models.Workspace;
 using FuelMapTuner.Controls;
-using FuelMapTuner.Tuning;
-using FuelMapTuner.Updates;
 using Microsoft.Win32;
 
 namespace FuelMapTuner.ViewModels
@@ -631,7 +629,7 @@ namespace FuelMapTuner.ViewModels
                         var result = EvaluateFormula(inverseExpression, cellValues, false, targetMap.NullHandling);
                         // Stored as an edit on the target layer, so the value is kept as the
                         // user's change and the forward formula sees it on the next recompute.
-                        cell.SetLayerValue(targetMap.MapId, result, isEdited: true);
+                        cell.SetLayerValue(targetMap.MapId, result, notify: true);
                     }
                 }
             }
@@ -730,8 +728,8 @@ namespace FuelMapTuner.ViewModels
             }
 
             CommitWorkspaceCollectionsToWorkspace(stagedMaps, stagedSignalMappings);
-            // planRebuild is false because the grid is rebuilt unconditionally on the next line.
-            var axisApplied = TryUpdateWorkspaceAxisFromViewModel(planRebuild: false);
+            // The status text is not set here; an invalid axis gets the designer message below.
+            var axisApplied = TryUpdateWorkspaceAxisFromViewModel(updateStatusText: false);
             // The grid's map set can have changed (maps added/removed/renamed, etc.), so rebuild the cell
             // arrays and the tab layout, then schedule the compute to fill in the new layer values.
             RebuildGridFromWorkspace();

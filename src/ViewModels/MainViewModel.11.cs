@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Globalization;
 using System.Linq;
-using FuelMapTuner.Helpers;
 using FuelMapTuner.Models;
 using FuelMapTuner.Models.Workspace;
 
@@ -111,7 +110,7 @@ public sealed partial class MainViewModel : NotifyBase
         switch (tc.Kind)
         {
             case TimeChannelKind.TimeDelay:
-                if (tc.DelayMode == TimeChannelDelayMode.FixedDelay)
+                if (tc.DelayMode == TimeDelayMode.FixedMilliseconds)
                     return $"Shifts [{tc.SourceChannelId}] forward by a fixed {tc.FixedDelayMs:0.#} ms.";
                 return BuildRpmDelayPreview(tc);
             case TimeChannelKind.RateOfChange:
@@ -202,7 +201,7 @@ public sealed partial class MainViewModel : NotifyBase
         if (e.PropertyName == "ReverseYAxis")
         {
             var breakpointsForAxisEdit = Workspace.AxisY.Breakpoints;
-            RefreshGridDisplay(breakpointsChanged: true, oldAxisY: breakpointsForAxisEdit);
+            RefreshGridDisplay(rebuildRows: true, yBreakpoints: breakpointsForAxisEdit);
             MarkDirty();
         }
         else if (e.PropertyName == "TimelineTailLength")
@@ -337,14 +336,14 @@ public sealed partial class MainViewModel : NotifyBase
     private void RestoreMapContents(Dictionary<string, double?[,]> captured)
     {
         // Values are reapplied by MapId onto the newly sized cells. ApplyArrayToCells is handed
-        // the old array, which may have different dimensions than the new grid. markEdited keeps
+        // the old array, which may have different dimensions than the new grid. notify keeps
         // restored values counted as user edits.
         if (_cells == null || _cells.Length == 0 || captured.Count == 0) return;
         foreach (MapDefinition map in MapsOnGrid(ActiveGrid.Id))
         {
             if (map.SourceKind != MapSourceKind.UserEntered || string.IsNullOrWhiteSpace(map.MapId)) continue;
             if (!captured.TryGetValue(map.MapId, out double?[,]? values)) continue;
-            ApplyArrayToCells(values, (cell, value) => cell.SetLayerValue(map.MapId, value, markEdited: true));
+            ApplyArrayToCells(values, (cell, value) => cell.SetLayerValue(map.MapId, value, notify: true));
         }
     }
 
@@ -464,7 +463,7 @@ public sealed partial class MainViewModel : NotifyBase
         // marking still happens.
         if (e.PropertyName == nameof(MapDefinition.DecimalPlaces) && !_workspaceDesignerOpen)
         {
-            RefreshGridDisplay(breakpointsChanged: false, oldAxisY: null);
+            RefreshGridDisplay(rebuildRows: false, yBreakpoints: null);
         }
 
         RefreshEditableWorkspaceMaps();

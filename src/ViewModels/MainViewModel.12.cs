@@ -435,6 +435,15 @@ namespace FuelMapTuner.ViewModels
                             .Select(m => m.MapId)
                             .Distinct();
 
+        /// <summary>
+        /// The [tokens] of a formula that are neither in validNames (normalized keys) nor a map
+        /// stat token, each once.
+        /// </summary>
+        private IEnumerable<string> FormulaUnknownTokens(string formula, HashSet<string> validNames)
+            => ExtractBracketNames(formula)
+                   .Where(t => !validNames.Contains(NormalizeKey(t)) && !IsSpecialMapToken(t))
+                   .Distinct(StringComparer.OrdinalIgnoreCase);
+
         public bool IsSpecialMapToken(string token)
         {
             var key = NormalizeKey(token);
@@ -450,13 +459,6 @@ namespace FuelMapTuner.ViewModels
         // -----------------------------------------------------------------
         // Live formula preview (the editor shows it as you type)
         // -----------------------------------------------------------------
-        public sealed class FormulaPreview
-        {
-            public FormulaPreview(bool ok, string text) { Ok = ok; Text = text; }
-            public bool Ok { get; }
-            public string Text { get; }
-        }
-
         /// <summary>Validate a map/action/correction formula against the workspace's map ids.</summary>
         public FormulaPreview PreviewMapFormula(string expr)
         {

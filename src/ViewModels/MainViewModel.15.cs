@@ -657,7 +657,7 @@ public sealed partial class MainViewModel : NotifyBase
         {
             // A config path is stored only once per profile; linking it again just updates
             // LastUsed.
-            profile.Configs.Add(link = new Workspace.LogProfileConfig { Path = full });
+            profile.Configs.Add(link = new Models.Workspace.LogProfileConfig { Path = full });
         }
 
         link.LastUsed = DateTime.Now;
@@ -666,7 +666,7 @@ public sealed partial class MainViewModel : NotifyBase
 
     /// <summary>Unlinks a config from a profile (the picker's remove-link button). Confirmation is
     /// the caller's business.</summary>
-    public void ForgetConfigLink(Workspace.LogProfile profile, string configPath)
+    public void ForgetConfigLink(Models.Workspace.LogProfile profile, string configPath)
     {
         // The library is saved only when a link was actually removed.
         if (profile.Configs.RemoveAll(c => SamePath(c.Path, configPath)) > 0)

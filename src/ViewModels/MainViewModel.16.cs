@@ -61,7 +61,7 @@ namespace FuelMapTuner.ViewModels
                         Category = "My signals",
                         Description = "Suggested by the AI assistant."
                     };
-                    set.AddSignalForColumn(defn, makeAvailable: true, column);
+                    set.AddSignalForColumn(defn, isNew: true, column, column.HeaderUnit);
                     // Looked up again by the new id so the rest of the loop works on the row that
                     // was just made.
                     row = set.ItemFor(defn.Id);

@@ -1,4 +1,3 @@
-using FuelMapTuner.Decoders;
 using FuelMapTuner.Models;
 using FuelMapTuner.Services;
 using System.Collections.Concurrent;
@@ -148,9 +147,8 @@ public sealed partial class MainViewModel : NotifyBase
                     RecordMapEdit("Edit cells", () =>
                     {
                         foreach (var p in cells)
-                            _cells![int.Parse(p[0]), int.Parse(p[1])].SetValue(layer, DoubleArg(p[2]));
-                        RefreshCells();
-                        RefreshGridBindings();
+                            _cells![int.Parse(p[0]), int.Parse(p[1])].SetLayerValue(layer, D(p[2]));
+                        RefreshGridDisplay();
                     });
                     // Manual grid edits feed the decoded tables like every other map edit does — a macro that writes
                     // a correction has changed the map, and anything downstream recomputed from the OLD values would
@@ -399,7 +397,7 @@ public sealed partial class MainViewModel : NotifyBase
         {
             // With no usable action target, the draft falls back to the Edited-role map, then to
             // any editable map. If neither exists, no smoothing steps are written.
-            var fallback = WorkspaceMaps.FirstOrDefault(m => m.Role == MapRole.Edited) ?? WorkspaceMaps.FirstOrDefault(m => m.IsEditable);
+            var fallback = WorkspaceMaps.FirstOrDefault(m => m.ReportRole == Models.Workspace.MapReportRole.Edited) ?? WorkspaceMaps.FirstOrDefault(m => m.IsEditable);
             if (fallback is not null) targets.Add(fallback);
         }
         var filters = CustomFilters.Where(f => f.Enabled).Select(f => f.Name).ToList();
@@ -439,6 +437,17 @@ public sealed partial class MainViewModel : NotifyBase
             Ctx("tune_quality_report(show:true) — set the Base/Edited/Data maps first (Workspace Designer → Maps → Report role, on each grid). Summarize it in 3 lines.");
         Ctx("Tell me what changed and what to copy back to the ECU, then prompt_user_save(). Stop there.");
         return sb.ToString().TrimEnd();
+    }
+
+    /// <summary>The name of the map an action writes to (its target may be the id or the name).</summary>
+    private string RoleLabel(string targetMap) => ResolveMapByActionTarget(targetMap)?.Name ?? targetMap;
+
+    /// <summary>A macro's fill step: sets the selected cells (all cells when none are selected) to
+    /// value, or with additive adds value to the selected cells that have one.</summary>
+    private void FillSelection(double value, bool additive)
+    {
+        if (additive) AdjustSelectionCore(value);
+        else FillSelectedCells(value);
     }
 
     /// <summary>Settings for the power/torque estimate; any change to them marks the config dirty.</summary>
@@ -488,7 +497,7 @@ public sealed partial class MainViewModel : NotifyBase
         var s = PowerSettings;
         var list = new List<PowerSignalCheck>();
         void Add(string id, string what, bool required, bool used)
-            => list.Add(new PowerSignalCheck(id, what, required, used));
+            => AddPowerSignalCheck(list, id, what, required, used);
 
         Add("RPM", "Engine speed: turns injector pulse width into fuel per minute, places each row on the curve " +
                    "and turns power into torque.", required: true, used: true);
@@ -517,10 +526,10 @@ public sealed partial class MainViewModel : NotifyBase
             required: false, used: true);
         Add("MAP", "Manifold pressure: with boost, the boost is taken off the logged fuel pressure to get the " +
                    "pressure across the injectors.",
-            required: false, used: s.Induction != InductionType.NaturallyAspirated && PowerKeys("FUEL_PRESS").Count > 0);
+            required: false, used: s.Induction != Induction.NaturallyAspirated && PowerKeys("FUEL_PRESS").Count > 0);
         Add("BARO", "Barometric pressure: the SAE weather correction (without it, the pressure you enter is " +
                     "used), and the boost (MAP − BARO) with a boosted engine.",
-            required: false, used: s.SaeCorrection || (s.Induction != InductionType.NaturallyAspirated && PowerKeys("FUEL_PRESS").Count > 0));
+            required: false, used: s.SaeCorrection || (s.Induction != Induction.NaturallyAspirated && PowerKeys("FUEL_PRESS").Count > 0));
         Add("IAT", "Intake air temperature: the SAE weather correction (without it, the temperature you enter is " +
                    "used).",
             required: false, used: s.SaeCorrection);

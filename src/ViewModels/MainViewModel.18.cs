@@ -247,9 +247,9 @@ public sealed partial class MainViewModel : NotifyBase
         var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         // Pane A's channels come first. Duplicates are dropped without regard to case, and pane B
         // is consulted only in two-pane mode.
-        AddScatterPlotTimelineTokens(PaneAPlot, tokens, seen);
+        AddPlotChannels(PaneAPlot, seen, tokens);
         if (ScatterPaneCount == 2)
-            AddScatterPlotTimelineTokens(PaneBPlot, tokens, seen);
+            AddPlotChannels(PaneBPlot, seen, tokens);
         return tokens;
     }
 
@@ -549,10 +549,10 @@ public sealed partial class MainViewModel : NotifyBase
         {
             // Tokens are added in the order color, Z, Y, X. Since duplicates are dropped, a
             // channel used twice is listed under its first role in that order.
-            AddScatterTimelineToken(p.ColorChannelId, tokens, seen);
-            AddScatterTimelineToken(p.ZChannelId, tokens, seen);
-            AddScatterTimelineToken(p.YChannelId, tokens, seen);
-            AddScatterTimelineToken(p.XChannelId, tokens, seen);
+            AddUsedChannel(p.ColorChannelId, seen, tokens);
+            AddUsedChannel(p.ZChannelId, seen, tokens);
+            AddUsedChannel(p.YChannelId, seen, tokens);
+            AddUsedChannel(p.XChannelId, seen, tokens);
         }
         return tokens;
     }

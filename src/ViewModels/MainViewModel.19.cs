@@ -268,13 +268,40 @@ public sealed partial class MainViewModel : NotifyBase
             SignalMigrationItem? item = SignalMigration.ReferenceMigration.PlanValue(
                 raw, renames, where, label, PickerHints);
             // A value that PlanValue returns unchanged, or does not plan at all, produces no plan
-            // item and no write.
+            // item. Nothing is written here: the item keeps the setter for ApplySignalMigration.
             if (item != null && item.Final != raw)
             {
+                item.Set = apply;
                 plan.Add(item);
-                apply(item.Final);
             }
         }
+    }
+
+    /// <summary>Values the channel pickers store for "no channel"; they name no signal, so the
+    /// conversion leaves them alone.</summary>
+    private static readonly string[] PickerHints = { NoChannel };
+
+    /// <summary>The picker's "none" entry as the E&amp;MI channel pickers hand it over: no name.</summary>
+    public const string? PickerNoneName = null;
+
+    /// <summary>True once the workspace was converted to FTT signal names; undo restores it.</summary>
+    public bool AppliedSignalMigration { get; set; }
+
+    /// <summary>The text the first apply writes for an item: its renames with the accepted number changes.</summary>
+    private static string ApplyDictionary(SignalMigrationItem item) => item.Final;
+
+    /// <summary>
+    /// Writes each item's text (chosen by <paramref name="value"/>) through its setter, then
+    /// refreshes what reads those names. applyJson: the first apply also adopts the signals'
+    /// own spellings for the ids it wrote; undo and redo replay only the stored texts.
+    /// </summary>
+    private void ApplyParams(IReadOnlyList<SignalMigrationItem> plan, Func<SignalMigrationItem, string> value, bool applyJson)
+    {
+        foreach (SignalMigrationItem item in plan)
+            item.Set(value(item));
+        if (applyJson)
+            CanonicalizeSignalIds();
+        AfterChannelChange();
     }
 
     /// <summary>
@@ -290,8 +317,8 @@ public sealed partial class MainViewModel : NotifyBase
             return;
         // This list is built but not read further in this method.
         List<string> finals = plan.Select(p => p.Final).ToList();
-        // The flag is captured before applying, so both undo and redo can restore the value it had
-        // before this step.
+        // The flag is captured before applying, so undo can restore the value it had before this
+        // step; redo sets it again.
         bool converted = AppliedSignalMigration;
         // The first apply goes through ApplyDictionary with JSON application enabled. Undo and
         // redo replay the stored Final or Original strings with JSON application disabled.
@@ -300,8 +327,8 @@ public sealed partial class MainViewModel : NotifyBase
         // The whole plan is pushed as a single undo entry, however many items it holds, so one
         // Undo reverts all of them.
         UndoHistory.Push(label,
-            () => { ApplyParams(plan, r => r.Final, applyJson: false); AppliedSignalMigration = converted; },
-            () => { ApplyParams(plan, r => r.Original, applyJson: false); AppliedSignalMigration = converted; });
+            () => { ApplyParams(plan, r => r.Original, applyJson: false); AppliedSignalMigration = converted; },
+            () => { ApplyParams(plan, r => r.Final, applyJson: false); AppliedSignalMigration = true; });
         StatusText = $"{label}: {plan.Count} changes (Edit → Undo reverts them all).";
     }
 
@@ -371,36 +398,36 @@ public sealed partial class MainViewModel : NotifyBase
             return;
         foreach (GridDefinition grid in Workspace.AllGrids)
         {
-            // Axis and X/Y ids are always passed through AdoptSignalView, even when blank. The
+            // Axis and X/Y ids are always passed through CanonicalSignalId, even when blank. The
             // optional fields (log value, RPM, Z, color) are skipped when blank.
-            grid.AxisX.ChannelId = AdoptSignalView(grid.AxisX.ChannelId);
-            grid.AxisY.ChannelId = AdoptSignalView(grid.AxisY.ChannelId);
+            grid.AxisX.ChannelId = CanonicalSignalId(grid.AxisX.ChannelId);
+            grid.AxisY.ChannelId = CanonicalSignalId(grid.AxisY.ChannelId);
         }
         foreach (MapDefinition map in Workspace.Maps)
         {
             if (!string.IsNullOrWhiteSpace(map.LogValueChannelId))
-                map.LogValueChannelId = AdoptSignalView(map.LogValueChannelId);
+                map.LogValueChannelId = CanonicalSignalId(map.LogValueChannelId);
         }
         foreach (TimeChannelDefinition time in TimeChannels)
         {
-            time.SourceChannelId = AdoptSignalView(time.SourceChannelId);
+            time.SourceChannelId = CanonicalSignalId(time.SourceChannelId);
             if (!string.IsNullOrWhiteSpace(time.RpmChannelId))
-                time.RpmChannelId = AdoptSignalView(time.RpmChannelId);
+                time.RpmChannelId = CanonicalSignalId(time.RpmChannelId);
         }
         foreach (ScatterPlotDefinition plot in ScatterPlots)
         {
-            plot.XChannelId = AdoptSignalView(plot.XChannelId);
-            plot.YChannelId = AdoptSignalView(plot.YChannelId);
+            plot.XChannelId = CanonicalSignalId(plot.XChannelId);
+            plot.YChannelId = CanonicalSignalId(plot.YChannelId);
             if (!string.IsNullOrWhiteSpace(plot.ZChannelId))
-                plot.ZChannelId = AdoptSignalView(plot.ZChannelId);
+                plot.ZChannelId = CanonicalSignalId(plot.ZChannelId);
         }
         foreach (ScatterPlot3DDefinition plot in ScatterPlots3D)
         {
-            plot.XChannelId = AdoptSignalView(plot.XChannelId);
-            plot.YChannelId = AdoptSignalView(plot.YChannelId);
-            plot.ZChannelId = AdoptSignalView(plot.ZChannelId);
+            plot.XChannelId = CanonicalSignalId(plot.XChannelId);
+            plot.YChannelId = CanonicalSignalId(plot.YChannelId);
+            plot.ZChannelId = CanonicalSignalId(plot.ZChannelId);
             if (!string.IsNullOrWhiteSpace(plot.ColorChannelId))
-                plot.ColorChannelId = AdoptSignalView(plot.ColorChannelId);
+                plot.ColorChannelId = CanonicalSignalId(plot.ColorChannelId);
         }
         // The pickers follow the workspace's own axes, not those of any grid.
         AxisX.SelectedColumn = Workspace.AxisX.ChannelId;

@@ -61,15 +61,16 @@ namespace FuelMapTuner.ViewModels
             }
 
             var axes = AxesOf(g);
-            var nx = MergeAxis(axes.X, x);
-            var ny = MergeAxis(axes.Y, y);
+            var nx = ApplyAxisEdit(axes.X, x);
+            var ny = ApplyAxisEdit(axes.Y, y);
             // GridAxes takes ReverseY before ReverseX. An axis edit without a Reverse value keeps
             // the current flag.
             var ax = new GridAxes(nx, ny,
                                   y?.Reverse ?? axes.ReverseY,
                                   x?.Reverse ?? axes.ReverseX);
-            // Maps are not recomputed here. The re-grid mode decides what happens to cell values.
-            var res = ApplyGridAxes(g, ax, mode, recomputeMaps: false, "retarget axes");
+            // Stored maps are not recomputed here. The re-grid mode decides what happens to their
+            // cell values.
+            var res = ApplyGridAxes(g, ax, mode, swapped: false, "retarget axes");
             if (!res.Ok) return res;
 
             int newW, newH;
@@ -103,7 +104,7 @@ namespace FuelMapTuner.ViewModels
             int w = Math.Min(vals.GetLength(1), _cells.GetLength(1));
             for (int y = 0; y < h; y++)
                 for (int x = 0; x < w; x++)
-                    _cells[y, x].SetLayerValue(mapId, vals[y, x], provideRowBacked: true);
+                    _cells[y, x].SetLayerValue(mapId, vals[y, x], notify: true);
         }
 
         // ======================================================================
@@ -144,7 +145,7 @@ namespace FuelMapTuner.ViewModels
                 return OkResult($"Reverse-Y already {reverse}.", null);
             var res = ApplyGridAxes(Workspace.MainGrid,
                                     AxesOf(Workspace.MainGrid) with { ReverseY = reverse },
-                                    RegridMode.KeepCells, recomputeMaps: false,
+                                    RegridMode.KeepCells, swapped: false,
                                     $"reverse Y axis = {reverse}");
             if (!res.Ok) return res;
             return OkResult($"Reverse-Y set to {reverse}.", null);
@@ -361,9 +362,13 @@ namespace FuelMapTuner.ViewModels
             // The minimum sample count is never below 1. It is 2 when no cell filters are set.
             int minSamplesEff = Math.Max(floor, CellFilters?.EffectiveMinSamples ?? 2);
             string analysis = DataMapAnalyzer.Analyze(
-                PreparedRowsForLog(), xBp, yBp, xh, yh, vh, minSamplesEff, _csvLog.Rows.Count);
+                PreparedRowsForLog(xh, yh, vh), xBp, yBp, xh, yh, vh, minSamplesEff, _csvLog.Rows.Count);
             return new { available = true, channel = vh, xChannel = xh, yChannel = yh, analysis };
         }
+
+        /// <summary>The log rows as (X, Y, V) samples, read by the log headers ResolveLogHeader gave.</summary>
+        private IEnumerable<(double? X, double? Y, double? V)> PreparedRowsForLog(string xHeader, string yHeader, string valueHeader)
+            => _csvLog!.Rows.Select(r => (r.GetValueOrDefault(xHeader), r.GetValueOrDefault(yHeader), r.GetValueOrDefault(valueHeader)));
 
         /// <summary>
         /// Maps a channel reference (channelId or CSV column, any case) to the real

@@ -5,8 +5,6 @@ using System.Linq;
 using System.Windows.Threading;
 using FuelMapTuner.Models;
 using FuelMapTuner.Services;
-using FuelMapTuner.Models.Tuning;
-using FuelMapTuner.Services.MapPackages;
 using FuelMapTuner.Models.Workspace;
 
 namespace FuelMapTuner.ViewModels;
@@ -265,7 +263,7 @@ public sealed partial class MainViewModel : NotifyBase
         {
             // Undo and redo both go through here, so library units, mappings and the profile
             // resolution stay consistent in either direction.
-            ws.Signals = forward ? newSignals : oldSignals;
+            ws.Signals = new(forward ? newSignals : oldSignals);
             foreach (var (libId, unit) in forward ? newLibUnits : oldLibUnits)
                 if (SignalLibrary.Find(libId) is { } lib) lib.Unit = unit;
             if (profile != null) profile.Mappings = (forward ? newMappings : oldMappings)!.ToList();

@@ -48,7 +48,7 @@ public sealed partial class MainViewModel : NotifyBase
         var results = new List<TuneChangeReport.Result>();
         foreach (var g in ReportGrids())
         {
-            SnapGrid sg = snap.Grids.FirstOrDefault(s => s.GridId == g.Id);
+            SnapGrid sg = snap.Grids.FirstOrDefault(s => s.Id == g.Id);
             SnapMap b = sg?.MapOf(MapReportRole.Base), e = sg?.MapOf(MapReportRole.Edited), d = sg?.MapOf(MapReportRole.Data);
             // Data may be null here. Only Base and Edited are required for a report.
             if (sg == null || b == null || e == null) continue; // nothing configured for this grid
@@ -119,10 +119,10 @@ public sealed partial class MainViewModel : NotifyBase
         var ids = new HashSet<string>(signalIds.Select(ChannelKey.Normalize), StringComparer.OrdinalIgnoreCase);
         bool Has(string id) => ids.Contains(ChannelKey.Normalize(id));
         // Priority order: the profile's fuel model, then the model detected from the signals, then
-        // TPS without MAP means SpeedThrottle, and anything else means SpeedDensity.
+        // TPS without MAP means AlphaN, and anything else means SpeedDensity.
         FuelSystem system = WorkspaceTemplates.FromFuelModel(fuelModel)
                             ?? WorkspaceTemplates.FromFuelModel(LogKindDetector.DetectFuelModel(ids))
-                            ?? (Has("TPS") && !Has("MAP") ? FuelSystem.SpeedThrottle : FuelSystem.SpeedDensity);
+                            ?? (Has("TPS") && !Has("MAP") ? FuelSystem.AlphaN : FuelSystem.SpeedDensity);
         // Trims win over closed loop when a log has both STFT/LTFT and CL_CORR. Secondary
         // injectors are offered only if the chosen system allows them.
         return new TemplateChoice(
@@ -179,12 +179,12 @@ public sealed partial class MainViewModel : NotifyBase
         if (!string.IsNullOrWhiteSpace(system))
         {
             string s = NormalizeKey(system);
-            // A prefix of a template id matches, as does the exact fuel-system name. The first
-            // entry in Systems order wins, so a short prefix can match more than one id.
-            var match = WorkspaceTemplates.Systems.FirstOrDefault(x => NormalizeKey(x.id).StartsWith(s) || NormalizeKey(x.fuelSystem.ToString()) == s);
-            // A tuple with a null id is the FirstOrDefault default, which means no match.
-            if (match.id == null) return Fail($"Unknown fuel system '{system}'. One of: {string.Join(", ", WorkspaceTemplates.Systems.Select(x => x.fuelSystem))}.");
-            sys = match.fuelSystem;
+            // A prefix of a fuel system's id matches, as does its exact title. The first entry in
+            // Systems order wins, so a short prefix can match more than one id.
+            var match = WorkspaceTemplates.Systems.FirstOrDefault(x => NormalizeKey(x.System.ToString()).StartsWith(s) || NormalizeKey(x.Title) == s);
+            // A tuple with a null title is the FirstOrDefault default, which means no match.
+            if (match.Title == null) return Fail($"Unknown fuel system '{system}'. One of: {string.Join(", ", WorkspaceTemplates.Systems.Select(x => x.System))}.");
+            sys = match.System;
         }
         FuelCorrection corr = suggested.Correction;
         // Matching is case-insensitive and ignores spaces and hyphens, so "closed-loop" gives

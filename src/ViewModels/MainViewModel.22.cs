@@ -295,8 +295,4 @@ public sealed partial class MainViewModel : NotifyBase
     private sealed record LogExtract(List<string> Columns, List<double?[]> Rows, double? SampleRateHz, string Note);
 
     public readonly record struct MapOpResult(bool Ok, string Message, object? Data = null);
-
-    public sealed partial record AxisSpec(
-        string Channel, string Units, string DisplayName, int Decimals,
-        bool IsLoad, bool HighLoadAtLowEnd, IReadOnlyList<double> Breakpoints);
 }

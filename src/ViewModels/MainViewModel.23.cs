@@ -6,15 +6,8 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using Velopack;
-using FuelMapTuner.Helpers;
-using FuelMapTuner.Models.Channels;
-using FuelMapTuner.Models.IO;
-using FuelMapTuner.Models.Serial;
 using FuelMapTuner.Models.Workspace;
 using FuelMapTuner.Services;
-using FuelMapTuner.Services.Tunes;
-using FuelMapTuner.Views;
-using FuelMapTuner.Views.Maps;
 
 namespace FuelMapTuner.ViewModels;
 
@@ -110,6 +103,4 @@ public sealed partial class MainViewModel : NotifyBase
         string? Volts = null,
         string? Fan = null
     );
-
-    public sealed partial record MacroRunResult(bool Ok, int StepsRun, int StepsTotal, string Message, List<string> Log, bool StoppedByUser = false);
 }

@@ -689,6 +689,9 @@ namespace FuelMapTuner.ViewModels
             }
         }
 
+        /// <summary>Id of the displayed map (<see cref="SelectedMapLayer"/>).</summary>
+        public string? ActiveMapId => SelectedMapLayer;
+
         public string? MapToolTargetMapId
         {
             get => _mapToolTargetMapId;

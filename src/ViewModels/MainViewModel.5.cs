@@ -62,10 +62,10 @@ public sealed partial class MainViewModel : NotifyBase
         foreach (var cell in _cells)
         {
             foreach (var mapId in csvDriven)
-                cell.SetLayerValue(mapId, null, markAsCalculated: false);
+                cell.SetLayerValue(mapId, null, notify: true);
 
             // The accumulators are cleared for every cell, even when no map is driven by the log.
-            cell.ClearAccumulators(alsoClearDisplay: true);
+            cell.ClearAccumulators(notify: true);
         }
     }
     private HashSet<string> GetCsvDrivenMapIds()
@@ -460,7 +460,7 @@ public sealed partial class MainViewModel : NotifyBase
         {
             // Names are only added once, so a map that is both selected and log-derived appears a
             // single time in the readout.
-            if (seen.Add(name)) TimelineReadoutItems.Add(new TimelineValueReadout { Name = name, Value = value, Stroke = color });
+            if (seen.Add(name)) TimelineReadoutItems.Add(new TimelineReadoutItemViewModel { Name = name, ValueText = value?.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture) ?? "—", Foreground = color });
         }
 
         void AddChannel(string? name, string? channelId)

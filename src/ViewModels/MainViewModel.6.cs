@@ -10,7 +10,6 @@ using Microsoft.Win32;
 using FuelMapTuner.Models;
 using FuelMapTuner.Models.Workspace;
 using FuelMapTuner.Services;
-using FuelMapTuner.Views;
 
 namespace FuelMapTuner.ViewModels
 {
@@ -518,10 +517,9 @@ namespace FuelMapTuner.ViewModels
                             values[key] = grid != null ? grid[r, c] : null;
                         }
 
-                        // Unavailable symbols are not treated as zero here, unlike row filters, so
-                        // a missing input propagates through NullHandling and is not silently
-                        // zero.
-                        var computed = EvaluateFormula(normalized, values, treatUnavailableSymbolsAsZero: false, nullHandling: targetMap.NullHandling);
+                        // Evaluated as a number, unlike row filters, so a missing input
+                        // propagates through the target map's NullHandling.
+                        var computed = EvaluateFormula(normalized, values, expectBoolean: false, nullHandling: targetMap.NullHandling);
                         cell.SetLayerValue(targetMap.MapId, computed, true);
                     }
 
@@ -705,9 +703,9 @@ namespace FuelMapTuner.ViewModels
 
                 if (rowFilter != null)
                 {
-                    var flag = EvaluateFormula(rowFilter, dict, treatUnavailableSymbolsAsZero: true, nullHandling: FormulaNullHandling.TreatAsZero);
-                    // A row passes the grid filter only with a value strictly above zero. Missing
-                    // symbols count as zero, so such rows are excluded.
+                    var flag = EvaluateFormula(rowFilter, dict, expectBoolean: true, nullHandling: FormulaNullHandling.TreatAsZero);
+                    // A row passes the grid filter only when it evaluates true. A missing symbol
+                    // leaves no result, so such rows are excluded.
                     if (!flag.HasValue || flag.Value <= 0) continue;
                 }
 

@@ -413,7 +413,7 @@ public sealed partial class MainViewModel : NotifyBase
             return new List<string>();
         if (preference.Length > 0)
         {
-            var explicitMap = FindWorkspaceMap(preference);
+            var explicitMap = ResolveMap(preference);
             return explicitMap is null
                 ? new List<string>()
                 : new List<string> { explicitMap.MapId };
@@ -423,7 +423,7 @@ public sealed partial class MainViewModel : NotifyBase
         var searched = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         var queue = new Queue<(MapDefinition Map, int Depth)>();
 
-        var source = FindWorkspaceMap(sourceMapId);
+        var source = ResolveMap(sourceMapId);
         if (source is not null)
             queue.Enqueue((source, 0));
 
@@ -460,7 +460,7 @@ public sealed partial class MainViewModel : NotifyBase
                 var mocap = FtCellFilterEngine.TrySplitStatToken(bow, out var name, out _)
                     ? name
                     : bow;
-                var upstream = FindWorkspaceMap(mocap);
+                var upstream = ResolveMap(mocap);
                 if (upstream is not null)
                     queue.Enqueue((upstream, depth + 1));
             }

@@ -7,7 +7,6 @@ using System.Windows.Controls;
 using System.Windows.Data;
 using System.Windows.Media;
 using System.Windows.Threading;
-using FuelMapTuner.App;
 using FuelMapTuner.Converters;
 
 namespace FuelMapTuner.ViewModels;

@@ -415,7 +415,7 @@ public sealed partial class MainViewModel : NotifyBase
         // Persisted cell values are applied only after RebuildGridFromWorkspace, because they need
         // the rebuilt grids to write into.
         ApplyPersistedWorkspaceMapsFromConfig(cfg);
-        RefreshGridDisplay(skipMapRecompute: false, scopeGridId: null);
+        RefreshGridDisplay(false, null);
         if (path != null) RememberLastConfig(path);
         }
 
@@ -640,7 +640,7 @@ public sealed partial class MainViewModel : NotifyBase
             var choice = PasteChoice.Proposed;
             // Only a paste that does not fit cleanly asks the user. ConfirmPaste is tried first
             // and the dialog is the fallback.
-            if (result.Outcome != PasteCheck.Outcome.Fit)
+            if (result.Outcome != PasteCheck.Outcome.Fits)
             {
                 choice = ConfirmPaste?.Invoke(result, mapDef.Name) ??
                          PasteCheckWindow.Ask(System.Windows.Application.Current?.MainWindow, result, mapDef.Name);
@@ -663,7 +663,7 @@ public sealed partial class MainViewModel : NotifyBase
                     break;
             }
 
-            RefreshGridDisplay(skipMapRecompute: false, scopeGridId: null);
+            RefreshGridDisplay(false, null);
             ScheduleRecomputeMaps(delayMs: 50, reason: "Paste");
 
             // The status line reports the shape that was actually written, which differs between
@@ -699,10 +699,10 @@ public sealed partial class MainViewModel : NotifyBase
         }
 
         var rect = GetSelectionRect();
-        int startR = rect?.minRow ?? 0;
-        int endR = rect?.maxRow ?? (_cells.GetLength(0) - 1);
-        int startC = rect?.minCol ?? 0;
-        int endC = rect?.maxCol ?? (_cells.GetLength(1) - 1);
+        int startR = rect?.y0 ?? 0;
+        int endR = rect?.y1 ?? (_cells.GetLength(0) - 1);
+        int startC = rect?.x0 ?? 0;
+        int endC = rect?.x1 ?? (_cells.GetLength(1) - 1);
 
         // Math.Max keeps the capacity at 1 or more even if the selection bounds ever come back
         // inverted.
@@ -751,9 +751,9 @@ public sealed partial class MainViewModel : NotifyBase
         _controllerMapId = SelectedMapLayer;
 
         // With no selection, every cell on the grid is filled.
-        foreach (var c in EnumerateSelectedOrAll(allIfNone: true))
+        foreach (var c in EnumerateSelectedOrAll(onlySelected: false))
             c.SetLayerValue(SelectedMapLayer, value);
 
-        RefreshGridDisplay(skipMapRecompute: false, scopeGridId: null);
+        RefreshGridDisplay(false, null);
     }
 }

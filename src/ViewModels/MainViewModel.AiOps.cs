@@ -308,7 +308,7 @@ public sealed partial class MainViewModel : NotifyBase
         foreach (var m in MapsOnGrid(g.Id).Where(m => m.Enabled))
         {
             var vals = GetCellArray(c => c.GetLayerValue(m.MapId));
-            snap.Maps.Add(new SnapMap { Id = m.MapId, Name = m.Name, Values = Enumerable.Range(0, rows).Select(r => Enumerable.Range(0, cols).Select(c => vals[r, c]).ToArray()).ToArray() });
+            snap.Maps.Add(new SnapMap { Id = m.MapId, Name = m.Name, Role = m.ReportRole, Values = Enumerable.Range(0, rows).Select(r => Enumerable.Range(0, cols).Select(c => vals[r, c]).ToArray()).ToArray() });
         }
         return snap;
     }

@@ -6,7 +6,6 @@ using System.Text.Json;
 using FuelMapTuner.Models;
 using FuelMapTuner.Models.Workspace;
 using FuelMapTuner.Services;
-using static FuelMapTuner.Services.JsonHelper;
 
 namespace FuelMapTuner.ViewModels;
 
@@ -355,6 +354,22 @@ public sealed partial class MainViewModel
             + " Edit → Undo reverts it.";
     }
 
+    /// <summary>Puts a snapshot of the active log profile back (name, fuel model, mappings and
+    /// NotInLog), saves the library and re-reads the log through the mappings.</summary>
+    private void LogSetupState((string Name, string FuelModel, List<SignalMapping> Mappings, List<string> NotInLog) state)
+    {
+        var profile = ActiveLogProfile;
+        if (profile is null) return;
+        profile.Name = state.Name;
+        profile.FuelModel = state.FuelModel;
+        // Copies, so a later edit to the profile never changes the snapshot.
+        profile.Mappings = state.Mappings.ToList();
+        profile.NotInLog = state.NotInLog.ToList();
+        SignalLibrary.Save();
+        ResolveLogProfile();
+        ApplySignalMappingChange();
+    }
+
     /// <summary>
     /// The open Log Setup window's state. Null while no Log Setup window is open.
     /// </summary>
@@ -424,8 +439,8 @@ public sealed partial class MainViewModel
             // 14, 28, 42, 56, 70, 84, 99. The long cast keeps i*(Count-1) from overflowing int on
             // very long logs.
             var samples = Enumerable.Range(0, 8)
-                .Select(i => F(vals[(int)((long)i * (vals.Count - 1) / 7)]));
-            columns.Add($"{col}|{unit}|{F(s.Min)}..{F(s.Max)} med {F(s.Median)}"
+                .Select(i => FormatAxisValue(vals[(int)((long)i * (vals.Count - 1) / 7)]));
+            columns.Add($"{col}|{unit}|{FormatAxisValue(s.Min)}..{FormatAxisValue(s.Max)} med {FormatAxisValue(s.Median)}"
                 + $"|{string.Join(",", traits)}|{string.Join(" ", samples)}");
         }
 

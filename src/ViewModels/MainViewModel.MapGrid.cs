@@ -1,6 +1,4 @@
-using FuelMapTuner.Commands;
 using FuelMapTuner.Models;
-using FuelMapTuner.Helpers;
 using FuelMapTuner.Models.Workspace;
 using FuelMapTuner.Services;
 using Microsoft.Win32;
@@ -231,7 +229,7 @@ namespace FuelMapTuner.ViewModels
                     // The display column is mapped to the stored X index before writing, since X
                     // may be shown reversed.
                     int xCol = XOfDisplayColumn(xi, w);
-                    _cells[yi, xCol].SetLayerValue(SelectedMapLayer, v[r, c], fromUser: true);
+                    _cells[yi, xCol].SetLayerValue(SelectedMapLayer, v[r, c], notify: true);
                 }
         }
     }

@@ -4,7 +4,6 @@ using FuelMapTuner.Models.Workspace;
 using FuelMapTuner.Services;
 using Microsoft.Win32;
 using Velopack;
-using AppFilter = FuelMapTuner.Models.AppFilter;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

@@ -150,7 +150,7 @@ namespace FuelMapTuner.ViewModels
                     var val = _cells[r, c].GetLayerValue(mapId);
                     // Empty cells stay empty; only cells with a value are changed and counted.
                     if (!val.HasValue) continue;
-                    _cells[r, c].SetLayerValue(mapId, val.Value + delta, fromUser: true);
+                    _cells[r, c].SetLayerValue(mapId, val.Value + delta, notify: true);
                     count++;
                 }
             // Recompute is scheduled only when at least one cell changed.
@@ -179,7 +179,7 @@ namespace FuelMapTuner.ViewModels
                 {
                     var val = _cells[r, c].GetLayerValue(mapId);
                     if (!val.HasValue) continue;
-                    _cells[r, c].SetLayerValue(mapId, val.Value * factor, fromUser: true);
+                    _cells[r, c].SetLayerValue(mapId, val.Value * factor, notify: true);
                     count++;
                 }
             if (count > 0) { ScheduleHeatmapRecompute(0); ScheduleRecomputeMaps(50, "Multiply cells"); }
@@ -305,7 +305,7 @@ namespace FuelMapTuner.ViewModels
             {
                 var sig = FindSignal(name);
                 if (sig == null) continue;
-                string col = ColumnForSignal(sig.Id).column;
+                string col = ColumnForSignal(sig.Id).Column;
                 sb.Append($"\n  [{sig.Id}] ← {(col.Length > 0 ? col : "not in the loaded log")}");
             }
         }

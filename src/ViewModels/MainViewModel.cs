@@ -120,7 +120,7 @@ public sealed partial class MainViewModel : NotifyBase
 
     private string? _loadedLogNames;
 
-    private readonly PreparedLogCache _preparedLogCache = new();
+    private readonly PreparedLogCache _preparedLogCache;
 
     private const int MaxGridRefreshDeferrals = 5;
 
@@ -377,6 +377,19 @@ public sealed partial class MainViewModel : NotifyBase
         };
     }
 
+
+    /// <summary>
+    /// Normalized channel key of the signal mapping that stands for internalName ("rpm",
+    /// "load"): its channel id, CSV column or library signal is that name. Null when none is.
+    /// </summary>
+    private string? FindMappedInternalName(string internalName)
+    {
+        var key = NormalizeKey(internalName);
+        var mapping = WorkspaceSignalMappings.FirstOrDefault(m =>
+            NormalizeKey(m.ChannelId) == key || NormalizeKey(m.CsvColumn) == key
+            || NormalizeKey(FindSignal(m.ChannelId)?.Id ?? "") == key);
+        return mapping == null ? null : NormalizeKey(mapping.ChannelId);
+    }
 
     private bool DetectRpmOnX()
     {
