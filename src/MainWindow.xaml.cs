@@ -2159,6 +2159,8 @@ public partial class MainWindow : Window
     /// <summary>Connect to the other computer (tuner side).</summary>
     private async void RemoteConnect_Click(object sender, RoutedEventArgs e)
     {
+        if (!Services.RemoteTuning.Instance.IsConnecting
+            && !RequireFeature(LicensingHost.RemoteConnectFeature, "Remote tuning")) return;
         await Services.RemoteTuning.Instance.ToggleConnectAsync(this);
     }
 
@@ -2166,6 +2168,8 @@ public partial class MainWindow : Window
     {
         if (e.Key != System.Windows.Input.Key.Return) return;
         e.Handled = true;
+        if (!Services.RemoteTuning.Instance.IsConnecting
+            && !RequireFeature(LicensingHost.RemoteConnectFeature, "Remote tuning")) return;
         await Services.RemoteTuning.Instance.ToggleConnectAsync(this);
     }
 
