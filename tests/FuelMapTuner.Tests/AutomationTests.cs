@@ -2,6 +2,7 @@ using System.Text.Json;
 using FuelMapTuner.Automation;
 using FuelMapTuner.Help;
 using FuelMapTuner.Models;
+using FuelMapTuner.Services;
 using Xunit;
 
 namespace FuelMapTuner.Tests;
@@ -26,5 +27,28 @@ public class AutomationTests
 
         Assert.Contains("display transform", hit.SearchText, StringComparison.OrdinalIgnoreCase);
         Assert.Contains($"(id: {hit.Id})", ManualSearch.HowDoI("how do I set a display transform"));
+    }
+
+    [Fact]
+    public void ConnectAi_Gemini_AddsTheBridgeKeepsOtherServersAndWritesTheWorkspace()
+    {
+        var dir = Directory.CreateTempSubdirectory("ftt-gemini");
+        try
+        {
+            var exe = Path.Combine(dir.FullName, "FttMcp.exe");
+            File.WriteAllText(exe, "");
+            var settings = Path.Combine(dir.FullName, "settings.json");
+            File.WriteAllText(settings, "{ \"mcpServers\": { \"other\": { \"command\": \"x\" } }, }");
+            var workspace = Path.Combine(dir.FullName, "ws");
+
+            Assert.False(AiConnectionSetup.ConfigureGemini(Path.Combine(dir.FullName, "missing.exe"), settings, workspace).Ok);
+            Assert.True(AiConnectionSetup.ConfigureGemini(exe, settings, workspace).Ok);
+
+            var servers = JsonDocument.Parse(File.ReadAllText(settings)).RootElement.GetProperty("mcpServers");
+            Assert.True(servers.TryGetProperty("other", out _));
+            Assert.Equal("--gemini", servers.GetProperty(AiConnectionSetup.ServerKey).GetProperty("args")[0].GetString());
+            Assert.True(File.Exists(Path.Combine(workspace, "GEMINI.md")));
+        }
+        finally { dir.Delete(true); }
     }
 }

@@ -22,6 +22,14 @@ public class LicensingTests
     };
 
     [Fact]
+    public async Task UpdateCheck_WithoutALicence_StopsBeforeTheFeed()
+    {
+        var check = await UpdateService.CheckAndStageAsync();
+
+        Assert.Equal(UpdateService.UpdateOutcome.NotLicensed, check.Outcome);
+    }
+
+    [Fact]
     public async Task Activation_RefusedByServer_StoresNothingAndStaysNotActivated()
     {
         using var server = new LicenseServerStub();
