@@ -8,7 +8,8 @@ using Xunit;
 namespace FuelMapTuner.Tests;
 
 // The public calls the AI bridge program makes outside the pipe: get_capabilities
-// (CapabilityMap.Build) and search_manual / how_do_i (ManualSearch).
+// (CapabilityMap.Build) and search_manual / how_do_i (ManualSearch); and Tools ▸ Connect AI,
+// which writes the bridge into an AI client's settings.
 public class AutomationTests
 {
     [Fact]

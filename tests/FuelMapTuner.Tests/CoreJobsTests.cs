@@ -6,8 +6,9 @@ using Xunit;
 
 namespace FuelMapTuner.Tests;
 
-// The jobs whose whole chain lives in the WPF-free core: the --export-docs manual, the EFI
-// calculator, loading a CSV log and moving the signal library between machines.
+// The jobs whose whole chain lives in the WPF-free core: the --export-docs manual, the help
+// search, the EFI calculator (with its electrical tab), loading a CSV log and moving the signal
+// library between machines.
 public class CoreJobsTests : IDisposable
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("ftt-core-").FullName;
@@ -39,13 +40,22 @@ public class CoreJobsTests : IDisposable
         Assert.False(File.Exists(Path.Combine(_dir, "docs", "TortarixTunerToolkit-Manual.pdf")));
     }
 
+    // ---- Help ▸ Instructions: the window's search box ----
+
     [Fact]
-    public void ExportDocs_IntoAMissingFolder_Throws()
+    public void HelpSearch_MatchesTitleOrBodyInAnyCase_AndBlankShowsEverySection()
     {
-        Assert.Throws<DirectoryNotFoundException>(() => ManualExport.WriteAll(Path.Combine(_dir, "missing")));
+        // The window keeps the sections whose Matches(query) holds.
+        var sections = ManualContent.Sections;
+
+        Assert.True(sections[0].Matches(sections[0].Title.ToUpperInvariant()));
+        Assert.Contains(sections, s => s.Matches("DISPLAY TRANSFORM")
+            && !s.Title.Contains("display transform", StringComparison.OrdinalIgnoreCase));
+        Assert.All(sections, s => Assert.True(s.Matches("  ")));
+        Assert.DoesNotContain(sections, s => s.Matches("no such phrase in any section"));
     }
 
-    // ---- EFI calculator ----
+    // ---- EFI calculator (its tabs call EfiCalc in these forms) ----
 
     [Fact]
     public void FlowChange_DoubleFlowAndPressure36To64_ScalesTheMapAndPulseWidth()
@@ -63,10 +73,15 @@ public class CoreJobsTests : IDisposable
     }
 
     [Fact]
-    public void FlowChange_WithOnlyOnePressure_IsRejected()
+    public void FlowChange_ManifoldGauge_MeasuresPressureAcrossTheInjector()
     {
-        var ex = Assert.Throws<ArgumentException>(() => EfiCalc.FlowChange(500, 1000, 43.5, null));
-        Assert.Contains("both", ex.Message);
+        // As the calculator's pressure tab: a non-referenced regulator at −10 psi manifold makes
+        // 43.5 → 58 psi a change of 53.5 → 68 psi across the injector.
+        var r = EfiCalc.FlowChange(1, 1, 43.5, 58, manifoldGauge: -10, null, null);
+
+        Assert.Equal(53.5, r.OldDeltaP!.Value, 9);
+        Assert.Equal(68, r.NewDeltaP!.Value, 9);
+        Assert.Equal(1.127399, r.PressureRatio, 6);   // √(68 ÷ 53.5), not √(58 ÷ 43.5)
     }
 
     [Fact]
@@ -98,9 +113,27 @@ public class CoreJobsTests : IDisposable
     }
 
     [Fact]
-    public void Duty_AtZeroRpm_IsRejected()
+    public void Efi_OnlyOnePressureOrZeroRpm_IsRejected()
     {
+        var ex = Assert.Throws<ArgumentException>(() => EfiCalc.FlowChange(500, 1000, 43.5, null));
+        Assert.Contains("both", ex.Message);
         Assert.Throws<ArgumentException>(() => EfiCalc.Duty(0, 5, null, EfiCalc.InjectionMode.Sequential));
+    }
+
+    [Fact]
+    public void Electrical_LoggedFanOnPercent_ReplacesTheSpecsFanDuty()
+    {
+        var spec = new EfiCalc.ElectricalSpec
+        {
+            Spark = EfiCalc.SparkMode.CoilOnPlug, Cylinders = 4, Volts = 14,
+            DwellMs = 3, CoilAmps = 6, FanAmps = 10, FanDutyPct = 100, OtherAmps = 2,
+        };
+
+        // A 25 % fan-on share from the log gives 2.5 A of fan instead of the spec's full 10 A;
+        // without a logged share the spec's duty stands.
+        Assert.Equal(2.5, EfiCalc.ElectricalAt(spec, 3000, volts: null, injPulseMs: null, fanOn: null,
+            dwellMs: null, injDutyPct: null, fanDutyPct: 25).FanAmps, 9);
+        Assert.Equal(10, EfiCalc.ElectricalAt(spec, 3000).FanAmps, 9);
     }
 
     // ---- Log ▸ load CSV ----

@@ -131,29 +131,33 @@ public class LicensingTests
     }
 
     [Fact]
-    public void LicensingHost_ProjectSlots_WithoutProjectLimit_RecordEditsWithoutTakingSlots()
+    public void ProjectSlots_UnlicensedRecordsEdits_ALimitOfOneHoldsOneActiveProject()
     {
         var dir = Directory.CreateTempSubdirectory("ftt-licensing-");
+        var saved = LicensingHost.Projects.SavePath;
         try
         {
+            // No licence here, so no project limit: editing is allowed and takes no slot.
             LicensingHost.Projects.SavePath = Path.Combine(dir.FullName, "projects.json");
             var id = Guid.NewGuid().ToString("D");
-            int switches = LicensingHost.Projects.SwitchCount;
-
             Assert.True(LicensingHost.ClaimProjectSlot(id));
-            Assert.True(LicensingHost.IsProjectEditingAllowed(id));
             Assert.Contains(id, LicensingHost.Projects.EditedProjectIds);
             Assert.DoesNotContain(id, LicensingHost.Projects.ActiveProjectIds);
-
-            LicensingHost.SwitchActiveProject("  ");
-            Assert.Equal(switches, LicensingHost.Projects.SwitchCount);
-            LicensingHost.SwitchActiveProject(id);
-            Assert.Equal(id, LicensingHost.Projects.ActiveProjectIds[^1]);
-            // With no positive project limit there is no active project to report.
             Assert.Null(LicensingHost.ActiveProjectId);
+
+            // The plan's "projects" limit as LicensingHost hands it on: a second project waits
+            // until the user switches to it, which frees the first one's slot.
+            var registry = new ProjectRegistry { SavePath = Path.Combine(dir.FullName, "limited.json") };
+            Assert.True(registry.TryClaimSlot("a", 1));
+            Assert.False(registry.TryClaimSlot("b", 1));
+            Assert.False(registry.HoldsOrCanClaimSlot("b", 1));
+            registry.SwitchTo("b", 1);
+            Assert.Equal(new[] { "b" }, registry.ActiveProjectIds);
+            Assert.False(registry.HoldsOrCanClaimSlot("a", 1));
         }
         finally
         {
+            LicensingHost.Projects.SavePath = saved;
             dir.Delete(true);
         }
     }

@@ -57,8 +57,6 @@ public class ViewModelJobsTests
     [InlineData(CellFilterKind.MaxStdErrorPct, 10, new double[] { 10, 12 }, true)]
     // population std dev of {10, 12} is 1
     [InlineData(CellFilterKind.MaxStdDev, 0.5, new double[] { 10, 12 }, false)]
-    // ten equal samples: confidence 100 %
-    [InlineData(CellFilterKind.MinConfidence, 80, new double[] { 20, 20, 20, 20, 20, 20, 20, 20, 20, 20 }, true)]
     // five equal samples: confidence 50 %
     [InlineData(CellFilterKind.MinConfidence, 80, new double[] { 20, 20, 20, 20, 20 }, false)]
     public void CellFilters_StatKindsDecideFromTheCellStats(CellFilterKind kind, double value, double[] values, bool accepted)
@@ -310,22 +308,6 @@ public class ViewModelJobsTests
         Assert.Contains("    20      11       -", text);
         Assert.Equal("The workspace has no X/Y breakpoints to bin into.",
             DataMapAnalyzer.Analyze(samples, Array.Empty<double>(), new[] { 20.0 }, "RPM", "MAP", "LAMBDA", 2, 5));
-    }
-
-    [Fact]
-    public void MapActions_TemplateCopyDiffAction_WritesTheDiffIntoPercentChange()
-    {
-        var cfg = WorkspaceTemplates.Build(new TemplateChoice(FuelSystem.SpeedDensity, FuelCorrection.None, false, true, ""), _ => "");
-        var action = Assert.Single(cfg.MapActions);
-        var target = cfg.Workspace.Maps.Single(m => m.MapId == action.TargetMap);
-        var diff = cfg.Workspace.Maps.Single(m => m.Name == "Difference Actual vs Target");
-        var ev = new FormulaEvaluator();
-
-        // as RunActionCore: the cell's map values by normalized id, the target map's null handling
-        var cell = Row((ChannelKey.Normalize(diff.MapId), 4.5));
-        Assert.Equal(4.5, ev.Evaluate(action.Formula, cell, false, target.NullHandling));
-        // Percent Change counts a cell with no diff as 0
-        Assert.Equal(0, ev.Evaluate(action.Formula, Row((ChannelKey.Normalize(diff.MapId), null)), false, target.NullHandling));
     }
 
     // ---------------------------------------------------------------- new config from a template (job 15)

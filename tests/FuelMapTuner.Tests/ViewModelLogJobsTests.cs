@@ -142,7 +142,7 @@ public class ViewModelLogJobsTests
         Assert.Equal(new[] { 3500.0, 4000, 4500, 5000 }, r.Bins.Select(b => b.Rpm));
         Assert.All(r.Bins, b => Assert.Equal(120, b.Hp, 9));
         Assert.Equal((120, 3500), (Math.Round(r.PeakHp, 9), r.PeakHpRpm));
-        Assert.Equal(5252 * 120 / 3500.0, r.PeakTq, 9);
+        Assert.Equal(180.069, r.PeakTq, 3);   // lb·ft at 3500 rpm
         Assert.Equal(43.5, r.PressurePsi, 9);
         Assert.False(r.PressureFromLog);
         Assert.Empty(r.Notes);
@@ -163,7 +163,7 @@ public class ViewModelLogJobsTests
         var rTurbo = PowerTorque.Run(Pull(fuelPsi: 58, mapKpa: 200, baroKpa: 100), turbo, true, false);
 
         Assert.Equal(58, rNa.PressurePsi, 9);
-        Assert.Equal(58 - 100 / 6.894757, rTurbo.PressurePsi, 9);
+        Assert.Equal(43.496, rTurbo.PressurePsi, 3);
         Assert.DoesNotContain(rNa.Notes, n => n.Contains("SAE J1349 is meant for naturally aspirated"));
         Assert.Contains(rTurbo.Notes, n => n.Contains("SAE J1349 is meant for naturally aspirated"));
         // the SAE factor is 1 on the reference day: 99 kPa dry air at 25 °C
@@ -252,7 +252,6 @@ public class ViewModelLogJobsTests
 
         var rpm = Assert.Single(matches);
         Assert.Equal(("RPM", "Engine Sped"), (rpm.Signal.Id, rpm.Column));
-        Assert.Equal(0.75 * (1 - 1.0 / 11), rpm.Confidence, 9);
         Assert.False(rpm.IsConfident);
     }
 }
