@@ -35,8 +35,8 @@ public sealed partial class AutomationController
         var window = ArgDouble(a, "window_ms").GetValueOrDefault(50d);
         var delay = ArgDouble(a, "delay_ms").GetValueOrDefault(250d);
         var isDelay = kind == TimeChannelKind.TimeDelay;
-        // The window range is enforced only for non-Delay kinds, because Delay channels never use
-        // window_ms. For example, kind=Delay with window_ms=0 is accepted.
+        // The window range is enforced only for non-delay kinds, because TimeDelay channels never use
+        // window_ms. For example, kind=TimeDelay with window_ms=0 is accepted.
         if (!isDelay && (window < 1d || window > 60000d))
             return AutoResponse.Fail("window_ms must be between 1 and 60000.");
         var enable = ArgBool(a, "enable").GetValueOrDefault(true);

@@ -11,7 +11,7 @@ namespace FuelMapTuner.Licensing;
 public sealed class LicenseService : IDisposable
 {
     /// <summary>How often the background refresh asks the server for a fresh token.</summary>
-    public static readonly TimeSpan RefreshInterval = TimeSpan.FromHours(6);
+    private static readonly TimeSpan RefreshInterval = TimeSpan.FromHours(6);
 
     private readonly ILicenseApi _api;
     private readonly ILicenseStore _store;

@@ -10,6 +10,6 @@ public sealed record StoredLicense
     public required string Token { get; init; }
     public required string RefreshSecret { get; init; }
     public required string ActivationId { get; init; }
-    /// <summary>Local time of the last activation or refresh the server answered.</summary>
+    /// <summary>When (UTC) the server last answered an activation or refresh.</summary>
     public DateTimeOffset LastCheckedAt { get; init; }
 }

@@ -65,7 +65,7 @@ public sealed class RemoteTuning : INotifyPropertyChanged
 
         // A RustDesk already running (the tray app or its service) holds this computer's ID, so a
         // second copy can't be started beside it.
-        if (RunningRustDesk(exe).Any())
+        if (IsRustDeskRunning(exe))
         {
             MessageBox.Show(owner,
                 "RustDesk is already running on this computer, so the Toolkit can't start its own copy.\n\n" +
@@ -84,7 +84,7 @@ public sealed class RemoteTuning : INotifyPropertyChanged
             return;
         }
 
-        Process started = Start(exe, "");
+        Process started = Start(exe);
         _allowProcess = started;
         RaiseState();
 
@@ -143,7 +143,7 @@ public sealed class RemoteTuning : INotifyPropertyChanged
             return Task.CompletedTask;
         }
 
-        _connectProcess = Start(exe, "--connect " + id);
+        _connectProcess = Start(exe, "--connect", id);
         RaiseState();
         return Task.CompletedTask;
     }
@@ -185,20 +185,24 @@ public sealed class RemoteTuning : INotifyPropertyChanged
         return bundledFirst ? bundled ?? installed : installed ?? bundled;
     }
 
-    private IEnumerable<Process> RunningRustDesk(string exe)
+    private bool IsRustDeskRunning(string exe)
     {
         var names = new[] { "rustdesk", Path.GetFileNameWithoutExtension(exe) }.Distinct(StringComparer.OrdinalIgnoreCase);
-        return names.SelectMany(Process.GetProcessesByName)
-            .Where(p => p.Id != _connectProcess?.Id);
+        var running = names.SelectMany(Process.GetProcessesByName).ToList();
+        bool any = running.Any(p => p.Id != _connectProcess?.Id);
+        running.ForEach(p => p.Dispose());
+        return any;
     }
 
-    private Process Start(string exe, string arguments)
+    private Process Start(string exe, params string[] arguments)
     {
-        var process = Process.Start(new ProcessStartInfo(exe, arguments)
+        // Each argument is passed as one, so a typed code can't add options of its own.
+        var info = new ProcessStartInfo(exe, arguments)
         {
             UseShellExecute = false,
             WorkingDirectory = Path.GetDirectoryName(exe)!
-        })!;
+        };
+        var process = Process.Start(info)!;
         // Closing RustDesk's own window ends the state here too.
         process.EnableRaisingEvents = true;
         process.Exited += (_, _) => Application.Current?.Dispatcher.InvokeAsync(() => Exited(process));

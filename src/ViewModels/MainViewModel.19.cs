@@ -282,7 +282,7 @@ public sealed partial class MainViewModel : NotifyBase
     private static readonly string[] PickerHints = { NoChannel };
 
     /// <summary>The picker's "none" entry as the E&amp;MI channel pickers hand it over: no name.</summary>
-    public const string? PickerNoneName = null;
+    private const string? PickerNoneName = null;
 
     /// <summary>True once the workspace was converted to FTT signal names; undo restores it.</summary>
     public bool AppliedSignalMigration { get; set; }

@@ -70,7 +70,7 @@ namespace FuelMapTuner.ViewModels
                                   x?.Reverse ?? axes.ReverseX);
             // Stored maps are not recomputed here. The re-grid mode decides what happens to their
             // cell values.
-            var res = ApplyGridAxes(g, ax, mode, swapped: false, "retarget axes");
+            var res = ApplyGridAxes(g, ax, mode, label: "retarget axes");
             if (!res.Ok) return res;
 
             int newW, newH;
@@ -145,8 +145,8 @@ namespace FuelMapTuner.ViewModels
                 return OkResult($"Reverse-Y already {reverse}.", null);
             var res = ApplyGridAxes(Workspace.MainGrid,
                                     AxesOf(Workspace.MainGrid) with { ReverseY = reverse },
-                                    RegridMode.KeepCells, swapped: false,
-                                    $"reverse Y axis = {reverse}");
+                                    RegridMode.KeepCells,
+                                    label: $"reverse Y axis = {reverse}");
             if (!res.Ok) return res;
             return OkResult($"Reverse-Y set to {reverse}.", null);
         }
