@@ -487,11 +487,11 @@ namespace FuelMapTuner.Controls
             // Ticks sit just outside three cube edges: X along the front floor edge, Y along the
             // right floor edge and Z up the left front post.
             foreach (double tick in data.XTicks)
-                AddLabel(Project(ToUnit(tick, data.X), -1.1, -1), Format(tick), AxisLabelBrush, false);
+                AddLabel(Project(ScatterPlot3DBuilder.ToUnit(tick, data.X), -1.1, -1), Format(tick), AxisLabelBrush, false);
             foreach (double tick in data.YTicks)
-                AddLabel(Project(1.1, ToUnit(tick, data.Y), -1), Format(tick), AxisLabelBrush, false);
+                AddLabel(Project(1.1, ScatterPlot3DBuilder.ToUnit(tick, data.Y), -1), Format(tick), AxisLabelBrush, false);
             foreach (double tick in data.ZTicks)
-                AddLabel(Project(-1.1, -1, ToUnit(tick, data.Z)), Format(tick), AxisLabelBrush, false);
+                AddLabel(Project(-1.1, -1, ScatterPlot3DBuilder.ToUnit(tick, data.Z)), Format(tick), AxisLabelBrush, false);
             AddLabel(Project(0, -1.35, -1), plot.XChannelId ?? "X", Brushes.White, true);
             AddLabel(Project(1.35, 0, -1), plot.YChannelId ?? "Y", Brushes.White, true);
             AddLabel(Project(-1, -1, 1.2), plot.ZChannelId ?? "Z", Brushes.White, true);
@@ -501,9 +501,6 @@ namespace FuelMapTuner.Controls
 
         // Corner a of the cube: bit 1 sets x, bit 2 y and bit 4 z to +1, otherwise -1.
         private static double Corner(int a, int bit) => (a & bit) != 0 ? 1 : -1;
-
-        // The builder's mapping of a value onto -1..1.
-        private static double ToUnit(double value, AxisRange range) => range.Span <= 0 ? 0 : (value - range.Min) / range.Span * 2 - 1;
 
         private void AddLabel(Point? at, string text, Brush brush, bool bold)
         {

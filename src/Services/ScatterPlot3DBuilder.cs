@@ -186,7 +186,7 @@ public static class ScatterPlot3DBuilder
     }
 
     // Map a clipped, in-range value onto [-1, 1] for one axis.
-    private static double ToUnit(double value, AxisRange range)
+    internal static double ToUnit(double value, AxisRange range)
     {
         // Example: range 10..30 and value 25 give (15 / 20 * 2) - 1 = 0.5. A zero span maps
         // everything to the centre.
