@@ -23,10 +23,9 @@ namespace FuelMapTuner.Controls
     /// </summary>
     public sealed partial class ScatterPlot3DPane : UserControl
     {
-        private static readonly Brush AxisLabelBrush = MakeFrozenBrush(Color.FromRgb(0x00, 0xE5, 0xFF));
-        private static readonly Brush EdgeBrush = MakeFrozenBrush(Color.FromRgb(0x5A, 0x5A, 0x5A));
+        private static readonly Brush AxisLabelBrush = ScatterPlotPane.MakeFrozenBrush(Color.FromRgb(0x00, 0xE5, 0xFF));
+        private static readonly Brush EdgeBrush = ScatterPlotPane.MakeFrozenBrush(Color.FromRgb(0x5A, 0x5A, 0x5A));
         // Points without a colour channel get the axis-label cyan.
-        private static readonly Brush PlainPointBrush = MakeFrozenBrush(Color.FromRgb(0x00, 0xE5, 0xFF));
 
         private MainViewModel? _viewModel;
         private ScatterPlot3DDefinition? _plot;
@@ -152,14 +151,14 @@ namespace FuelMapTuner.Controls
                 YAutoBox.IsChecked = plot.YAutoScale;
                 ZAutoBox.IsChecked = plot.ZAutoScale;
                 ColorAutoBox.IsChecked = plot.ColorAutoScale;
-                XMinBox.Text = Format(plot.XMin);
-                XMaxBox.Text = Format(plot.XMax);
-                YMinBox.Text = Format(plot.YMin);
-                YMaxBox.Text = Format(plot.YMax);
-                ZMinBox.Text = Format(plot.ZMin);
-                ZMaxBox.Text = Format(plot.ZMax);
-                ColorMinBox.Text = Format(plot.ColorMin);
-                ColorMaxBox.Text = Format(plot.ColorMax);
+                XMinBox.Text = ScatterPlotPane.Format(plot.XMin);
+                XMaxBox.Text = ScatterPlotPane.Format(plot.XMax);
+                YMinBox.Text = ScatterPlotPane.Format(plot.YMin);
+                YMaxBox.Text = ScatterPlotPane.Format(plot.YMax);
+                ZMinBox.Text = ScatterPlotPane.Format(plot.ZMin);
+                ZMaxBox.Text = ScatterPlotPane.Format(plot.ZMax);
+                ColorMinBox.Text = ScatterPlotPane.Format(plot.ColorMin);
+                ColorMaxBox.Text = ScatterPlotPane.Format(plot.ColorMax);
                 XMinBox.IsEnabled = XMaxBox.IsEnabled = !plot.XAutoScale;
                 YMinBox.IsEnabled = YMaxBox.IsEnabled = !plot.YAutoScale;
                 ZMinBox.IsEnabled = ZMaxBox.IsEnabled = !plot.ZAutoScale;
@@ -250,14 +249,14 @@ namespace FuelMapTuner.Controls
                 return;
             }
 
-            if (TryParse(XMinBox.Text, out double xMin)) plot.XMin = xMin;
-            if (TryParse(XMaxBox.Text, out double xMax)) plot.XMax = xMax;
-            if (TryParse(YMinBox.Text, out double yMin)) plot.YMin = yMin;
-            if (TryParse(YMaxBox.Text, out double yMax)) plot.YMax = yMax;
-            if (TryParse(ZMinBox.Text, out double zMin)) plot.ZMin = zMin;
-            if (TryParse(ZMaxBox.Text, out double zMax)) plot.ZMax = zMax;
-            if (TryParse(ColorMinBox.Text, out double cMin)) plot.ColorMin = cMin;
-            if (TryParse(ColorMaxBox.Text, out double cMax)) plot.ColorMax = cMax;
+            if (ScatterPlotPane.TryParse(XMinBox.Text, out double xMin)) plot.XMin = xMin;
+            if (ScatterPlotPane.TryParse(XMaxBox.Text, out double xMax)) plot.XMax = xMax;
+            if (ScatterPlotPane.TryParse(YMinBox.Text, out double yMin)) plot.YMin = yMin;
+            if (ScatterPlotPane.TryParse(YMaxBox.Text, out double yMax)) plot.YMax = yMax;
+            if (ScatterPlotPane.TryParse(ZMinBox.Text, out double zMin)) plot.ZMin = zMin;
+            if (ScatterPlotPane.TryParse(ZMaxBox.Text, out double zMax)) plot.ZMax = zMax;
+            if (ScatterPlotPane.TryParse(ColorMinBox.Text, out double cMin)) plot.ColorMin = cMin;
+            if (ScatterPlotPane.TryParse(ColorMaxBox.Text, out double cMax)) plot.ColorMax = cMax;
         }
 
         // -------------------------------------------------------------------------
@@ -371,7 +370,7 @@ namespace FuelMapTuner.Controls
             var mesh = new MeshGeometry3D { Positions = positions, TextureCoordinates = texture, TriangleIndices = indices };
             mesh.Freeze();
 
-            Brush brush = PlainPointBrush;
+            Brush brush = AxisLabelBrush;
             if (data.HasColor)
             {
                 // Absolute 0..1 mapping: by default a brush is stretched over the bounding box of
@@ -425,8 +424,8 @@ namespace FuelMapTuner.Controls
             }
 
             LegendPanel.Visibility = Visibility.Visible;
-            ColorMaxLabel.Text = Format(data.Color.Max);
-            ColorMinLabel.Text = Format(data.Color.Min);
+            ColorMaxLabel.Text = ScatterPlotPane.Format(data.Color.Max);
+            ColorMinLabel.Text = ScatterPlotPane.Format(data.Color.Min);
             LegendImage.Source = ColorRamp(128, topIsMax: true);
             LegendImage.ToolTip = plot.ColorChannelId;
         }
@@ -487,11 +486,11 @@ namespace FuelMapTuner.Controls
             // Ticks sit just outside three cube edges: X along the front floor edge, Y along the
             // right floor edge and Z up the left front post.
             foreach (double tick in data.XTicks)
-                AddLabel(Project(ScatterPlot3DBuilder.ToUnit(tick, data.X), -1.1, -1), Format(tick), AxisLabelBrush, false);
+                AddLabel(Project(ScatterPlot3DBuilder.ToUnit(tick, data.X), -1.1, -1), ScatterPlotPane.Format(tick), AxisLabelBrush, false);
             foreach (double tick in data.YTicks)
-                AddLabel(Project(1.1, ScatterPlot3DBuilder.ToUnit(tick, data.Y), -1), Format(tick), AxisLabelBrush, false);
+                AddLabel(Project(1.1, ScatterPlot3DBuilder.ToUnit(tick, data.Y), -1), ScatterPlotPane.Format(tick), AxisLabelBrush, false);
             foreach (double tick in data.ZTicks)
-                AddLabel(Project(-1.1, -1, ScatterPlot3DBuilder.ToUnit(tick, data.Z)), Format(tick), AxisLabelBrush, false);
+                AddLabel(Project(-1.1, -1, ScatterPlot3DBuilder.ToUnit(tick, data.Z)), ScatterPlotPane.Format(tick), AxisLabelBrush, false);
             AddLabel(Project(0, -1.35, -1), plot.XChannelId ?? "X", Brushes.White, true);
             AddLabel(Project(1.35, 0, -1), plot.YChannelId ?? "Y", Brushes.White, true);
             AddLabel(Project(-1, -1, 1.2), plot.ZChannelId ?? "Z", Brushes.White, true);
@@ -562,25 +561,6 @@ namespace FuelMapTuner.Controls
             // A drag moves the camera and redraws only the overlay; the mesh stays as it is.
             UpdateCamera();
             DrawOverlay();
-        }
-
-        private static Brush MakeFrozenBrush(Color color)
-        {
-            SolidColorBrush brush = new(color);
-            brush.Freeze();
-            return brush;
-        }
-
-        private static string Format(double value)
-        {
-            return double.IsFinite(value)
-                ? value.ToString("0.###", CultureInfo.InvariantCulture)
-                : "n/a";
-        }
-
-        private static bool TryParse(string? text, out double value)
-        {
-            return double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out value);
         }
     }
 }

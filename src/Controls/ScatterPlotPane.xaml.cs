@@ -477,7 +477,7 @@ namespace FuelMapTuner.Controls
             UpdateCursorOverlay(render, plot, width, height);
         }
 
-        private static Brush MakeFrozenBrush(Color color)
+        internal static Brush MakeFrozenBrush(Color color)
         {
             SolidColorBrush brush = new(color);
             brush.Freeze();
@@ -845,14 +845,14 @@ namespace FuelMapTuner.Controls
         /// At most three decimals in the invariant culture. For example, 1.23456 shows "1.235", and
         /// NaN or infinity shows "n/a".
         /// </summary>
-        private static string Format(double value)
+        internal static string Format(double value)
         {
             return double.IsFinite(value)
                 ? value.ToString("0.###", CultureInfo.InvariantCulture)
                 : "n/a";
         }
 
-        private static bool TryParse(string? text, out double value)
+        internal static bool TryParse(string? text, out double value)
         {
             return double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out value);
         }
