@@ -631,6 +631,8 @@ public partial class MainWindow : Window
     private void MapGrid_PreviewTextInput(object sender, TextCompositionEventArgs e)
     {
         if (DataContext is not MainViewModel vm) return;
+        // Text typed into the open cell editor belongs to its TextBox, not to the fill buffer.
+        if (e.OriginalSource is TextBox) return;
         // Typing into a selection builds a fill value without entering cell edit mode; nothing is
         // buffered when the grid is read-only or editing is blocked.
         if (vm.IsGridReadOnly || !vm.IsEditingAllowed) return;
