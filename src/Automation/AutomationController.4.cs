@@ -538,8 +538,9 @@ public sealed partial class AutomationController
         // through it.
         var count = _rollback.Count;
         // Rollback actions run before the dialog is closed, so each one still sees the dialog's
-        // state it was recorded against.
-        foreach (var act in _rollback) act();
+        // state it was recorded against. They run newest first, so a field set twice ends at the
+        // value it had before the first change.
+        for (var i = _rollback.Count - 1; i >= 0; i--) _rollback[i]();
         _rollback.Clear();
         _mgr.Close();
         _mgr = null;
