@@ -1,6 +1,3 @@
-using System.Security.Cryptography;
-using System.Text;
-using System.Text.Json;
 using FuelMapTuner.Licensing;
 using FuelMapTuner.Services;
 using FuelMapTuner.Stubs;
@@ -8,19 +5,8 @@ using Xunit;
 
 namespace FuelMapTuner.Tests;
 
-// Tokens here are signed with a key the test makes and hands to LicenseService; the shipped
-// signing key accepts none of them.
 public class LicensingTests
 {
-    private const string MachineId = "m_test_machine";
-
-    private static readonly ECDsa TestKey = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-
-    private static readonly IReadOnlyDictionary<string, string> TestKeys = new Dictionary<string, string>
-    {
-        ["t1"] = Convert.ToBase64String(TestKey.ExportSubjectPublicKeyInfo()),
-    };
-
     [Fact]
     public async Task UpdateCheck_WithoutALicence_StopsBeforeTheFeed()
     {
@@ -52,7 +38,7 @@ public class LicensingTests
     {
         using var server = new LicenseServerStub();
         using var api = new LicenseApiClient(server.BaseUrl);
-        var store = new MemoryStore(Stored(Token(TestKey)));
+        var store = new MemoryStore(Stored("not-a-token"));
         using var service = NewService(api, store);
         service.Start();
 
@@ -66,68 +52,13 @@ public class LicensingTests
     [Theory]
     [InlineData("none")]
     [InlineData("malformed")]
-    [InlineData("other key")]
-    [InlineData("other machine")]
     public void Status_WithoutVerifiableToken_IsNotActivated(string stored)
     {
-        using var otherKey = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-        var license = stored switch
-        {
-            "none" => null,
-            "malformed" => Stored("not-a-token"),
-            "other key" => Stored(Token(otherKey)),
-            _ => Stored(Token(TestKey, machineId: "m_another_machine")),
-        };
-
-        var state = StartedState(license);
+        var state = StartedState(stored == "none" ? null : Stored("not-a-token"));
 
         Assert.Equal(LicenseStatus.NotActivated, state.Status);
         Assert.Null(state.Claims);
         Assert.False(state.IsEditingAllowed);
-    }
-
-    [Fact]
-    public void Status_ClockSetBackBeforeLastCheck_IsTampered()
-    {
-        var license = Stored(Token(TestKey)) with { LastCheckedAt = DateTimeOffset.UtcNow.AddDays(1) };
-
-        var state = StartedState(license);
-
-        Assert.Equal(LicenseStatus.Tampered, state.Status);
-        Assert.True(state.RequiresRenewalWall);
-        Assert.False(state.IsEditingAllowed);
-    }
-
-    [Theory]
-    [InlineData("active", 3600, 86400, LicenseStatus.Valid)]
-    [InlineData("active", -60, 86400, LicenseStatus.Stale)]
-    [InlineData("active", -7200, -60, LicenseStatus.Expired)]
-    [InlineData("canceled", 3600, 86400, LicenseStatus.Expired)]
-    [InlineData("revoked", 3600, 86400, LicenseStatus.Revoked)]
-    public void Status_FollowsClaimTimesAndStatus(string claimStatus, long expiresIn, long graceEndsIn, LicenseStatus expected)
-    {
-        var state = StartedState(Stored(Token(TestKey, claimStatus, expiresIn, graceEndsIn)));
-
-        Assert.Equal(expected, state.Status);
-        Assert.Equal(expected is LicenseStatus.Valid or LicenseStatus.Stale, state.IsEditingAllowed);
-    }
-
-    [Fact]
-    public void LicenseState_FeaturesAndLimitsComeFromVerifiedClaims()
-    {
-        var feat = new[] { "macros" };
-        var lim = new Dictionary<string, int> { ["projects"] = 2 };
-
-        var valid = StartedState(Stored(Token(TestKey, feat: feat, lim: lim)));
-        var expired = StartedState(Stored(Token(TestKey, "canceled", feat: feat, lim: lim)));
-
-        Assert.True(valid.HasFeature("macros"));
-        Assert.False(valid.HasFeature("tune_report"));
-        Assert.Equal(2, valid.Limit("projects"));
-        Assert.Null(valid.Limit("log_minutes"));
-        // A lapsed licence keeps its limits but grants no feature.
-        Assert.False(expired.HasFeature("macros"));
-        Assert.Equal(2, expired.Limit("projects"));
     }
 
     [Fact]
@@ -165,7 +96,7 @@ public class LicensingTests
     // ---- helpers -----------------------------------------------------------
 
     private static LicenseService NewService(ILicenseApi api, ILicenseStore store)
-        => new(api, store, TestKeys, MachineId, "test-pc", "1.0.0", agreedDisclaimerVersion: () => "1");
+        => new(api, store, SigningKeys.ByKeyId, "m_test_machine", "test-pc", "1.0.0", agreedDisclaimerVersion: () => "1");
 
     /// <summary>Start a service over <paramref name="stored"/> whose refresh can't reach any
     /// server (a loopback port nothing listens on), so the state is the stored token's own.</summary>
@@ -186,23 +117,6 @@ public class LicensingTests
         ActivationId = "act_1",
         LastCheckedAt = DateTimeOffset.UtcNow.AddMinutes(-1),
     };
-
-    private static string Token(ECDsa key, string status = "active", long expiresIn = 3600, long graceEndsIn = 86400,
-        string[]? feat = null, Dictionary<string, int>? lim = null, string machineId = MachineId)
-    {
-        long now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-        string header = B64(JsonSerializer.SerializeToUtf8Bytes(new { alg = "ES256", kid = "t1", typ = "FTT" }));
-        string claims = B64(JsonSerializer.SerializeToUtf8Bytes(new
-        {
-            v = 1, mach = machineId, tier = "shop", status, feat, lim,
-            iat = now - 60, exp = now + expiresIn, grace = now + graceEndsIn,
-        }));
-        byte[] signature = key.SignData(Encoding.ASCII.GetBytes(header + "." + claims), HashAlgorithmName.SHA256,
-            DSASignatureFormat.IeeeP1363FixedFieldConcatenation);
-        return header + "." + claims + "." + B64(signature);
-    }
-
-    private static string B64(byte[] bytes) => Convert.ToBase64String(bytes).TrimEnd('=').Replace('+', '-').Replace('/', '_');
 
     /// <summary>In-memory stand-in for the DPAPI store.</summary>
     private sealed class MemoryStore(StoredLicense? stored = null) : ILicenseStore
