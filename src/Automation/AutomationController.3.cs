@@ -324,7 +324,7 @@ public sealed partial class AutomationController
             case ToggleButton tgl:
                 // An indeterminate (null) state counts as unchecked, so a click from it always
                 // checks the box.
-                tgl.IsChecked = !(tgl.IsChecked ?? false);
+                tgl.IsChecked = tgl is RadioButton && tgl.IsChecked == true ? true : !(tgl.IsChecked ?? false);
                 tgl.GetBindingExpression(ToggleButton.IsCheckedProperty)?.UpdateSource();
                 break;
 
