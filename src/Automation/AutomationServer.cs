@@ -57,7 +57,15 @@ public sealed class AutomationServer
             }
             catch
             {
-                // Transient pipe error: loop and re-arm. Never crash the host app.
+                // Transient pipe error: pause, then loop and re-arm. Never crash the host app.
+                try
+                {
+                    await Task.Delay(TimeSpan.FromSeconds(1), ct);
+                }
+                catch (OperationCanceledException)
+                {
+                    break;
+                }
             }
         }
     }
