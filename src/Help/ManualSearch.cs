@@ -72,7 +72,7 @@ public static class ManualSearch
                 if (Has(heads, t)) score += 4;
                 // The first occurrence is already counted, so only repeats add, capped at 3. Terms
                 // of 3 letters or fewer never get this bonus.
-                if (t.Length > 3) score += Math.Min(3, Count(text, t) - 1);
+                if (t.Length > 3) score += Math.Clamp(Count(text, t) - 1, 0, 3);
             }
             foreach (var t in synonymTerms)
                 if (Has(title, t)) score += 3; else if (Has(text, t)) score += 1;
