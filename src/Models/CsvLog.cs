@@ -379,8 +379,10 @@ public sealed class CsvLog
             meta.DataType = ChannelDataType.Boolean;
             var neg = distinct.FirstOrDefault(d => Polarity(d) == 0);
             var pos = distinct.FirstOrDefault(d => Polarity(d) == 1);
-            // The off label is added first, so Labels[code] gives the spelling for each code.
+            // The off label, or an empty placeholder when the column has none, is added first,
+            // so Labels[code] gives the spelling for each code.
             if (neg != null) { meta.Labels.Add(neg); meta.ValueMap[neg] = 0; }
+            else meta.Labels.Add("");
             if (pos != null) { meta.Labels.Add(pos); meta.ValueMap[pos] = 1; }
             return meta;
         }
