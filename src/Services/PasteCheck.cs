@@ -218,8 +218,9 @@ namespace FuelMapTuner.Services
             // ---------- Labels that are not this grid's breakpoints refuse the paste.
             bool mislabeled = false;
             // The labels are sorted before comparing, so only the set of breakpoints is checked
-            // here; the order was already repaired above.
-            if (colLabels != null && !Same(colLabels.OrderBy(v => v).ToArray(), xAsc))
+            // here, and a partial table's labels may be any unbroken run of them; the order was
+            // already repaired above.
+            if (colLabels != null && !SameRun(colLabels.OrderBy(v => v).ToArray(), xAsc))
             {
                 mislabeled = true;
                 notes.Add($"The table's column labels ({Range(colLabels)}, {colLabels.Length}) are not {gridLabel}'s X breakpoints ({Range(xAsc)}, {cols}).");
@@ -227,7 +228,7 @@ namespace FuelMapTuner.Services
             if (rowLabels != null)
             {
                 var sortedRowLabels = rowLabels.OrderBy(v => v).ToArray();
-                if (!Same(sortedRowLabels, yAsc))
+                if (!SameRun(sortedRowLabels, yAsc))
                 {
                     mislabeled = true;
                     notes.Add($"The table's row labels ({Range(sortedRowLabels)}, {rowLabels.Length}) are not {gridLabel}'s Y breakpoints ({Range(yAsc)}, {rows}).");
@@ -401,6 +402,11 @@ namespace FuelMapTuner.Services
 
         private static bool Same(IReadOnlyList<double> a, IReadOnlyList<double> b)
             => a.Count == b.Count && a.Zip(b).All(p => Close(p.First, p.Second));
+
+        /// <summary>Whether the sorted labels equal some unbroken run of the ascending axis.</summary>
+        private static bool SameRun(IReadOnlyList<double> sorted, IReadOnlyList<double> ascending)
+            => Enumerable.Range(0, Math.Max(0, ascending.Count - sorted.Count + 1))
+                         .Any(i => Same(sorted, ascending.Skip(i).Take(sorted.Count).ToList()));
 
         /// <summary>
         /// Accepts labels in either direction against the ascending list, since the flip step

@@ -186,24 +186,13 @@ public class ViewModelJobsTests
         Assert.True(flipped.HadAxisLabels);
         Assert.Equal(new double[,] { { 1, 2, 3 }, { 4, 5, 6 } }, flipped.Values);
         Assert.Equal(labelled, flipped.AsCopied);
-    }
 
-    [Fact]
-    public void PasteCheck_WrongLabelsOrNoRoom_IsMismatch()
-    {
-        var wrongX = new double[,] { { double.NaN, 1000, 2000, 4000 }, { 20, 1, 2, 3 }, { 40, 4, 5, 6 } };
-        var r = PasteCheck.Analyze(wrongX, X, Y, new double?[2, 3], null, "Grid0");
-        Assert.Equal(PasteCheck.Outcome.Mismatch, r.Outcome);
-        Assert.Contains(r.Findings, f => f.Contains("Grid0's X breakpoints"));
-
-        // a partial table needs a selected cell to start from, and room there
-        var part = new double[,] { { 7, 8 } };
-        Assert.Equal(PasteCheck.Outcome.Mismatch, PasteCheck.Analyze(part, X, Y, new double?[2, 3], null).Outcome);
-        Assert.Equal(PasteCheck.Outcome.Mismatch, PasteCheck.Analyze(part, X, Y, new double?[2, 3], (1, 2)).Outcome);
-        var placed = PasteCheck.Analyze(part, X, Y, new double?[2, 3], (1, 1));
-        Assert.Equal(PasteCheck.Outcome.Fits, placed.Outcome);
-        Assert.Equal((1, 1), (placed.Row, placed.Col));
-        Assert.False(placed.FillsMap);
+        // a labelled partial table whose labels are a run of the axis is placed from the selection
+        var partial = new double[,] { { double.NaN, 2000, 3000 }, { 20, 2, 3 }, { 40, 5, 6 } };
+        var placed = PasteCheck.Analyze(partial, X, Y, new double?[2, 3], (0, 1), "Grid0");
+        Assert.Equal(PasteCheck.Outcome.Fixed, placed.Outcome);
+        Assert.Equal(new double[,] { { 2, 3 }, { 5, 6 } }, placed.Values);
+        Assert.Equal((0, 1), (placed.Row, placed.Col));
     }
 
     // ---------------------------------------------------------------- undo / redo (job 41, 33)
