@@ -21,7 +21,12 @@ public static class UnitConversion
 
         var h = header.Trim();
         // last "(…)": the TAG is the trailing parenthetical; keep its canonical unit, drop it from the name.
-        int open = h.LastIndexOf('('), close = h.LastIndexOf(')');
+        int close = h.LastIndexOf(')'), open = close;
+        for (int depth = 0; open >= 0; open--)
+        {
+            if (h[open] == ')') depth++;
+            else if (h[open] == '(' && --depth == 0) break;
+        }
         // The tag must end the header and hold at least one character, so "Map()" and "Map(kPa)
         // raw" both stay whole names.
         if (open >= 0 && close > open + 1 && close == h.Length - 1)
