@@ -111,7 +111,11 @@ public partial class SmartFillSettingsWindow : Window
 
             // Numbers refresh through their bindings (a clamped edit still shows).
             foreach (var box in new[] { TrustBox, ReachBox, FadeBox, NoChangeBox })
-                box.GetBindingExpression(TextBox.TextProperty)?.UpdateTarget();
+            {
+                // A box holding typed text that has not been committed yet keeps it.
+                var be = box.GetBindingExpression(TextBox.TextProperty);
+                if (be != null && !be.IsDirty) be.UpdateTarget();
+            }
 
             var classic = sf.IsClassic;
             // Classic uses none of the confidence, trust, reach, fade or trend settings, so their
