@@ -169,8 +169,13 @@ public partial class TuneReportWindow : Window
     private void SaveTxt_Click(object sender, RoutedEventArgs e)
     {
         var dlg = new SaveFileDialog { Filter = "Text (*.txt)|*.txt", FileName = "TuneReport.txt" };
-        if (Automation.SaveAs.Ask(dlg))
-        { File.WriteAllText(dlg.FileName, TextWithNotes); _notesSaved = true; }
+        if (!Automation.SaveAs.Ask(dlg)) return;
+        try { File.WriteAllText(dlg.FileName, TextWithNotes); _notesSaved = true; }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            MessageBox.Show(this, "Couldn't save the text file: " + ex.Message,
+                            "Text export", MessageBoxButton.OK, MessageBoxImage.Warning);
+        }
     }
 
     private void SaveCsv_Click(object sender, RoutedEventArgs e)
@@ -179,25 +184,33 @@ public partial class TuneReportWindow : Window
         if (!Automation.SaveAs.Ask(dlg)) return;
 
         var sb = new StringBuilder();
-        // The timestamp uses the current culture's date separators. Numbers below use the current
-        // culture too, so a comma decimal mark would split columns.
+        // The timestamp uses the current culture's date separators. Numbers below use the invariant
+        // culture, so a dot stays the decimal mark and columns stay aligned.
         sb.AppendLine($"Tune Change Report,{Csv(_results.FirstOrDefault()?.Workspace ?? "")},{DateTime.Now:yyyy-MM-dd HH:mm}");
         if (Notes.Length > 0) sb.AppendLine($"Tuner notes,{Csv(Notes)}");
         if (TuneChangeReport.Combined(_results) is (var applFw, var askFw, var bias, _))
-            sb.AppendLine($"All grids together,Net added %,{applFw:0.00},Asked %,{askFw:0.00},Bias pts,{bias:0.00}");
+            sb.AppendLine(FormattableString.Invariant($"All grids together,Net added %,{applFw:0.00},Asked %,{askFw:0.00},Bias pts,{bias:0.00}"));
 
         foreach (var r in _results)
         {
             sb.AppendLine();
             if (r.Grid.Length > 0) sb.AppendLine($"Grid,{Csv(r.Grid)}");
             sb.AppendLine($"Base,{Csv(r.BaseMap)},Edited,{Csv(r.EditedMap)},Data,{Csv(r.DataMap)}");
-            sb.AppendLine($"Net added %,{r.NetAppliedPct:0.00},Asked %,{r.AskedFwPct:0.00},Bias pts,{r.BiasPts:0.00},Scatter pts,{r.ScatterPts:0.00},Pearson r,{r.PearsonR:0.000}");
+            sb.AppendLine(FormattableString.Invariant($"Net added %,{r.NetAppliedPct:0.00},Asked %,{r.AskedFwPct:0.00},Bias pts,{r.BiasPts:0.00},Scatter pts,{r.ScatterPts:0.00},Pearson r,{r.PearsonR:0.000}"));
             sb.AppendLine("load,n,rpm_lo,rpm_hi,applied_pct,asked_pct,gap_pts,flagged");
             foreach (var p in r.PerLoad)
-                sb.AppendLine($"{p.Load},{p.N},{p.RpmLo:0},{p.RpmHi:0},{p.AppliedPct:0.00},{p.AskedFwPct:0.00},{p.GapPts:0.00},{p.Flagged}");
+                sb.AppendLine(FormattableString.Invariant($"{p.Load},{p.N},{p.RpmLo:0},{p.RpmHi:0},{p.AppliedPct:0.00},{p.AskedFwPct:0.00},{p.GapPts:0.00},{p.Flagged}"));
         }
-        File.WriteAllText(dlg.FileName, sb.ToString());
-        _notesSaved = true;
+        try
+        {
+            File.WriteAllText(dlg.FileName, sb.ToString());
+            _notesSaved = true;
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            MessageBox.Show(this, "Couldn't save the CSV file: " + ex.Message,
+                            "CSV export", MessageBoxButton.OK, MessageBoxImage.Warning);
+        }
     }
 
     /// <summary>
