@@ -147,7 +147,7 @@ namespace FuelMapTuner.ViewModels {
 
                 // Invariant culture is tried first, then the user's culture. Text that neither
                 // culture can parse leaves the value unchanged.
-                if (double.TryParse(v, NumberStyles.Float | NumberStyles.AllowThousands,
+                if (double.TryParse(v, NumberStyles.Float,
                     CultureInfo.InvariantCulture, out var d)
                     || double.TryParse(v, NumberStyles.Float | NumberStyles.AllowThousands,
                     CultureInfo.CurrentCulture, out d))

@@ -195,6 +195,44 @@ public class ViewModelJobsTests
         Assert.Equal((0, 1), (placed.Row, placed.Col));
     }
 
+    // ---------------------------------------------------------------- edit map cells by hand (job 33)
+
+    [Fact]
+    public void CellEdit_DecimalCommaInACommaCulture_IsTheDecimalMark()
+    {
+        var culture = System.Globalization.CultureInfo.CurrentCulture;
+        System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+        try
+        {
+            var cell = new CellViewModel(0, 0);
+            cell.SetDisplayMap("VE");
+            cell.EditText = "1,5";
+            Assert.Equal(1.5, cell.GetLayerValue("VE"));
+        }
+        finally
+        {
+            System.Globalization.CultureInfo.CurrentCulture = culture;
+        }
+    }
+
+    [Fact]
+    public void PasteCheck_WrongLabelsOrNoRoom_IsMismatch()
+    {
+        var wrongX = new double[,] { { double.NaN, 1000, 2000, 4000 }, { 20, 1, 2, 3 }, { 40, 4, 5, 6 } };
+        var r = PasteCheck.Analyze(wrongX, X, Y, new double?[2, 3], null, "Grid0");
+        Assert.Equal(PasteCheck.Outcome.Mismatch, r.Outcome);
+        Assert.Contains(r.Findings, f => f.Contains("Grid0's X breakpoints"));
+
+        // a partial table needs a selected cell to start from, and room there
+        var part = new double[,] { { 7, 8 } };
+        Assert.Equal(PasteCheck.Outcome.Mismatch, PasteCheck.Analyze(part, X, Y, new double?[2, 3], null).Outcome);
+        Assert.Equal(PasteCheck.Outcome.Mismatch, PasteCheck.Analyze(part, X, Y, new double?[2, 3], (1, 2)).Outcome);
+        var placed = PasteCheck.Analyze(part, X, Y, new double?[2, 3], (1, 1));
+        Assert.Equal(PasteCheck.Outcome.Fits, placed.Outcome);
+        Assert.Equal((1, 1), (placed.Row, placed.Col));
+        Assert.False(placed.FillsMap);
+    }
+
     // ---------------------------------------------------------------- undo / redo (job 41, 33)
 
     [Fact]
