@@ -358,6 +358,7 @@ public sealed partial class MainViewModel : NotifyBase
         var pl = EnsurePreparedLog();
         // The row range is split into chunks of 4096, and each task folds its chunks into its own
         // dictionary. Only the final merge takes the lock, so the per-row work never contends.
+        if (pl.Rows.Count > 0)
         Parallel.ForEach(Partitioner.Create(0, pl.Rows.Count, 4096),
             () => new Dictionary<string, (double min, double max)>(StringComparer.OrdinalIgnoreCase),
             (range, _, local) =>
