@@ -143,7 +143,8 @@ public sealed partial class MainViewModel : NotifyBase
             var grid = Workspace.GridOf(md);
             using (UseGrid(grid.Id))
             {
-                var arr = GetCellArray(c => c.GetLayerValue(md.MapId));
+                var mapId = string.IsNullOrWhiteSpace(md.MapId) ? md.Name : md.MapId;
+                var arr = GetCellArray(c => c.GetLayerValue(mapId));
                 var table = FuelMapTuner.Models.MapTable.FromArray(arr, md.DecimalPlaces);
                 SetPersistedMapTable(cfg, persistedKey, table);
             }
