@@ -507,7 +507,12 @@ public partial class PowerTorqueWindow : Window
         foreach (var b in result.Bins)
             sb.AppendLine(
                 $"{b.Rpm.ToString("0", inv)},{PowerTorque.P(b.Hp, _settings).ToString("0.0", inv)},{PowerTorque.T(b.TorqueLbft, _settings).ToString("0.0", inv)},{b.PriDutyPct.ToString("0.0", inv)},{b.SecDutyPct?.ToString("0.0", inv)},{b.Lambda?.ToString("0.000", inv)},{b.N}");
-        File.WriteAllText(dlg.FileName, sb.ToString());
+        try { File.WriteAllText(dlg.FileName, sb.ToString()); }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            MessageBox.Show(this, "Couldn't save the CSV file: " + ex.Message,
+                            "CSV export", MessageBoxButton.OK, MessageBoxImage.Warning);
+        }
     }
 
     void SavePng_Click(object sender, RoutedEventArgs e)
@@ -522,8 +527,16 @@ public partial class PowerTorqueWindow : Window
         rtb.Render(ChartBorder);
         var png = new PngBitmapEncoder();
         png.Frames.Add(BitmapFrame.Create(rtb));
-        using var fs = File.Create(dlg.FileName);
-        png.Save(fs);
+        try
+        {
+            using var fs = File.Create(dlg.FileName);
+            png.Save(fs);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            MessageBox.Show(this, "Couldn't save the image: " + ex.Message,
+                            "PNG export", MessageBoxButton.OK, MessageBoxImage.Warning);
+        }
     }
 
     void Close_Click(object sender, RoutedEventArgs e) => Close();
