@@ -111,7 +111,7 @@ namespace FuelMapTuner
             return value.HasValue && value.Value != 0.0;
         }
 
-        // ------------------------------------------------ CONFIDENCE-AWARE (B51)
+        // ------------------------------------------------ CONFIDENCE-AWARE
 
         /// <summary>Result of a confidence-aware fill.</summary>
         public sealed record ConfidenceFillResult(

@@ -27,7 +27,7 @@ public class ViewModelJobsTests
         return row;
     }
 
-    // ---------------------------------------------------------------- cell filters (job 45)
+    // ---------------------------------------------------------------- cell filters
 
     [Fact]
     public void CellFilters_RunInListOrder_SigmaTrimBeforeMinSamplesCountsOnlyKeptSamples()
@@ -84,7 +84,7 @@ public class ViewModelJobsTests
         Assert.True(engine.Apply("other", new List<double> { 1, 3 }, 2).OutputAccepted);
     }
 
-    // ---------------------------------------------------------------- map formulas (job 25 / 48)
+    // ---------------------------------------------------------------- map formulas
 
     [Fact]
     public void MapFormula_NullHandling_TreatAsZeroCountsMissingAsZero_IgnoreCellLeavesNoValue()
@@ -118,7 +118,7 @@ public class ViewModelJobsTests
         Assert.Null(ev.Evaluate("   ", row));
     }
 
-    // ---------------------------------------------------------------- smart fill (job 39)
+    // ---------------------------------------------------------------- smart fill
 
     [Fact]
     public void SmartFill_Classic_FillsEmptyAndZeroCellsFromNeighbours_MaskLimitsIt()
@@ -153,7 +153,7 @@ public class ViewModelJobsTests
         Assert.Equal(2, empty.LeftEmpty);
     }
 
-    // ---------------------------------------------------------------- paste check (job 40)
+    // ---------------------------------------------------------------- paste check
 
     private static readonly double[] X = { 1000, 2000, 3000 };
     private static readonly double[] Y = { 20, 40 };
@@ -195,7 +195,7 @@ public class ViewModelJobsTests
         Assert.Equal((0, 1), (placed.Row, placed.Col));
     }
 
-    // ---------------------------------------------------------------- edit map cells by hand (job 33)
+    // ---------------------------------------------------------------- edit map cells by hand
 
     [Fact]
     public void CellEdit_DecimalCommaInACommaCulture_IsTheDecimalMark()
@@ -233,7 +233,7 @@ public class ViewModelJobsTests
         Assert.False(placed.FillsMap);
     }
 
-    // ---------------------------------------------------------------- undo / redo (job 41, 33)
+    // ---------------------------------------------------------------- undo / redo
 
     [Fact]
     public void Undo_RuleEditRecordedAsSnapshots_UndoesAndRedoes()
@@ -282,7 +282,7 @@ public class ViewModelJobsTests
         Assert.Equal("Undid: e; d  (history limit reached)", undo.Undo(3));
     }
 
-    // ---------------------------------------------------------------- map actions / recompute (job 46, 48)
+    // ---------------------------------------------------------------- map actions / recompute
 
     [Fact]
     public void MapActions_PreparedLogGetsMappedSignalsAndMathChannels_RowFiltersDropRows()
@@ -337,7 +337,7 @@ public class ViewModelJobsTests
             DataMapAnalyzer.Analyze(samples, Array.Empty<double>(), new[] { 20.0 }, "RPM", "MAP", "LAMBDA", 2, 5));
     }
 
-    // ---------------------------------------------------------------- new config from a template (job 15)
+    // ---------------------------------------------------------------- new config from a template
 
     [Fact]
     public void NewConfig_SpeedDensityClosedLoop_BuildsLinkedMapsFiltersAndChannels()

@@ -14,7 +14,7 @@ public class ViewModelLogJobsTests
     private static List<Dictionary<string, double?>> Rows(string key, params double?[] values)
         => values.Select(v => new Dictionary<string, double?>(StringComparer.OrdinalIgnoreCase) { [key] = v }).ToList();
 
-    // ---------------------------------------------------------------- time channels (job 25)
+    // ---------------------------------------------------------------- time channels
 
     [Fact]
     public void TimeChannels_FixedDelayShiftsInPlace_RateIsPerSecondOverTheWindow()
@@ -62,7 +62,7 @@ public class ViewModelLogJobsTests
         Assert.Equal(new double?[] { 0.9, null, 0.8 }, rows.Select(r => r["lambda_dly"]));
     }
 
-    // ---------------------------------------------------------------- health scan (job 26)
+    // ---------------------------------------------------------------- health scan
 
     [Fact]
     public void HealthScan_RuleThatTrips_MergesEventsDropsShortOnesAndSkipsMissingChannels()
@@ -118,7 +118,7 @@ public class ViewModelLogJobsTests
         Assert.Equal("[OIL_PRESS] < 20 && [RPM] > 3000", rules.Single(r => r.Name == "Oil pressure low under load").Condition);
     }
 
-    // ---------------------------------------------------------------- power and torque (job 51)
+    // ---------------------------------------------------------------- power and torque
 
     private static PowerTorqueSettings Injectors() => new()
     {
@@ -184,7 +184,7 @@ public class ViewModelLogJobsTests
         Assert.Equal("The log has no rows.", PowerTorque.Run(new List<PowerTorque.Sample>(), Injectors(), true, false).Error);
     }
 
-    // ---------------------------------------------------------------- delay alignment (job 27)
+    // ---------------------------------------------------------------- delay alignment
 
     [Fact]
     public void DelayAlignment_AutoFit_FindsTheLambdaDelay()
@@ -208,7 +208,7 @@ public class ViewModelLogJobsTests
         Assert.Equal(0, DelayAlignmentSolver.AutoFitSec(breaks, fuel, times, rpm, load, lambda, 150, 0.6, 0.01));
     }
 
-    // ---------------------------------------------------------------- signal matching (job 21 log setup)
+    // ---------------------------------------------------------------- signal matching (log setup)
 
     private static CsvLog WriteLog(string text)
     {

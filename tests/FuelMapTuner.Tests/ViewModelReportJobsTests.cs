@@ -18,7 +18,7 @@ public class ViewModelReportJobsTests
         => TuneChangeReport.Analyze("WS", "Starting fuel", "Edited fuel", "Diff", @base, edited, data, counts,
             Rpm, new TuneChangeReport.AxisSpec { Name = "MAP", Breakpoints = loads }, 2, 2, rpmIsX: true);
 
-    // ---------------------------------------------------------------- tune change report (job 50)
+    // ---------------------------------------------------------------- tune change report
 
     [Fact]
     public void TuneReport_PassThatFollowedTheData_HasNoBiasOrScatter()
@@ -88,7 +88,7 @@ public class ViewModelReportJobsTests
         Assert.Contains("No grid has a Base and an Edited map to compare.", TuneChangeReport.FormatText(Array.Empty<TuneChangeReport.Result>()));
     }
 
-    // ---------------------------------------------------------------- AI snapshot (job 52)
+    // ---------------------------------------------------------------- AI snapshot
 
     [Fact]
     public void AiSnapshot_WrittenAsJson_ReadsBackWithRolesAndEmptyCells()
