@@ -33,11 +33,11 @@ public abstract record LicenseApiResult
     public bool Success => Error == LicenseApiError.None;
     public bool IsTransportFailure => Error == LicenseApiError.Network;
     /// <summary>The portal web app's origin (scheme + host), if the response carried one. Purchase
-    /// and customer pages are portal-hosted (configuration/FuelMapLicensing.md §10); the EXE
+    /// and customer pages are portal-hosted; the EXE
     /// prefers this over its compiled default. Null when the response didn't say.</summary>
     public string? PortalUrl { get; init; }
     /// <summary>Seat counts — nullable: a failed call carries no restatement of the licence
-    /// (FuelMapLicensing.md §4: a result never asserts what the portal didn't say).</summary>
+    /// (a result never asserts what the portal didn't say).</summary>
     public int? SeatsTotal { get; init; }
     /// <summary>
     /// Null means the portal did not state a count; it must not be read as zero.

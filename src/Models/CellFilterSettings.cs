@@ -8,7 +8,7 @@ using System.Xml.Serialization;
 namespace FuelMapTuner.Models
 {
     /// <summary>
-    /// One cell filter rule (#39): a filter kind with its parameter, a per-map scope and an
+    /// One cell filter rule: a filter kind with its parameter, a per-map scope and an
     /// enable toggle. All enabled rules run IN ORDER, top to bottom, each acting on the
     /// samples that survived the previous rule — so ordering decides what counts (e.g.
     /// minimum samples counts only the samples left by sigma rejection when it sits below it).
@@ -218,7 +218,7 @@ namespace FuelMapTuner.Models
         /// </summary>
         public int Version { get; set; }
 
-        /// <summary>Legacy (pre-#39): migration source only — never serialized.</summary>
+        /// <summary>Legacy (from before the ordered rule list): migration source only — never serialized.</summary>
         public bool EnableSigma { get; set; }
         /// <summary>Legacy: migration source only — never serialized.</summary>
         public double SigmaK { get; set; } = 2.0;
@@ -233,7 +233,7 @@ namespace FuelMapTuner.Models
         public bool ShouldSerializeEnableMinSamples() => false;
         public bool ShouldSerializeMinSamples() => false;
 
-        /// <summary>Ordered rule list (#39) — evaluation order is list order.</summary>
+        /// <summary>Ordered rule list — evaluation order is list order.</summary>
         public ObservableCollection<CellFilterRule> Rules
         {
             get => _rules;
@@ -259,7 +259,7 @@ namespace FuelMapTuner.Models
         }
 
         /// <summary>
-        /// Upgrades settings saved before #39 into the ordered rule list: the legacy values
+        /// Upgrades settings saved before the ordered rule list existed into it: the legacy values
         /// wrap into min-samples / sigma rules and the version is raised so the migration can
         /// never run twice.
         /// </summary>

@@ -1,4 +1,4 @@
-// One tunable table inside a workspace (configuration/FuelMapToolFinalFix.md §5).
+// One tunable table inside a workspace.
 // Two source kinds: ConfigMap — XML embeds the MapArray itself (SaveContentsToConfig=true)
 // or references the ECU file's own calibration table by ConfigMapId; LogValue — a single
 // logged channel per cell averaged by the time axis.
@@ -20,8 +20,8 @@ public sealed class MapDefinition : INotifyPropertyChanged
     public int DisplayOrder { get; set; }
 
     // How the map reports its thumbnail — which scalar it takes and its direction. Lives on THIS
-    // map and nowhere else, because a workspace always has more than one map that needs a thumbnail
-    // (configuration/FuelMapReports-Design.md §Q33). DefaultValue(None): a new map serialises
+    // map and nowhere else, because a workspace always has more than one map that needs a thumbnail.
+    // DefaultValue(None): a new map serialises
     // without the element, and an unset role is simply skipped by Reports.FindCandidate.
     private MapReportRole _reportRole;
     [System.ComponentModel.DefaultValue(MapReportRole.None)]

@@ -47,7 +47,7 @@ namespace FuelMapTuner.Models.Workspace { public static class MapFormulaEvaluato
 /// DataTable syntax when evaluated. Re-running this on its own output changes nothing. Blank input
 /// is returned as is, with null becoming "".
 /// </summary>
-public static string PrepareExpressionForDataTable(string? formula){ if(string.IsNullOrWhiteSpace(formula)) return formula ?? string.Empty; string expr=ResolveSupportedFunctions(NormalizeOperators(formula)); return expr;}
+public static string PrepareExpressionForDataTable(string? formula){ if(string.IsNullOrWhiteSpace(formula)) return formula ?? string.Empty; return ResolveSupportedFunctions(NormalizeOperators(formula));}
 /// <summary>
 /// Names are trimmed, blank ones are skipped, and duplicates are removed ignoring case, keeping the
 /// first spelling. For example, "[RPM]+[rpm ]*[MAP]" gives RPM and MAP. A name cannot contain ']'.
@@ -58,7 +58,7 @@ public static IReadOnlyList<string> ExtractTokenNames(string? formula){ if(strin
 /// collapsed at that value stays in the text and is rejected by DataTable. For example, sqrt([A]-2)
 /// becomes sqrt(-1) and fails validation. On failure the error is the exception message.
 /// </summary>
-public static bool TryValidate(string? formula, out string error){ error=""; if(string.IsNullOrWhiteSpace(formula)){error="Formula is blank.";return false;} var tokens=ExtractTokenNames(formula); try{ string probe=ReplaceTokens(formula,_=>"1"); probe=PrepareExpressionForDataTable(probe); var table=new System.Data.DataTable(); var val=table.Compute(probe,""); return true;}catch(Exception ex){ error=ex.Message; return false; } }
+public static bool TryValidate(string? formula, out string error){ error=""; if(string.IsNullOrWhiteSpace(formula)){error="Formula is blank.";return false;} try{ string probe=ReplaceTokens(formula,_=>"1"); probe=PrepareExpressionForDataTable(probe); var table=new System.Data.DataTable(); table.Compute(probe,""); return true;}catch(Exception ex){ error=ex.Message; return false; } }
 static string ReplaceTokens(string formula, Func<string,string> replaceToken)=>TokenRegex.Replace(formula,m=>{ var name=m.Groups["name"].Value.Trim(); return replaceToken(name);});
 /// <summary>
 /// DataTable expressions use AND, OR, = and &lt;&gt;. The spaces around AND and OR keep
@@ -82,23 +82,23 @@ static int FindMatchingParenthesis(string expr, int openParenIndex){ int depth=0
 /// arguments.
 /// </summary>
 static bool TryEvaluateSupportedFunction(string functionName, string innerExpression, out string replacement){ replacement=string.Empty; var args=SplitTopLevelArguments(innerExpression).Select(arg=>arg.Trim()).Where(arg=>!string.IsNullOrWhiteSpace(arg)).ToList();
- bool V(int index, out double value){ value=0; return index<args.Count && TryEvaluateNumericExpression(args[index], out value); }
+ bool TryArg(int index, out double value){ value=0; return index<args.Count && TryEvaluateNumericExpression(args[index], out value); }
  double result;
  switch(functionName.Trim().ToLowerInvariant()){
- case "abs": if(args.Count!=1 || !V(0,out var ax))return false; result=Math.Abs(ax); break;
- case "sqrt": if(args.Count!=1 || !V(0,out var sx) || sx<0)return false; result=Math.Sqrt(sx); break;
+ case "abs": if(args.Count!=1 || !TryArg(0,out var ax))return false; result=Math.Abs(ax); break;
+ case "sqrt": if(args.Count!=1 || !TryArg(0,out var sx) || sx<0)return false; result=Math.Sqrt(sx); break;
  // Midpoint values round away from zero, so round(2.5) is 3 and round(-2.5) is -3. The digit count
  // is itself rounded and then clamped to 0..15, because Math.Round throws above 15. A digit count
  // of 2.6 uses 3, and 20 uses 15.
- case "round": if(args.Count==1){ if(!V(0,out var rx))return false; result=Math.Round(rx,MidpointRounding.AwayFromZero);} else if(args.Count==2 && V(0,out var ry) && V(1,out var rd)){ int dp=Math.Clamp((int)Math.Round(rd,MidpointRounding.AwayFromZero),0,15); result=Math.Round(ry,dp,MidpointRounding.AwayFromZero);} else return false; break;
- case "floor": if(args.Count!=1 || !V(0,out var fx))return false; result=Math.Floor(fx); break;
- case "ceil": case "ceiling": if(args.Count!=1 || !V(0,out var cx))return false; result=Math.Ceiling(cx); break;
- case "sin": if(args.Count!=1 || !V(0,out var nx))return false; result=Math.Sin(nx); break;
- case "cos": if(args.Count!=1 || !V(0,out var ox))return false; result=Math.Cos(ox); break;
+ case "round": if(args.Count==1){ if(!TryArg(0,out var rx))return false; result=Math.Round(rx,MidpointRounding.AwayFromZero);} else if(args.Count==2 && TryArg(0,out var ry) && TryArg(1,out var rd)){ int dp=Math.Clamp((int)Math.Round(rd,MidpointRounding.AwayFromZero),0,15); result=Math.Round(ry,dp,MidpointRounding.AwayFromZero);} else return false; break;
+ case "floor": if(args.Count!=1 || !TryArg(0,out var fx))return false; result=Math.Floor(fx); break;
+ case "ceil": case "ceiling": if(args.Count!=1 || !TryArg(0,out var cx))return false; result=Math.Ceiling(cx); break;
+ case "sin": if(args.Count!=1 || !TryArg(0,out var nx))return false; result=Math.Sin(nx); break;
+ case "cos": if(args.Count!=1 || !TryArg(0,out var ox))return false; result=Math.Cos(ox); break;
  // With one argument this is the natural log. With two it is log(x, base), where base must be
  // positive and not 1. For example, log(8,2) is 3.
- case "log": if(args.Count==1){ if(!V(0,out var lx) || lx<=0)return false; result=Math.Log(lx);} else if(args.Count==2 && V(0,out var bx) && V(1,out var lby) && bx>0 && lby>0 && lby!=1){ result=Math.Log(bx,lby);} else return false; break;
- case "pow": if(args.Count!=2 || !V(0,out var pb) || !V(1,out var pe))return false; result=Math.Pow(pb,pe); break;
+ case "log": if(args.Count==1){ if(!TryArg(0,out var lx) || lx<=0)return false; result=Math.Log(lx);} else if(args.Count==2 && TryArg(0,out var logValue) && TryArg(1,out var logBase) && logValue>0 && logBase>0 && logBase!=1){ result=Math.Log(logValue,logBase);} else return false; break;
+ case "pow": if(args.Count!=2 || !TryArg(0,out var pb) || !TryArg(1,out var pe))return false; result=Math.Pow(pb,pe); break;
  default: return false; }
  // A non-finite result leaves the call unevaluated. For example, pow(0,-1) gives Infinity, so it
  // stays as text.
