@@ -43,7 +43,7 @@ public sealed partial class MainViewModel : NotifyBase
                     // to that selection and re-syncing the map view the same way the toolbar buttons do.
                     if (!TrySelectMap(s.Get("view"), out var err))
                         return (false, err!);
-                    (int r0, int c0, int r1, int c1)? region = null;
+                    (int x0, int x1, int y0, int y1)? region = null;
                     // The region is parsed only when x0 is present; without it the tool acts on
                     // whatever selection is already there.
                     if (s.Get("x0") is not null)

@@ -604,9 +604,9 @@ namespace FuelMapTuner.ViewModels
                 int raw = 0, kept = 0;
                 var reasons = new Dictionary<string, int>(StringComparer.Ordinal);
                 var cells = _cells;
-                int rowsCount = cells.GetUpperBound(0);
+                int lastRow = cells.GetUpperBound(0);
                 int lastCol = cells.GetUpperBound(1);
-                for (int r = cells.GetLowerBound(0); r <= rowsCount; r++)
+                for (int r = cells.GetLowerBound(0); r <= lastRow; r++)
                     for (int c = cells.GetLowerBound(1); c <= lastCol; c++)
                     {
                         var stats = cells[r, c].GetRuntimeStats(map.MapId);

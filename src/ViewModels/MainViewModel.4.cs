@@ -503,7 +503,7 @@ namespace FuelMapTuner.ViewModels
         }
 
         /// <summary>The unit the log's time column is recorded in.</summary>
-        public string EffectiveTimeUnit() => ResolveTimeUnit().Item1;
+        public string EffectiveTimeUnit() => ResolveTimeUnit().Unit;
 
         /// <summary>Shown under the time-unit controls, so it is plain where the number above came from.</summary>
         public string TimeUnitDescription

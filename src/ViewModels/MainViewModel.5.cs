@@ -19,7 +19,7 @@ public sealed partial class MainViewModel : NotifyBase
         var header = ResolveTimeHeader();
         if (header != null && _csvLog is not null)
         {
-            var hint = UnitConversion.ParseHeader(header).Item2;
+            var hint = UnitConversion.ParseHeader(header).Unit;
             if (IsTimeUnit(hint)) return (UnitConversion.Canonical(hint), "from the column name");
             if (_csvLog.Channels.TryGetValue(header, out var ch) && IsTimeUnit(ch.Unit)) return (UnitConversion.Canonical(ch.Unit), "from the log's units row");
             var detected = UnitConversion.DetectTimeUnit(_csvLog.Rows.Select(r => r.TryGetValue(header, out var v) ? v : null));
@@ -106,8 +106,8 @@ public sealed partial class MainViewModel : NotifyBase
                 foreach (var token in ExtractBracketNames(map.Formula ?? string.Empty))
                 {
                     var normalized = NormalizeKey(token);
-                    if (!mapById.TryGetValue(normalized, out var text)) continue;
-                    if (!result.Contains(text.MapId)) continue;
+                    if (!mapById.TryGetValue(normalized, out var referencedMap)) continue;
+                    if (!result.Contains(referencedMap.MapId)) continue;
 
                     result.Add(map.MapId);
                     changed = true;

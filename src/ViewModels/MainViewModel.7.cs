@@ -13,7 +13,6 @@ using System.Text.Json;
 using System.Windows;
 using System.Windows.Input;
 using FuelMapTuner.Models.Workspace;
-using FtCellFilterEngine = FuelMapTuner.Services.CellFilterEngine;
 using Window = System.Windows.Window;
 using Path = System.IO.Path;
 
@@ -353,19 +352,19 @@ public sealed partial class MainViewModel : NotifyBase
                 var f = filledValues[col, row];
                 if (f is null) continue;
 
-                var ink = f.Value;
+                var filledValue = f.Value;
 
                 double? value;
                 if (sameMap)
                 {
-                    value = ink;
+                    value = filledValue;
                 }
                 else
                 {
                     // The filled displayed-map value is substituted into the target's formula. A
                     // null result, for example from the formula's null handling, leaves the cell
                     // untouched and is not counted.
-                    value = EvaluateTargetMapWithSourceValue(target, _cells[row, col], sourceMapId, ink);
+                    value = EvaluateTargetMapWithSourceValue(target, _cells[row, col], sourceMapId, filledValue);
                 }
 
                 if (value is null) continue;
@@ -448,19 +447,19 @@ public sealed partial class MainViewModel : NotifyBase
             if (depth >= 8)
                 continue;
 
-            var bows = ExtractBracketNames(map.Formula).ToList();
+            var tokens = ExtractBracketNames(map.Formula).ToList();
             foreach (var action in MapActions.Where(a =>
                          string.Equals(a.TargetMap, map.MapId, StringComparison.OrdinalIgnoreCase)))
-                bows.AddRange(ExtractBracketNames(action.Formula));
+                tokens.AddRange(ExtractBracketNames(action.Formula));
 
-            foreach (var bow in bows)
+            foreach (var token in tokens)
             {
                 // Stat tokens are reduced to their map name so that the referenced map can be
                 // looked up.
-                var mocap = FtCellFilterEngine.TrySplitStatToken(bow, out var name, out _)
+                var mapName = CellFilterEngine.TrySplitStatToken(token, out var name, out _)
                     ? name
-                    : bow;
-                var upstream = ResolveMap(mocap);
+                    : token;
+                var upstream = ResolveMap(mapName);
                 if (upstream is not null)
                     queue.Enqueue((upstream, depth + 1));
             }
@@ -492,7 +491,7 @@ public sealed partial class MainViewModel : NotifyBase
             return false;
 
         // Both sides are normalised before comparing, so this matches the key form that
-        // EvaluateTargetMapWithSourceValue writes into its stats.
+        // EvaluateTargetMapWithSourceValue writes into its value dictionary.
         var normalizedMapId = NormalizeKey(mapId);
         return ExtractBracketNames(formula).Any(token => string.Equals(NormalizeKey(token), normalizedMapId, StringComparison.OrdinalIgnoreCase));
     }
@@ -502,14 +501,14 @@ public sealed partial class MainViewModel : NotifyBase
         if (string.IsNullOrWhiteSpace(targetMap.Formula))
             return null;
 
-        var stats = new Dictionary<string, double?>(StringComparer.OrdinalIgnoreCase);
+        var values = new Dictionary<string, double?>(StringComparer.OrdinalIgnoreCase);
         foreach (var pair in cell.GetAllValues())
-            stats[NormalizeKey(pair.Key)] = pair.Value;
+            values[NormalizeKey(pair.Key)] = pair.Value;
 
         // This is written after copying all of the cell's values, so the filled value replaces the
         // source map's stored value for this evaluation only.
-        stats[NormalizeKey(sourceMapId)] = sourceValue;
-        return EvaluateFormula(NormalizeFormula(targetMap.Formula), stats, false, targetMap.NullHandling);
+        values[NormalizeKey(sourceMapId)] = sourceValue;
+        return EvaluateFormula(NormalizeFormula(targetMap.Formula), values, false, targetMap.NullHandling);
     }
 
     private string? GetResolvedDisplayedMapLayer()

@@ -635,7 +635,7 @@ public sealed partial class MainViewModel : NotifyBase
             var result = PasteCheck.Analyze(parsed.Values,
                 XByDisplayColumn(), YByDisplayRow(),
                 target,
-                selectionRect.HasValue ? (selectionRect.Value.Item3, ActiveGrid.ReverseX ? targetCols - 1 - selectionRect.Value.Item2 : selectionRect.Value.Item1) : null,
+                selectionRect.HasValue ? (selectionRect.Value.y0, ActiveGrid.ReverseX ? targetCols - 1 - selectionRect.Value.x1 : selectionRect.Value.x0) : null,
                 ActiveGrid.Id);
 
             var choice = PasteChoice.Proposed;

@@ -128,7 +128,7 @@ public sealed partial class MainViewModel : NotifyBase
 
     private const int GridXOffset = 1;
 
-    private (int r, int c, int h, int w)? _toolRegionOverride;
+    private (int x0, int x1, int y0, int y1)? _toolRegionOverride;
 
     private bool _enforcingLoadAxis;
 
