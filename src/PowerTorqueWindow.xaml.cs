@@ -220,8 +220,8 @@ public partial class PowerTorqueWindow : Window
         }
         else
         {
-            PeakText.Text = $"{PowerTorque.P(result.PeakHp, _settings):0.0} {powerUnit} at {result.PeakHpRpm:N0} rpm"
-                + $"     {PowerTorque.T(result.PeakTq, _settings):0.0} {torqueUnit} at {result.PeakTqRpm:N0} rpm";
+            PeakText.Text = $"{PowerTorque.ToDisplayPower(result.PeakHp, _settings):0.0} {powerUnit} at {result.PeakHpRpm:N0} rpm"
+                + $"     {PowerTorque.ToDisplayTorque(result.PeakTq, _settings):0.0} {torqueUnit} at {result.PeakTqRpm:N0} rpm";
             SubText.Text = $"{result.RowsUsed:N0} of {result.RowsTotal:N0} log rows used, averaged every {_settings.RpmStep:0} rpm. "
                 + $"{EfiCalc.FindFuel(_settings.Fuel).Name}, BSFC {_settings.Bsfc:0.###}, "
                 + $"fuel pressure {result.PressurePsi:0.#} psi "
@@ -229,7 +229,7 @@ public partial class PowerTorqueWindow : Window
                 + (result.SaeText.Length > 0 ? result.SaeText + "." : "Not weather corrected (as measured).");
             ErrorText.Text = "";
             BinGrid.ItemsSource = result.Bins.Select(b => new BinRow(
-                $"{b.Rpm:N0}", $"{PowerTorque.P(b.Hp, _settings):0.0}", $"{PowerTorque.T(b.TorqueLbft, _settings):0.0}",
+                $"{b.Rpm:N0}", $"{PowerTorque.ToDisplayPower(b.Hp, _settings):0.0}", $"{PowerTorque.ToDisplayTorque(b.TorqueLbft, _settings):0.0}",
                 $"{b.PriDutyPct:0.0}", b.SecDutyPct is { } s ? $"{s:0.0}" : "",
                 b.Lambda is { } l ? $"{l:0.000}" : "", b.N)).ToList();
         }
@@ -321,8 +321,8 @@ public partial class PowerTorqueWindow : Window
         double ph = h - ChartT - ChartB;
         // 15% headroom above the highest bin, before rounding, leaves space over the peak for its
         // label.
-        double pMax = Nice(PowerTorque.P(r.Bins.Max(b => b.Hp), s) * 1.15);
-        double tMax = Nice(PowerTorque.T(r.Bins.Max(b => b.TorqueLbft), s) * 1.15);
+        double pMax = Nice(PowerTorque.ToDisplayPower(r.Bins.Max(b => b.Hp), s) * 1.15);
+        double tMax = Nice(PowerTorque.ToDisplayTorque(r.Bins.Max(b => b.TorqueLbft), s) * 1.15);
         var (unit, tUnit) = PowerTorque.Units(s);
         for (int i = 0; i <= 5; i++)
         {
@@ -349,27 +349,27 @@ public partial class PowerTorqueWindow : Window
         int pstep = Math.Max(1, r.Points.Count / 3000);
         for (int i = 0; i < r.Points.Count; i += pstep)
         {
-            var (pr, ph2, pt) = r.Points[i];
-            if (pr < x0 || pr > x1) continue;
-            Dot(c, Xr(pr, x0, x1, l, pw), Yr(PowerTorque.P(ph2, s), pMax, tMax, true, ph), PowerDots, 2.5);
-            Dot(c, Xr(pr, x0, x1, l, pw), Yr(PowerTorque.T(pt, s), pMax, tMax, false, ph), TorqueDots, 2.5);
+            var (pointRpm, pointHp, pointTq) = r.Points[i];
+            if (pointRpm < x0 || pointRpm > x1) continue;
+            Dot(c, Xr(pointRpm, x0, x1, l, pw), Yr(PowerTorque.ToDisplayPower(pointHp, s), pMax, tMax, true, ph), PowerDots, 2.5);
+            Dot(c, Xr(pointRpm, x0, x1, l, pw), Yr(PowerTorque.ToDisplayTorque(pointTq, s), pMax, tMax, false, ph), TorqueDots, 2.5);
         }
         var pPower = new Polyline { Stroke = PowerBrush, StrokeThickness = 2.5, StrokeLineJoin = PenLineJoin.Round };
         var pTorque = new Polyline { Stroke = TorqueBrush, StrokeThickness = 2.5, StrokeLineJoin = PenLineJoin.Round };
         foreach (var b in r.Bins)
         {
-            pPower.Points.Add(new Point(Xr(b.Rpm, x0, x1, l, pw), Yr(PowerTorque.P(b.Hp, s), pMax, tMax, true, ph)));
-            pTorque.Points.Add(new Point(Xr(b.Rpm, x0, x1, l, pw), Yr(PowerTorque.T(b.TorqueLbft, s), pMax, tMax, false, ph)));
+            pPower.Points.Add(new Point(Xr(b.Rpm, x0, x1, l, pw), Yr(PowerTorque.ToDisplayPower(b.Hp, s), pMax, tMax, true, ph)));
+            pTorque.Points.Add(new Point(Xr(b.Rpm, x0, x1, l, pw), Yr(PowerTorque.ToDisplayTorque(b.TorqueLbft, s), pMax, tMax, false, ph)));
         }
         c.Children.Add(pPower);
         c.Children.Add(pTorque);
 
-        double px = Xr(r.PeakHpRpm, x0, x1, l, pw), py = Yr(PowerTorque.P(r.PeakHp, s), pMax, tMax, true, ph);
+        double px = Xr(r.PeakHpRpm, x0, x1, l, pw), py = Yr(PowerTorque.ToDisplayPower(r.PeakHp, s), pMax, tMax, true, ph);
         Dot(c, px, py, PowerBrush, 8);
-        Put(c, $"{(PowerTorque.P(r.PeakHp, s)):0.0} {unit} @ {r.PeakHpRpm:N0}", px, py - 14, PowerBrush, size: 12, center: true);
-        double qx = Xr(r.PeakTqRpm, x0, x1, l, pw), qy = Yr(PowerTorque.T(r.PeakTq, s), pMax, tMax, false, ph);
+        Put(c, $"{(PowerTorque.ToDisplayPower(r.PeakHp, s)):0.0} {unit} @ {r.PeakHpRpm:N0}", px, py - 14, PowerBrush, size: 12, center: true);
+        double qx = Xr(r.PeakTqRpm, x0, x1, l, pw), qy = Yr(PowerTorque.ToDisplayTorque(r.PeakTq, s), pMax, tMax, false, ph);
         Dot(c, qx, qy, TorqueBrush, 8);
-        Put(c, $"{(PowerTorque.T(r.PeakTq, s)):0.0} {tUnit} @ {r.PeakTqRpm:N0}", qx, qy - 14, TorqueBrush, size: 12, center: true);
+        Put(c, $"{(PowerTorque.ToDisplayTorque(r.PeakTq, s)):0.0} {tUnit} @ {r.PeakTqRpm:N0}", qx, qy - 14, TorqueBrush, size: 12, center: true);
 
         if (cursorRpm is not double cr)
         {
@@ -383,7 +383,7 @@ public partial class PowerTorqueWindow : Window
         c.Children.Add(new Line { X1 = cx, X2 = cx, Y1 = ChartT, Y2 = ChartT + ph,
             Stroke = CursorBrush, StrokeThickness = 1.5, StrokeDashArray = new DoubleCollection { 4, 3 } });
         var (hp, tq) = CurveAt(r, rpm);
-        double uHp = PowerTorque.P(hp, s), uTq = PowerTorque.T(tq, s);
+        double uHp = PowerTorque.ToDisplayPower(hp, s), uTq = PowerTorque.ToDisplayTorque(tq, s);
         double hy = Yr(uHp, pMax, tMax, true, ph), ty = Yr(uTq, pMax, tMax, false, ph);
         Dot(c, cx, hy, PowerBrush, 9);
         Dot(c, cx, ty, TorqueBrush, 9);
@@ -506,7 +506,7 @@ public partial class PowerTorqueWindow : Window
         sb.AppendLine($"RPM,{powerUnit},{torqueUnit},Primary duty %,Secondary duty %,Lambda,Rows");
         foreach (var b in result.Bins)
             sb.AppendLine(
-                $"{b.Rpm.ToString("0", inv)},{PowerTorque.P(b.Hp, _settings).ToString("0.0", inv)},{PowerTorque.T(b.TorqueLbft, _settings).ToString("0.0", inv)},{b.PriDutyPct.ToString("0.0", inv)},{b.SecDutyPct?.ToString("0.0", inv)},{b.Lambda?.ToString("0.000", inv)},{b.N}");
+                $"{b.Rpm.ToString("0", inv)},{PowerTorque.ToDisplayPower(b.Hp, _settings).ToString("0.0", inv)},{PowerTorque.ToDisplayTorque(b.TorqueLbft, _settings).ToString("0.0", inv)},{b.PriDutyPct.ToString("0.0", inv)},{b.SecDutyPct?.ToString("0.0", inv)},{b.Lambda?.ToString("0.000", inv)},{b.N}");
         try { File.WriteAllText(dlg.FileName, sb.ToString()); }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {

@@ -46,7 +46,7 @@ namespace FuelMapTuner
 
             // With the default sigma 2.0 this is 8. A neighbour at distance 1 weighs exp(-1/8),
             // about 0.88. One at distance 3 weighs exp(-9/8), about 0.32.
-            double twoD_sigSq = 2.0 * distanceSigma * distanceSigma;
+            double twoSigmaSq = 2.0 * distanceSigma * distanceSigma;
 
             for (int x = 0; x < width; x++)
             {
@@ -58,9 +58,8 @@ namespace FuelMapTuner
                     // Both the tested cell and its neighbours are read from the original map,
                     // never from result. Cells filled in this pass therefore don't feed later
                     // ones, and scan order doesn't matter.
-                    var val = map[x, y];
                     // Keep original values
-                    if (!IsValidCell(val))
+                    if (!IsValidCell(map[x, y]))
                     {
                         double numerator = 0.0;
                         double denominator = 0.0;
@@ -82,7 +81,7 @@ namespace FuelMapTuner
                                     continue;
 
                                 int dy = ny - y;
-                                double weight = Math.Exp(-(double)(dx * dx + dy * dy) / twoD_sigSq);
+                                double weight = Math.Exp(-(double)(dx * dx + dy * dy) / twoSigmaSq);
                                 numerator += weight * neighborVal!.Value;
                                 denominator += weight;
                             }
@@ -193,18 +192,18 @@ namespace FuelMapTuner
 
                 // The no-change term adds fade weight at the noChange value.
                 double c0 = W1 + fade;
-                double matH = W2 + fade * noChange;
-                double v0 = matH / c0;
+                double weightedValueSum = W2 + fade * noChange;
+                double v0 = weightedValueSum / c0;
                 if (!followTrend) return v0;
 
                 // Plane by least squares about the target cell, from the weighted sums, with ridge damping.
-                double XXdat = 0.25 * W1;                     // ridge damping on the slope terms
+                double ridge = 0.25 * W1;                     // ridge damping on the slope terms
                 // This is the determinant of the 3x3 weighted normal equations for value plus x
-                // and y slopes, solved by Cramer's rule. XXdat damps only the slope terms.
-                double desc = c0 * ((W4x + XXdat) * (W4y + XXdat) - W5xy * W5xy) - W3x * (W3x * (W4y + XXdat) - W5xy * W3y) + W3y * (W3x * W5xy - (W4x + XXdat) * W3y);
-                if (Math.Abs(desc) < 1e-12) return v0;        // singular system: blend only
+                // and y slopes, solved by Cramer's rule. ridge damps only the slope terms.
+                double det = c0 * ((W4x + ridge) * (W4y + ridge) - W5xy * W5xy) - W3x * (W3x * (W4y + ridge) - W5xy * W3y) + W3y * (W3x * W5xy - (W4x + ridge) * W3y);
+                if (Math.Abs(det) < 1e-12) return v0;        // singular system: blend only
                 // v1 is the plane's value at the target cell (offset 0, 0), i.e. the intercept.
-                double v1 = (matH * ((W4x + XXdat) * (W4y + XXdat) - W5xy * W5xy) - W3x * (W6x * (W4y + XXdat) - W5xy * W7y) + W3y * (W6x * W5xy - (W4x + XXdat) * W7y)) / desc;
+                double v1 = (weightedValueSum * ((W4x + ridge) * (W4y + ridge) - W5xy * W5xy) - W3x * (W6x * (W4y + ridge) - W5xy * W7y) + W3y * (W6x * W5xy - (W4x + ridge) * W7y)) / det;
                 if (!double.IsFinite(v1)) return v0;
 
                 // CLAMP: the refit value may over/undershoot the actual data, but it must never descend

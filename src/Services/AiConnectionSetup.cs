@@ -152,8 +152,7 @@ public static class AiConnectionSetup
             var joined = stripped.TrimEnd('\r', '\n');
             // Our block always goes at the end, separated from earlier content by one blank line.
             // If the file has no other content, the block is the entire file.
-            var final = joined.Length == 0 ? block.ToString() : joined + "\n\n" + block;
-            File.WriteAllText(path, final);
+            File.WriteAllText(path, joined.Length == 0 ? block.ToString() : joined + "\n\n" + block);
             return new Result(true, "Codex configured. Run \"codex\" in a terminal and sign in with ChatGPT — it's connected.", path);
         }
         catch (Exception ex) { return new Result(false, "Couldn't write the Codex config: " + ex.Message); }

@@ -107,7 +107,7 @@ public static class DataMapAnalyzer
         return sb.ToString();
     }
 
-    private static string Rng(double min, double max)
+    private static string FormatRange(double min, double max)
         => double.IsFinite(min) && double.IsFinite(max)
             ? min.ToString("0.###", CultureInfo.InvariantCulture) + " .. " + max.ToString("0.###", CultureInfo.InvariantCulture)
             : "(no data)";
@@ -133,7 +133,7 @@ public static class DataMapAnalyzer
             if (s.X is not { } xv || s.Y is not { } yv || s.V is not { } v || !double.IsFinite(v)) continue;
             int xi = FindBin(xv, xB), yi = FindBin(yv, yB);
             if (xi < 0 || yi < 0) continue;
-            // vmin and vmax cover only the binned samples, so with no usable samples Rng prints
+            // vmin and vmax cover only the binned samples, so with no usable samples FormatRange prints
             // "(no data)".
             sum[yi, xi] += v; cnt[yi, xi]++;
             if (v < vmin) vmin = v;
@@ -165,7 +165,7 @@ public static class DataMapAnalyzer
 
         var report = new StringBuilder();
         report.AppendLine($"Data map: '{channelName}' binned over {xName} x {yName}  ({nx} x {ny} cells)");
-        report.AppendLine($"Rows used: {rowsTotal}   {channelName} range: {Rng(vmin, vmax)}");
+        report.AppendLine($"Rows used: {rowsTotal}   {channelName} range: {FormatRange(vmin, vmax)}");
         report.AppendLine($"Coverage: {solid} well-sampled (>= {minSamples}), {sparse} sparse, {empty} empty  " +
                           $"({solid * 100.0 / (nx * ny):0}% solid of {nx * ny} cells).");
         // rMax stays -1 when no cell has samples, and then the region line is left out.

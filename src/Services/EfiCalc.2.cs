@@ -44,23 +44,23 @@ namespace FuelMapTuner.Services
             // sample. Averages divide by that channel's own count, not by the sample count.
             var acc = new (int n, double dwell, int nDwell, double pulse, int nPulse, double duty, int nDuty, (double v, int nV, int fanOn, int nFan) rest)[n];
 
-            double rt = 0.0, summaryTotal = 0.0;
-            int m = 0;
+            double rpmSum = 0.0, runningSeconds = 0.0;
+            int runningSamples = 0;
             for (int r = 0; r < log.Count; r++)
             {
                 // A missing RPM reads as 0, so the sample falls below the running threshold and is
                 // skipped.
                 double rpm = log.Rpm[r].GetValueOrDefault();
                 if (rpm < runningRpm) continue;
-                rt += rpm;
-                ++m;
+                rpmSum += rpm;
+                ++runningSamples;
                 // The step to the next sample counts toward time whenever this sample is running,
                 // whatever state the next one is in.
                 if (r + 1 < log.Count)
                 {
                     double step = log.Times[r + 1] - log.Times[r];
                     if (step is > 0 and <= 1.0)
-                        summaryTotal += step; // gaps and backwards steps don't count as engine time
+                        runningSeconds += step; // gaps and backwards steps don't count as engine time
                 }
 
                 // With no bins the loop still runs so that the summary covers the whole log.
@@ -103,7 +103,7 @@ namespace FuelMapTuner.Services
             }
 
             // When no sample was running the average RPM is 0, not a division by zero.
-            return (byRpm, new LogSummary(m > 0 ? rt / m : 0.0, summaryTotal, m));
+            return (byRpm, new LogSummary(runningSamples > 0 ? rpmSum / runningSamples : 0.0, runningSeconds, runningSamples));
         }
 
         /// <summary>
@@ -156,8 +156,8 @@ namespace FuelMapTuner.Services
 
             // Energy per charge in joules is volts × average coil amps × dwell in seconds. For
             // example, 14 V × 4 A × 3 ms gives 0.168 J.
-            double coilPeakWatts = s.Volts * CoilAvgAmps(s) * s.DwellMs / 1000.0;
-            return new ElectricalResult(CoilCount(s.Spark, s.Cylinders), coilPeakWatts, CoilAvgAmps(s), rows, notes.ToArray());
+            double energyPerSparkJ = s.Volts * CoilAvgAmps(s) * s.DwellMs / 1000.0;
+            return new ElectricalResult(CoilCount(s.Spark, s.Cylinders), energyPerSparkJ, CoilAvgAmps(s), rows, notes.ToArray());
         }
 
         public static BatteryBudget Battery(double avgAmps, double minutes, double volts, double? capacityAh, double usablePct)
@@ -197,7 +197,7 @@ namespace FuelMapTuner.Services
                 // Skipped steps add nothing: no amp-hours, no fan time, and no check for minimum
                 // voltage or peak current.
                 if (dt <= 0 || dt > maxStepSec) { skipped++; continue; }
-                double u = rpm[i].GetValueOrDefault();
+                double sampleRpm = rpm[i].GetValueOrDefault();
 
                 var vs = log.Volt(i);
                 // Minimum voltage is only taken from samples that start a valid step, so the last
@@ -213,7 +213,7 @@ namespace FuelMapTuner.Services
                 double volt = vs ?? s.Volts;
                 // With the engine stopped only the fan counts, and only when the log says it is
                 // on. A null fan value means no draw here, not the spec's duty.
-                if (u < runningRpm)
+                if (sampleRpm < runningRpm)
                 {
                     if (fan == true)
                     {
@@ -230,7 +230,7 @@ namespace FuelMapTuner.Services
 
                 // The logged fan state is passed and the fan percentage is null, so a logged
                 // on/off wins over the spec's duty cycle.
-                var row = ElectricalAt(s, u, vs, log.Pulse(i), fan, log.Dwell(i), log.Duty(i), null);
+                var row = ElectricalAt(s, sampleRpm, vs, log.Pulse(i), fan, log.Dwell(i), log.Duty(i), null);
                 totalAh += row.TotalAmps * hours;
                 coilAh += row.CoilAmps * hours;
                 injAh += row.InjectorAmps * hours;
@@ -241,14 +241,14 @@ namespace FuelMapTuner.Services
                 if (row.TotalAmps > peakAmps) { peakAmps = row.TotalAmps; peakT = t[i]; }
             }
 
-            var logInputsNotes = new List<string>();
-            logInputsNotes.Add($"Coils, injectors and other loads count only while RPM ≥ {Fmt(runningRpm, 4)} (engine running).");
-            logInputsNotes.Add(log.DwellMs is not null ? "Coil current uses the logged dwell each sample." : "Coil current uses the dwell you entered.");
-            logInputsNotes.Add(log.InjPulseMs is not null ? "Injector current uses the logged pulse width each sample." : log.InjDutyPct is not null ? "Injector current uses the logged injector duty each sample." : "Injector current uses the fixed pulse width/duty you entered.");
-            logInputsNotes.Add(log.Volts is not null ? "Saturated-injector current and watts use the logged battery voltage." : "Watts use the fixed voltage you entered.");
+            var notes = new List<string>();
+            notes.Add($"Coils, injectors and other loads count only while RPM ≥ {Fmt(runningRpm, 4)} (engine running).");
+            notes.Add(log.DwellMs is not null ? "Coil current uses the logged dwell each sample." : "Coil current uses the dwell you entered.");
+            notes.Add(log.InjPulseMs is not null ? "Injector current uses the logged pulse width each sample." : log.InjDutyPct is not null ? "Injector current uses the logged injector duty each sample." : "Injector current uses the fixed pulse width/duty you entered.");
+            notes.Add(log.Volts is not null ? "Saturated-injector current and watts use the logged battery voltage." : "Watts use the fixed voltage you entered.");
             if (s.FanAmps > 0)
-                logInputsNotes.Add(log.FanOn is not null ? "Fan current counts whenever the logged fan channel is on (above 0), even with the engine off." : $"Fan current = {Fmt(s.FanAmps, 3)} A × {Fmt(s.FanDutyPct, 3)}% on-time while running (pick a fan channel to use the real on/off).");
-            if (skipped > 0) logInputsNotes.Add($"{skipped} time step(s) were skipped (gap longer than {Fmt(maxStepSec, 4)} s or time going backwards).");
+                notes.Add(log.FanOn is not null ? "Fan current counts whenever the logged fan channel is on (above 0), even with the engine off." : $"Fan current = {Fmt(s.FanAmps, 3)} A × {Fmt(s.FanDutyPct, 3)}% on-time while running (pick a fan channel to use the real on/off).");
+            if (skipped > 0) notes.Add($"{skipped} time step(s) were skipped (gap longer than {Fmt(maxStepSec, 4)} s or time going backwards).");
 
             // Average amps are taken over running time only, while the first value is the full log
             // span including gaps and engine-off time. An amp-hour total that includes engine-off
@@ -258,7 +258,7 @@ namespace FuelMapTuner.Services
                 wattHours, runSec > 0 ? totalAh / (runSec / 3600.0) : 0,
                 peakAmps, peakT, minVolts, minVoltsT,
                 log.FanOn is not null ? fanOnSec : (double?)null,
-                skipped, logInputsNotes.ToArray());
+                skipped, notes.ToArray());
         }
 
         public static string Fmt(double v, int sig = 4)

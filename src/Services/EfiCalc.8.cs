@@ -57,7 +57,7 @@ public static partial class EfiCalc
                 new Unit("inHg", "inches of mercury", 3.386389, 0, false, "inhg", "\"hg"),
                 new Unit("mmHg", "mm of mercury (torr)", 0.133322368, 0, false, "mmhg", "torr"),
                 new Unit("inH₂O", "inches of water", 0.24908891, 0, false, "inh2o", "inwc", "inh\u2082o"),
-                new Unit("atm", "atmosphere", 101.325, 0, false, "atm"),
+                new Unit("atm", "atmosphere", UnitConversion.StandardBaroKPa, 0, false, "atm"),
                 new Unit("kg/cm²", "kgf per sq cm", 98.0665, 0, false, "kg/cm2", "kgf/cm2", "kg/cm\u00B2"),
                 new Unit("MPa", "megapascal", 1000.0, 0, false, "mpa"),
                 new Unit("Pa", "pascal", 0.001, 0, false, "pa"),
@@ -74,7 +74,7 @@ public static partial class EfiCalc
             new("fuelflow", "Fuel flow", new[]
             {
                 new Unit("cc/min", "cc per minute", 1.0, 0, false, "cc/min", "ccm", "ml/min", "cc"),
-                new Unit("lb/hr", "pounds per hour", 453.59237 / 60.0, 0, true, "lb/hr", "lb/h", "lbs/hr", "pph"),
+                new Unit("lb/hr", "pounds per hour", GramsPerLb / 60.0, 0, true, "lb/hr", "lb/h", "lbs/hr", "pph"),
                 new Unit("g/s", "grams per second", 60.0, 0, true, "g/s", "gps"),
                 new Unit("g/min", "grams per minute", 1.0, 0, true, "g/min"),
                 new Unit("kg/h", "kilograms per hour", 1000.0 / 60.0, 0, true, "kg/h", "kg/hr"),
@@ -85,9 +85,9 @@ public static partial class EfiCalc
             new("airflow", "Air mass flow", new[]
             {
                 new Unit("g/s", "grams per second", 1.0, 0, false, "g/s"),
-                new Unit("lb/min", "pounds per minute", 453.59237 / 60.0, 0, false, "lb/min"),
+                new Unit("lb/min", "pounds per minute", GramsPerLb / 60.0, 0, false, "lb/min"),
                 new Unit("kg/h", "kilograms per hour", 1000.0 / 3600.0, 0, false, "kg/h", "kg/hr"),
-                new Unit("lb/hr", "pounds per hour", 453.59237 / 3600.0, 0, false, "lb/hr", "lb/h"),
+                new Unit("lb/hr", "pounds per hour", GramsPerLb / 3600.0, 0, false, "lb/hr", "lb/h"),
             }),
             new("volume", "Volume / displacement", new[]
             {
@@ -123,7 +123,7 @@ public static partial class EfiCalc
             {
                 new Unit("g", "grams", 1.0, 0, false, "g", "gram"),
                 new Unit("kg", "kilograms", 1000.0, 0, false, "kg"),
-                new Unit("lb", "pounds", 453.59237, 0, false, "lb", "lbs"),
+                new Unit("lb", "pounds", GramsPerLb, 0, false, "lb", "lbs"),
                 new Unit("oz", "ounces", 28.349523125, 0, false, "oz"),
             }),
             new("length", "Length / distance", new[]

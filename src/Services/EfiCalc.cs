@@ -141,8 +141,8 @@ public static partial class EfiCalc
 
         if (pulseWidthMs.HasValue)
         {
-            var dt = deadTimeMs ?? 0;
-            var effective = pulseWidthMs.Value - dt;
+            var deadMs = deadTimeMs ?? 0;
+            var effective = pulseWidthMs.Value - deadMs;
             if (effective < 0)
             {
                 caveats.Add("The pulse width is shorter than the dead time — no fuel is flowing at that point.");
@@ -152,7 +152,7 @@ public static partial class EfiCalc
             // back unchanged. For example, a 5 ms pulse with 1 ms dead time and a multiplier of
             // 0.5 gives 1 + 4 × 0.5 = 3 ms. A pulse shorter than the dead time scales as zero
             // fuel.
-            pwNew = dt + Math.Max(0, effective) * fuelMultiplier;
+            pwNew = deadMs + Math.Max(0, effective) * fuelMultiplier;
 
             if (deadTimeMs.HasValue)
             {
@@ -298,10 +298,10 @@ public static partial class EfiCalc
         }
 
         var duty = maxDutyPct / 100.0;
-        var fuelHp = hp * bsfc;
+        var fuelLbHr = hp * bsfc;
         // For example, 400 hp × 0.5 = 200 lb/hr of fuel; spread over 8 injectors at 80% duty that
         // is 31.25 lb/hr each.
-        var lbHrEach = fuelHp / (injectors * duty);
+        var lbHrEach = fuelLbHr / (injectors * duty);
         // At 0.74 g/cc, 31.25 lb/hr is about 31.25 × 453.59237 ÷ 60 ÷ 0.74 ≈ 319 cc/min.
         var ccEach = LbHrToCcMin(lbHrEach, density);
 
@@ -315,7 +315,7 @@ public static partial class EfiCalc
             "BSFC rough guide (lb/hp·hr), N/A → boosted: gasoline 0.45–0.50 → 0.55–0.65, E85 0.58–0.66 → 0.68–0.85, methanol 0.90–1.10 → 1.05–1.40 (manual §19)."
         };
 
-        return new InjectorSizeResult(lbHrEach, ccEach, fuelHp, hpSupported, caveats.ToArray());
+        return new InjectorSizeResult(lbHrEach, ccEach, fuelLbHr, hpSupported, caveats.ToArray());
     }
 
     /// <summary>
@@ -329,17 +329,17 @@ public static partial class EfiCalc
             throw new ArgumentException("HP, BSFC and density must be greater than zero.");
         }
 
-        var fuelHp = hp * bsfc;          // lb/hr
-        var kgHr = fuelHp * 0.45359237;
+        var fuelLbHr = hp * bsfc;        // lb/hr
+        var kgHr = fuelLbHr * Units.KgPerLb;
         var lph = kgHr / density;        // kg/hr ÷ kg/L = L/hr
-        var gph = lph / 3.785411784;
+        var gph = lph / Units.LitersPerUsGal;
 
         // A negative margin is treated as none, so the margin columns are never below the bare
         // demand.
         var m = 1 + Math.Max(0, marginPct) / 100.0;
 
         return new PumpResult(
-            fuelHp,
+            fuelLbHr,
             kgHr,
             lph,
             gph,
@@ -353,10 +353,10 @@ public static partial class EfiCalc
     }
 
     /// <summary>lb/hr to cc/min at a density in g/cc: lb/hr × 453.59237 g/lb ÷ 60 ÷ density.</summary>
-    public static double LbHrToCcMin(double lbPerHr, double density) => lbPerHr * 453.59237 / 60.0 / density;
+    public static double LbHrToCcMin(double lbPerHr, double density) => lbPerHr * Units.GramsPerLb / 60.0 / density;
 
     /// <summary>cc/min back to lb/hr at a given density.</summary>
-    public static double CcMinToLbHr(double ccPerMin, double density) => ccPerMin * density * 60.0 / 453.59237;
+    public static double CcMinToLbHr(double ccPerMin, double density) => ccPerMin * density * 60.0 / Units.GramsPerLb;
 
     /// <summary>
     /// Switch the fuel behind a fuel map at the same lambda: fuel mass per unit of air scales with
@@ -429,7 +429,7 @@ public static partial class EfiCalc
         // Swept volume per second × VE.
         var airM3PerS = displacementL / 1000 * rpm / 60 / (twoStroke ? 1 : 2) * vePct / 100;
         var airGPerS = airM3PerS * densityKgM3 * 1000;
-        var airLbPerMin = airGPerS * 60 / 453.59237;
+        var airLbPerMin = airGPerS * 60 / Units.GramsPerLb;
         var cfmAtIntake = airM3PerS * 2118.88; // m³/s → ft³/min
 
         var fuelLbPerHr = airLbPerMin * 60 / afr;
@@ -454,7 +454,7 @@ public static partial class EfiCalc
     /// Barometric pressure (kPa, absolute) for the given altitude (m above sea level),
     /// using the ISA barometric formula P = 101.325·(1 − 2.25577e-5·H)^5.25588.
     /// </summary>
-    public static double BaroAtAltitudeKpa(double altitudeM) => 101.325 * Math.Pow(1 - 2.25577e-5 * altitudeM, 5.25588);
+    public static double BaroAtAltitudeKpa(double altitudeM) => UnitConversion.StandardBaroKPa * Math.Pow(1 - 2.25577e-5 * altitudeM, 5.25588);
 
     /// <summary>
     /// Boost as absolute and gauge pressure plus the pressure ratio:
@@ -693,7 +693,7 @@ public static partial class EfiCalc
     }
 
     /// <summary>Pressure altitude in metres from station pressure (ISA).</summary>
-    public static double PressureAltitudeM(double baroKpa) => (1 - Math.Pow(baroKpa / 101.325, 0.1902630958088845)) / 2.25577e-05;
+    public static double PressureAltitudeM(double baroKpa) => (1 - Math.Pow(baroKpa / UnitConversion.StandardBaroKPa, 0.1902630958088845)) / 2.25577e-05;
 
     /// <summary>
     /// IAT comp table: the air-density fuel correction at each temperature against the reference,
@@ -911,7 +911,7 @@ public static partial class EfiCalc
         var ignitionTotal = coilAvg * coils;
 
         // Injectors
-        double injFrac = 0, injAvg = 0;
+        double dutyPct = 0, injAvg = 0;
         // With no injectors the injector fields stay 0 and no injection period is computed.
         if (s.Injectors > 0)
         {
@@ -928,10 +928,10 @@ public static partial class EfiCalc
             else { pw = 0; }
 
             // Clamped so a pulse longer than the injection period counts as 100% duty and a
-            // negative one as 0. This keeps injFrac within 0–100.
+            // negative one as 0. This keeps dutyPct within 0–100.
             pw = Math.Clamp(pw, 0, msPerInjection); // 100% duty cap
 
-            injFrac = pw / msPerInjection * 100.0;
+            dutyPct = pw / msPerInjection * 100.0;
 
             if (s.InjOhms is { } ohms && ohms > 0)
             {
@@ -949,6 +949,6 @@ public static partial class EfiCalc
         }
 
         var total = ignitionTotal + injAvg * s.Injectors + fan + s.OtherAmps;
-        return new ElectricalRow(rpm, msPerCoilFiring, dwellFraction * 100, coilAvg, ignitionTotal, injFrac, injAvg, injAvg * s.Injectors, fan, s.OtherAmps, total, total * v, overlap);
+        return new ElectricalRow(rpm, msPerCoilFiring, dwellFraction * 100, coilAvg, ignitionTotal, dutyPct, injAvg, injAvg * s.Injectors, fan, s.OtherAmps, total, total * v, overlap);
     }
 }

@@ -152,7 +152,7 @@ public sealed class PreparedLogCache
                 var parsed = UnitConversion.ParseHeader(headers[i]);
                 // Only the name part of a header such as "Time (ms)" is compared, so a units
                 // suffix does not hide the time column.
-                if (string.Equals(ChannelKey.Normalize(parsed.Item1), "time", StringComparison.OrdinalIgnoreCase))
+                if (string.Equals(ChannelKey.Normalize(parsed.Name), "time", StringComparison.OrdinalIgnoreCase))
                 {
                     timeKey = normalizedHeaders[i];
                     break;

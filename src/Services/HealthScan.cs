@@ -251,7 +251,7 @@ public static class HealthScan
     // (unitOf gives that unit for a signal, or null/empty when unknown).
     public static List<HealthRuleDefinition> StandardRules(Func<string, string> unitOf)
     {
-        string L(double v, string unit, string signal)
+        string InLoggedUnit(double v, string unit, string signal)
         {
             // When the unit is unknown or cannot be converted, the threshold stays in the standard
             // unit it was written in.
@@ -264,10 +264,10 @@ public static class HealthScan
             // the formula text.
             return Math.Round(v, mag >= 100 ? 0 : mag >= 10 ? 1 : 2).ToString(CultureInfo.InvariantCulture);
         }
-        string Lam(double v) => L(v, "λ", "LAMBDA");
-        string Fuel(double psi) => L(psi, "psi (gauge)", "FUEL_PRESS");
-        string Oil(double psi) => L(psi, "psi (gauge)", "OIL_PRESS");
-        string Volts(double v) => L(v, "V", "VBATT");
+        string Lam(double v) => InLoggedUnit(v, "λ", "LAMBDA");
+        string Fuel(double psi) => InLoggedUnit(psi, "psi (gauge)", "FUEL_PRESS");
+        string Oil(double psi) => InLoggedUnit(psi, "psi (gauge)", "OIL_PRESS");
+        string Volts(double v) => InLoggedUnit(v, "V", "VBATT");
         string cruise = "[TPS] > 5 && [TPS] < 40 && [RPM] > 1200";
         // This excludes the sensor-dropout readings that the out-of-range rule reports, so they do
         // not also count as lean.
@@ -291,7 +291,7 @@ public static class HealthScan
                     Measure = "[LAMBDA]", WorstIs = HealthWorst.Max,
                     Advice = "Lean at part throttle causes surging, hesitation and hot running. Check for an intake or exhaust leak ahead of the sensor, then add fuel in those cells. Raise the limit if you cruise lean on purpose." },
             new() { Name = "Rich at cruise", Category = "Fueling", Severity = HealthSeverity.Warning,
-                    Condition = $"[LAMBDA] < {Lam(0.88)} && {cruise} && [ECT] > {L(160, "F", "ECT")}", MinDurationMs = 1000,
+                    Condition = $"[LAMBDA] < {Lam(0.88)} && {cruise} && [ECT] > {InLoggedUnit(160, "F", "ECT")}", MinDurationMs = 1000,
                     Measure = "[LAMBDA]", WorstIs = HealthWorst.Min,
                     Advice = "Rich at part throttle on a warm engine wastes fuel, fouls plugs and dilutes the oil. Take fuel out in those cells; check for high fuel pressure or a leaking injector." },
             new() { Name = "Wideband out of range / dropout", Category = "Fueling", Severity = HealthSeverity.Info,
@@ -315,11 +315,11 @@ public static class HealthScan
                     Measure = "[KNOCK_RETARD]", WorstIs = HealthWorst.Max,
                     Advice = "The ECU pulled timing for knock. Check where on the map it happens (timeline cursor and Map View trail), then fuel, octane and intake temperature, and rule out mechanical noise." },
             new() { Name = "Coolant too hot", Category = "Engine", Severity = HealthSeverity.Warning,
-                    Condition = "[ECT] > " + L(230, "F", "ECT"), MinDurationMs = 2000,
+                    Condition = "[ECT] > " + InLoggedUnit(230, "F", "ECT"), MinDurationMs = 2000,
                     Measure = "[ECT]", WorstIs = HealthWorst.Max,
                     Advice = "Hot engines knock sooner. Check the cooling system, and the timing and fuel corrections the ECU makes for temperature." },
             new() { Name = "EGT too high", Category = "Engine", Severity = HealthSeverity.Critical,
-                    Condition = "[EGT] > " + L(1650, "F", "EGT"), MinDurationMs = 500,
+                    Condition = "[EGT] > " + InLoggedUnit(1650, "F", "EGT"), MinDurationMs = 500,
                     Measure = "[EGT]", WorstIs = HealthWorst.Max,
                     Advice = "High exhaust temperature usually means lean or late timing. Check lambda and timing at the same moment." },
             new() { Name = "Oil pressure low under load", Category = "Engine", Severity = HealthSeverity.Critical,

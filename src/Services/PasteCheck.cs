@@ -98,9 +98,9 @@ namespace FuelMapTuner.Services
                                                    .Select(r => table[r, 0]).ToArray();
             // No blank corner needed when the dimensions say so outright: one more row and one
             // more column than the grid, in either orientation.
-            bool labelsAlongTopOnly = tr == rows + 1 && tc == cols + 1 || tr == cols + 1 && tc == rows + 1;
+            bool sizeFitsBothLabelStrips = tr == rows + 1 && tc == cols + 1 || tr == cols + 1 && tc == rows + 1;
             // Both labelled strips must run in one direction before they are stripped.
-            if ((labelled || labelsAlongTopOnly)
+            if ((labelled || sizeFitsBothLabelStrips)
                 && tr >= 3 && tc >= 3
                 && Direction(labelledColLabels) != 0 && Direction(labelledRowLabels) != 0)
             {
@@ -110,17 +110,17 @@ namespace FuelMapTuner.Services
             }
             else
             {
-                var firstCols = Enumerable.Range(0, tc).Select(c => table[0, c]).ToArray(); // the top row
-                var firstRows = Enumerable.Range(0, tr).Select(r => table[r, 0]).ToArray(); // the left column
+                var topRow = Enumerable.Range(0, tc).Select(c => table[0, c]).ToArray(); // the top row
+                var leftColumn = Enumerable.Range(0, tr).Select(r => table[r, 0]).ToArray(); // the left column
                 if (tr >= 3)
                 {
                     // A single strip along the top is accepted only if the shape leaves exactly
                     // the grid's cells (either way round) and the strip equals the matching axis
                     // in either direction.
-                    if (tr == rows + 1 && tc == cols && Matches(firstCols, xAsc)
-                     || tr == cols + 1 && tc == rows && Matches(firstCols, yAsc))
+                    if (tr == rows + 1 && tc == cols && Matches(topRow, xAsc)
+                     || tr == cols + 1 && tc == rows && Matches(topRow, yAsc))
                     {
-                        colLabels = firstCols;
+                        colLabels = topRow;
                         values = Sub(table, 1, 0);
                     }
                 }
@@ -128,10 +128,10 @@ namespace FuelMapTuner.Services
                 // found.
                 if (colLabels == null && tc >= 3)
                 {
-                    if (tc == cols + 1 && tr == rows && Matches(firstRows, yAsc)
-                     || tc == rows + 1 && tr == cols && Matches(firstRows, xAsc))
+                    if (tc == cols + 1 && tr == rows && Matches(leftColumn, yAsc)
+                     || tc == rows + 1 && tr == cols && Matches(leftColumn, xAsc))
                     {
-                        rowLabels = firstRows;
+                        rowLabels = leftColumn;
                         values = Sub(table, 0, 1);
                     }
                 }

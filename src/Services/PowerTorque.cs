@@ -99,7 +99,7 @@ public static class PowerTorque
         bool logTarget = s.UseLogTarget && rows.Any(r => r.LambdaTarget is > 0.5);
 
         var sampled = new List<(double rpm, double hp, double torque, double dutyPct, double? dutySec, double? lambda)>();
-        int skippedPart = 0, skippedRpm = 0, skippedNoFlow = 0, didx = 0;
+        int skippedPart = 0, skippedRpm = 0, skippedNoFlow = 0, refIdx = 0;
         double maxDuty = 0, psiSum = 0, saeSum = 0, baroSum = 0, iatSum = 0;
         int nSae = 0;
 
@@ -123,13 +123,13 @@ public static class PowerTorque
             if (s.RpmRisingOnly)
             {
                 // A pull, not a blip: compare with the row about 0.2 s back and ask whether RPM climbs by at least 100 rpm per second.
-                while (r.Time < rows[didx].Time) didx = i;          // a log that runs backwards
-                while (didx + 1 < i && r.Time - rows[didx + 1].Time >= 0.2) didx++;
-                double dt = r.Time - rows[didx].Time;
+                while (r.Time < rows[refIdx].Time) refIdx = i;          // a log that runs backwards
+                while (refIdx + 1 < i && r.Time - rows[refIdx + 1].Time >= 0.2) refIdx++;
+                double dt = r.Time - rows[refIdx].Time;
                 // The reference must be a distinct earlier row, between 0.1 and 2 s back. Example:
                 // a 600 rpm rise over 0.25 s is 2400 rpm/s and passes; a 20 rpm rise over 0.25 s
                 // is 80 rpm/s and is skipped.
-                if (didx >= i || dt < 0.1 || dt > 2 || (r.Rpm - rows[didx].Rpm) / dt < 100) { skippedRpm++; continue; }
+                if (refIdx >= i || dt < 0.1 || dt > 2 || (r.Rpm - rows[refIdx].Rpm) / dt < 100) { skippedRpm++; continue; }
             }
 
             var duty1 = Duty(r.PriPwMs, r.PriDutyPct, usePriDuty, s.PrimaryDeadTimeMs, r.Rpm);
@@ -149,7 +149,7 @@ public static class PowerTorque
                 {
                     // A missing or implausible logged baro falls back to one standard atmosphere,
                     // not the entered baro.
-                    double baroKpa = r.BaroKpa is { } bp && bp >= 50 ? bp : 101.325; // no logged baro: standard atmosphere
+                    double baroKpa = r.BaroKpa is { } bp && bp >= 50 ? bp : UnitConversion.StandardBaroKPa; // no logged baro: standard atmosphere
                     // Boost in kPa is converted to psi (6.894757 kPa per psi) and subtracted.
                     // Example: 200 kPa MAP at 100 kPa baro takes about 14.5 psi off the gauge
                     // reading. A vacuum MAP adds pressure back.
@@ -219,11 +219,11 @@ public static class PowerTorque
 
         var peakHp = bins.MaxBy(b => b.Hp)!; var peakTq = bins.MaxBy(b => b.TorqueLbft)!;
         var psiAvg = psiSum / sampled.Count;
-        double rail = Math.Sqrt(psiAvg / s.RatedPressurePsi);
+        double flowScale = Math.Sqrt(psiAvg / s.RatedPressurePsi);
         // Notes a mismatch when the average pressure differs from the rating by more than 25 %;
         // the per-row flow was already scaled by each row's own pressure.
         if (Math.Abs(psiAvg - s.RatedPressurePsi) / s.RatedPressurePsi > 0.25)
-            notes.Add($"Fuel pressure averages {psiAvg:0.#} psi against the {s.RatedPressurePsi:0.#} psi the injectors are rated at, so their flow is scaled by {rail:0.00}. Check both numbers.");
+            notes.Add($"Fuel pressure averages {psiAvg:0.#} psi against the {s.RatedPressurePsi:0.#} psi the injectors are rated at, so their flow is scaled by {flowScale:0.00}. Check both numbers.");
         if (maxDuty >= 0.9)
             notes.Add($"The injectors reached {maxDuty * 100:0}% duty. Near 100% they can't flow more, so the estimate reads low where they're maxed out.");
         if (!usePriDuty && s.PrimaryDeadTimeMs <= 0)
@@ -257,8 +257,8 @@ public static class PowerTorque
         sb.AppendLine(title);
         if (r.Error != null) { sb.AppendLine(r.Error); return sb.ToString(); }
         var (pUnit, tUnit) = Units(s);
-        sb.AppendLine($"Peak power  {P(r.PeakHp, s):0.0} {pUnit} at {r.PeakHpRpm:0} rpm");
-        sb.AppendLine($"Peak torque {T(r.PeakTq, s):0.0} {tUnit} at {r.PeakTqRpm:0} rpm");
+        sb.AppendLine($"Peak power  {ToDisplayPower(r.PeakHp, s):0.0} {pUnit} at {r.PeakHpRpm:0} rpm");
+        sb.AppendLine($"Peak torque {ToDisplayTorque(r.PeakTq, s):0.0} {tUnit} at {r.PeakTqRpm:0} rpm");
         sb.AppendLine($"{r.RowsUsed:N0} of {r.RowsTotal:N0} rows used; BSFC {s.Bsfc:0.###}; {EfiCalc.FindFuel(s.Fuel).Name}");
         sb.AppendLine(r.SaeText.Length > 0 ? r.SaeText : "Not weather corrected (as measured)");
         sb.AppendLine($"Fuel pressure {r.PressurePsi:0.#} psi across the injectors ({(r.PressureFromLog ? "from the log" : "entered")}), flow rated at {s.RatedPressurePsi:0.#} psi");
@@ -268,11 +268,11 @@ public static class PowerTorque
         // Table rows use the invariant culture so the decimal point stays a dot whatever the
         // machine's locale.
         foreach (var b in r.Bins)
-            sb.AppendLine(string.Create(CultureInfo.InvariantCulture, $"{b.Rpm,7:0} {P(b.Hp, s),8:0.0} {T(b.TorqueLbft, s),8:0.0} {b.PriDutyPct,7:0.0} {(b.Lambda is { } l ? l.ToString("0.000", CultureInfo.InvariantCulture) : "-"),6} {b.N,6}"));
+            sb.AppendLine(string.Create(CultureInfo.InvariantCulture, $"{b.Rpm,7:0} {ToDisplayPower(b.Hp, s),8:0.0} {ToDisplayTorque(b.TorqueLbft, s),8:0.0} {b.PriDutyPct,7:0.0} {(b.Lambda is { } l ? l.ToString("0.000", CultureInfo.InvariantCulture) : "-"),6} {b.N,6}"));
         return sb.ToString();
     }
 
     public static (string Power, string Torque) Units(PowerTorqueSettings s) => s.Metric ? ("kW", "N·m") : ("hp", "lb-ft");
-    public static double P(double hp, PowerTorqueSettings s) => s.Metric ? hp * HpToKw : hp;
-    public static double T(double lbft, PowerTorqueSettings s) => s.Metric ? lbft * LbftToNm : lbft;
+    public static double ToDisplayPower(double hp, PowerTorqueSettings s) => s.Metric ? hp * HpToKw : hp;
+    public static double ToDisplayTorque(double lbft, PowerTorqueSettings s) => s.Metric ? lbft * LbftToNm : lbft;
 }

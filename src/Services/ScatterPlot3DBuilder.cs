@@ -54,9 +54,9 @@ public static class ScatterPlot3DBuilder
                 continue;
             }
 
-            if (!TryGetT(row, xKey, xs, xo, out double x) ||
-                !TryGetT(row, yKey, ys, yo, out double y) ||
-                !TryGetT(row, zKey, zs, zo, out double z))
+            if (!TryGetScaled(row, xKey, xs, xo, out double x) ||
+                !TryGetScaled(row, yKey, ys, yo, out double y) ||
+                !TryGetScaled(row, zKey, zs, zo, out double z))
             {
                 continue;
             }
@@ -140,9 +140,9 @@ public static class ScatterPlot3DBuilder
             Dictionary<string, double?> row = log.Rows[sourceIndex];
             // These reads can't fail, because every included row passed the same checks in the
             // first pass.
-            TryGetT(row, xKey, xs, xo, out double x);
-            TryGetT(row, yKey, ys, yo, out double y);
-            TryGetT(row, zKey, zs, zo, out double z);
+            TryGetScaled(row, xKey, xs, xo, out double x);
+            TryGetScaled(row, yKey, ys, yo, out double y);
+            TryGetScaled(row, zKey, zs, zo, out double z);
 
             // Only matters with a manual range, since an auto range spans every included value.
             if (x < xRange.Min || x > xRange.Max || y < yRange.Min || y > yRange.Max || z < zRange.Min || z > zRange.Max)
@@ -220,7 +220,7 @@ public static class ScatterPlot3DBuilder
         return row.TryGetValue(key, out double? candidate) && candidate is { } resolved && double.IsFinite(resolved) && (value = resolved) == resolved;
     }
 
-    private static bool TryGetT(Dictionary<string, double?> row, string key, double scale, double offset, out double value)
+    private static bool TryGetScaled(Dictionary<string, double?> row, string key, double scale, double offset, out double value)
     {
         if (!TryGet(row, key, out value))
         {

@@ -155,12 +155,12 @@ public static class ScatterPlotRenderer
                 continue;
             }
 
-            if (TryGetT(row, xKey, xs, xo, out double x) && TryGetT(row, yKey, ys, yo, out double y))
+            if (TryGetScaled(row, xKey, xs, xo, out double x) && TryGetScaled(row, yKey, ys, yo, out double y))
             {
                 double z = 0;
                 // With a Z channel, rows without a finite Z are left out. Without one, z stays 0
                 // and isn't ranged.
-                if (!hasZ || TryGetT(row, zKey, zs, zo, out z))
+                if (!hasZ || TryGetScaled(row, zKey, zs, zo, out z))
                 {
                     included.Add(i);
                     if (x < xMin) { xMin = x; }
@@ -198,8 +198,8 @@ public static class ScatterPlotRenderer
         foreach (int i in included)
         {
             Dictionary<string, double?> row = log.Rows[i];
-            TryGetT(row, xKey, xs, xo, out double x);
-            TryGetT(row, yKey, ys, yo, out double y);
+            TryGetScaled(row, xKey, xs, xo, out double x);
+            TryGetScaled(row, yKey, ys, yo, out double y);
             if (x < xRange.Min || x > xRange.Max || y < yRange.Min || y > yRange.Max)
             {
                 continue;
@@ -218,7 +218,7 @@ public static class ScatterPlotRenderer
             int color = SolidPoint;
             if (hasZ)
             {
-                TryGetT(row, zKey, zs, zo, out double z);
+                TryGetScaled(row, zKey, zs, zo, out double z);
                 color = ToPixel(z, zRange);
             }
 
@@ -316,7 +316,7 @@ public static class ScatterPlotRenderer
         return row.TryGetValue(key, out double? candidate) && candidate is { } resolved && double.IsFinite(resolved) && (value = resolved) == resolved;
     }
 
-    private static bool TryGetT(Dictionary<string, double?> row, string key, double scale, double offset, out double value)
+    private static bool TryGetScaled(Dictionary<string, double?> row, string key, double scale, double offset, out double value)
     {
         if (!TryGet(row, key, out value))
         {
@@ -375,10 +375,10 @@ public static class ScatterPlotRenderer
         PreparedLog log,
         string xKey,
         string yKey,
-        double xTScale,
-        double xTOffset,
-        double yTScale,
-        double yTOffset,
+        double xScale,
+        double xOffset,
+        double yScale,
+        double yOffset,
         AxisRange xRange,
         AxisRange yRange,
         int radius)
@@ -391,8 +391,8 @@ public static class ScatterPlotRenderer
         foreach (int i in included)
         {
             Dictionary<string, double?> row = log.Rows[i];
-            TryGetT(row, xKey, xTScale, xTOffset, out double x);
-            TryGetT(row, yKey, yTScale, yTOffset, out double y);
+            TryGetScaled(row, xKey, xScale, xOffset, out double x);
+            TryGetScaled(row, yKey, yScale, yOffset, out double y);
             if (x < xRange.Min || x > xRange.Max || y < yRange.Min || y > yRange.Max)
             {
                 continue;

@@ -6,7 +6,7 @@ using FuelMapTuner.Models.Workspace;
 namespace FuelMapTuner.Services;
 
 /// <summary>
-/// T.15 — §2.2.4's machine-local user signal registry: the built-in list
+/// The machine-local user signal registry: the built-in list
 /// plus anything the tuner added (<c>signals.xml</c>), with
 /// <c>signals.xml.bak</c> one save back. Best-effort I/O,
 /// write-file-then-copy-to-bak-then-move, and an unreadable file is
@@ -114,7 +114,7 @@ public static class SignalLibrary
             }
             catch (Exception ex)
             {
-                // §1.9: never out-of-the-box broken — keep the unreadable
+                // Never out-of-the-box broken — keep the unreadable
                 // file (a tuner's edits), start from defaults, say so.
                 var backup = Path.Combine(Path.GetDirectoryName(path)!,
                     $"signals.unreadable-{DateTime.Now:yyyyMMdd-HHmmss}.xml");
@@ -235,7 +235,7 @@ public static class SignalLibrary
             // Writing to .tmp first means a failed serialise leaves the live file untouched.
             using (var fs = File.Create(tmp))
                 new XmlSerializer(typeof(SignalLibraryFile)).Serialize(fs, file);
-            // One save back (§6 decision): the previous registry.
+            // One save back: the previous registry.
             if (File.Exists(path))
                 File.Copy(path, path + ".bak", overwrite: true);
             // If the move fails after the copy, .bak and the live file hold the same content.
@@ -251,8 +251,8 @@ public static class SignalLibrary
     /// <summary>
     /// Replace an existing entry with the same id, else add. The entry
     /// is stored as a bare root definition (<c>Instance</c> forced 0,
-    /// <c>BaseId</c> cleared; FTT-TUNE-001 §19.4): a resolved instance
-    /// from the editor must not silently flatten in the library (T.7).
+    /// <c>BaseId</c> cleared): a resolved instance
+    /// from the editor must not silently flatten in the library.
     /// </summary>
     public static void AddOrReplace(SignalDefinition signal)
     {
@@ -284,7 +284,7 @@ public static class SignalLibrary
 
     /// <summary>
     /// "That column IS that signal": learn the spelling under the exact
-    /// signal INSTANCE, into that instance's row (FTT-TUNE-001 §19.5) —
+    /// signal INSTANCE, into that instance's row —
     /// a numbered column bound to Base_5 must not leak the bare
     /// normalised spelling onto Base_2. Exact-instance entries
     /// (<c>spec@N</c>) beat bare spellings, so Base_2's own column is

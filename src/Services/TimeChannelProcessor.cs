@@ -60,7 +60,7 @@ public static class TimeChannelProcessor
         foreach (var ch in channels)
         {
             for (int i = 0; i < n; i++)
-                src[i] = rows[i].TryGetValue(ch.SourceKey, out var v) ? v : (double?)null;
+                src[i] = rows[i].TryGetValue(ch.SourceKey, out var v) ? v : null;
             double[] computed = ch.Kind switch
             {
                 TimeChannelKind.TimeDelay    => ComputeTimeDelay(rows, times, src, ch),
@@ -155,7 +155,7 @@ public static class TimeChannelProcessor
         int n = src.Length;
         var output = new double[n];
         double windowSeconds = windowMs / 1000.0;
-        int recent = 0; // oldest row still inside the window
+        int windowStart = 0; // oldest row still inside the window
         double sum = 0;
         int count = 0;
         for (int i = 0; i < n; i++)
@@ -164,14 +164,14 @@ public static class TimeChannelProcessor
             // still averages at least the row itself when it is finite.
             if (src[i] is { } add && double.IsFinite(add)) { sum += add; count++; }
             double threshold = times[i] - windowSeconds;
-            // recent < i keeps row i in the window. A row is dropped only when it is strictly
+            // windowStart < i keeps row i in the window. A row is dropped only when it is strictly
             // older than the threshold, so a row exactly windowMs back stays in.
-            while (recent < i && times[recent] < threshold)
+            while (windowStart < i && times[windowStart] < threshold)
             {
                 // Only finite values were added, so the drop applies the same test to keep sum and
                 // count in step.
-                if (src[recent] is { } drop && double.IsFinite(drop)) { sum -= drop; count--; }
-                recent++;
+                if (src[windowStart] is { } drop && double.IsFinite(drop)) { sum -= drop; count--; }
+                windowStart++;
             }
             output[i] = count > 0 ? sum / count : double.NaN;
         }

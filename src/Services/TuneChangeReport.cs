@@ -232,19 +232,19 @@ public static class TuneChangeReport
         r.PearsonR = Pearson(pApplied, pAsked);
 
         // ---------- Per-load-row profile ----------
-        int rpmCount = rpmIsX ? rows : cols;
-        int loadCount = rpmIsX ? cols : rows;
+        int loadRowCount = rpmIsX ? rows : cols;
+        int rpmCount = rpmIsX ? cols : rows;
         // Each outer index yields at most one LoadRow. Its load value and RPM range come from the
         // axis breakpoints, or from the index itself when the axis has fewer breakpoints.
-        for (int ri2 = 0; ri2 < rpmCount; ri2++)
+        for (int loadIdx = 0; loadIdx < loadRowCount; loadIdx++)
         {
             double bs = 0, es = 0, ps = 0;
             int nn = 0;
             double rpmLo = double.NaN, rpmHi = double.NaN;
-            for (int ci2 = 0; ci2 < loadCount; ci2++)
+            for (int rpmIdx = 0; rpmIdx < rpmCount; rpmIdx++)
             {
-                int row = rpmIsX ? ri2 : ci2;
-                int col = rpmIsX ? ci2 : ri2;
+                int row = rpmIsX ? loadIdx : rpmIdx;
+                int col = rpmIsX ? rpmIdx : loadIdx;
                 if (baseGrid[row, col] is not double b || b == 0) continue;
                 if (dataGrid[row, col] is not double d) continue;
                 // Same gates as the band frame, so the rows add up to the band's cells.
@@ -252,13 +252,13 @@ public static class TuneChangeReport
                 if (editedGrid[row, col] is not double e) continue;
                 nn++;
                 bs += b; es += e; ps += b * d;
-                double rpmVal = ci2 < rpmAxis.Breakpoints.Length ? rpmAxis.Breakpoints[ci2] : ci2;
+                double rpmVal = rpmIdx < rpmAxis.Breakpoints.Length ? rpmAxis.Breakpoints[rpmIdx] : rpmIdx;
                 if (double.IsNaN(rpmLo) || rpmVal < rpmLo) rpmLo = rpmVal;
                 if (double.IsNaN(rpmHi) || rpmVal > rpmHi) rpmHi = rpmVal;
             }
             // Rows with no usable cells are left out of PerLoad entirely, not listed as zero.
             if (nn == 0 || bs <= 0) continue;
-            double loadVal = ri2 < loadAxis.Breakpoints.Length ? loadAxis.Breakpoints[ri2] : ri2;
+            double loadVal = loadIdx < loadAxis.Breakpoints.Length ? loadAxis.Breakpoints[loadIdx] : loadIdx;
             double appl = (es - bs) / bs * 100.0;
             double asked = ps / bs;
             double gap = appl - asked;
@@ -307,7 +307,7 @@ public static class TuneChangeReport
         return num / Math.Sqrt(va * vb);
     }
 
-    static string P2(double? v) => v is null ? "n/a" : Signed(v.Value);
+    static string SignedOrNa(double? v) => v is null ? "n/a" : Signed(v.Value);
 
     public static string Signed(double v)
     {
@@ -317,8 +317,8 @@ public static class TuneChangeReport
         return (r >= 0 ? "+" : "") + r.ToString("0.00", CultureInfo.InvariantCulture);
     }
 
-    static string P3(double? v) => v is null ? "n/a" : v.Value.ToString("0.000", CultureInfo.InvariantCulture);
-    static string AxV(double v) => v.ToString("0.###", CultureInfo.InvariantCulture);
+    static string ThreeDecimalsOrNa(double? v) => v is null ? "n/a" : v.Value.ToString("0.000", CultureInfo.InvariantCulture);
+    static string UpToThreeDecimals(double v) => v.ToString("0.###", CultureInfo.InvariantCulture);
 
     /// <summary>Weighted summary across every grid — all cells in all grids' operating bands,
     /// fuel-weighted together by each grid's own base values.
@@ -358,9 +358,9 @@ public static class TuneChangeReport
         {
             sb.AppendLine($"ALL GRIDS TOGETHER  (fuel-weighted over every grid's in-band cells)");
             sb.AppendLine($"  In-band cells: {cb.bandCells}");
-            sb.AppendLine($"  Fuel actually added (net):  {P2(cb.netAppliedPct)}%");
-            sb.AppendLine($"  Data asked for:             {P2(cb.askedFwPct)}%");
-            sb.AppendLine($"  Tracking bias (added - asked): {P2(cb.biasPts)} pts");
+            sb.AppendLine($"  Fuel actually added (net):  {SignedOrNa(cb.netAppliedPct)}%");
+            sb.AppendLine($"  Data asked for:             {SignedOrNa(cb.askedFwPct)}%");
+            sb.AppendLine($"  Tracking bias (added - asked): {SignedOrNa(cb.biasPts)} pts");
             sb.AppendLine();
         }
 
@@ -379,7 +379,7 @@ public static class TuneChangeReport
         // Grid is empty when a single grid is reported, so no separator is added.
         sb.AppendLine("FUEL TUNE CHANGE REPORT — " + r.Workspace + (r.Grid.Length > 0 ? " — " + r.Grid : ""));
         sb.AppendLine($"Base:  {r.BaseMap}      Edited: {r.EditedMap}");
-        sb.AppendLine($"Data:  {r.DataMap}     min_samples={AxV(r.MinSamples)}");
+        sb.AppendLine($"Data:  {r.DataMap}     min_samples={UpToThreeDecimals(r.MinSamples)}");
         sb.AppendLine($"Axes:  {r.Orientation}");
         sb.AppendLine();
 
@@ -393,18 +393,18 @@ public static class TuneChangeReport
 
         sb.AppendLine("OPERATING BAND  (cells with usable lambda data)");
         sb.AppendLine($"  In-band cells: {r.BandCells}   (of {r.SampledCells} sampled, {r.TotalCells} total)");
-        sb.AppendLine($"  Fuel actually added (net, fuel-weighted):  {P2(r.NetAppliedPct)}%");
-        sb.AppendLine($"  Data asked for      (fuel-weighted):       {P2(r.AskedFwPct)}%");
-        sb.AppendLine($"  Data asked for      (simple average):      {P2(r.AskedSimplePct)}%");
-        sb.AppendLine($"  Tracking bias (added - asked):             {P2(r.BiasPts)} pts");
-        sb.AppendLine($"  Per-cell scatter (fuel-wtd RMS):           {P2(r.ScatterPts)} pts");
-        sb.AppendLine($"  Cell-level tracking (Pearson r):           {P3(r.PearsonR)}");
+        sb.AppendLine($"  Fuel actually added (net, fuel-weighted):  {SignedOrNa(r.NetAppliedPct)}%");
+        sb.AppendLine($"  Data asked for      (fuel-weighted):       {SignedOrNa(r.AskedFwPct)}%");
+        sb.AppendLine($"  Data asked for      (simple average):      {SignedOrNa(r.AskedSimplePct)}%");
+        sb.AppendLine($"  Tracking bias (added - asked):             {SignedOrNa(r.BiasPts)} pts");
+        sb.AppendLine($"  Per-cell scatter (fuel-wtd RMS):           {SignedOrNa(r.ScatterPts)} pts");
+        sb.AppendLine($"  Cell-level tracking (Pearson r):           {ThreeDecimalsOrNa(r.PearsonR)}");
         sb.AppendLine();
 
         if (r.HasCoverage)
         {
             sb.AppendLine("COVERAGE");
-            sb.AppendLine($"  well-sampled(>= {AxV(r.MinSamples)}): {r.WellSampled}    sparse: {r.Sparse}    empty: {r.Empty}    ({r.PctSolid}% solid)");
+            sb.AppendLine($"  well-sampled(>= {UpToThreeDecimals(r.MinSamples)}): {r.WellSampled}    sparse: {r.Sparse}    empty: {r.Empty}    ({r.PctSolid}% solid)");
             sb.AppendLine();
         }
 
@@ -412,16 +412,16 @@ public static class TuneChangeReport
         sb.AppendLine($"  {"load",-6} {"n",3}   {"rpm band",-14} {"added%",8} {"asked%",8} {"gap",8}");
         foreach (var p in r.PerLoad)
         {
-            sb.AppendLine($"  {AxV(p.Load),-6} {p.N,3}   {AxV(p.RpmLo) + "-" + AxV(p.RpmHi),-14} {P2(p.AppliedPct),8} {P2(p.AskedFwPct),8} {P2(p.GapPts),8}"
+            sb.AppendLine($"  {UpToThreeDecimals(p.Load),-6} {p.N,3}   {UpToThreeDecimals(p.RpmLo) + "-" + UpToThreeDecimals(p.RpmHi),-14} {SignedOrNa(p.AppliedPct),8} {SignedOrNa(p.AskedFwPct),8} {SignedOrNa(p.GapPts),8}"
                           + (p.Flagged ? "  <FLAG" : ""));
         }
         sb.AppendLine();
 
         if (r.Flags.Count > 0)
         {
-            sb.AppendLine($"FLAGS  (|gap| > {AxV(r.GapFlagPts)} pts)");
+            sb.AppendLine($"FLAGS  (|gap| > {UpToThreeDecimals(r.GapFlagPts)} pts)");
             foreach (var f in r.Flags)
-                sb.AppendLine($"  {r.LoadAxis.Name} {AxV(f.Load)} : asked {P2(f.Asked)}, applied {P2(f.Applied)} (gap {P2(f.Gap)}) — {f.Note}.");
+                sb.AppendLine($"  {r.LoadAxis.Name} {UpToThreeDecimals(f.Load)} : asked {SignedOrNa(f.Asked)}, applied {SignedOrNa(f.Applied)} (gap {SignedOrNa(f.Gap)}) — {f.Note}.");
             sb.AppendLine();
         }
 
@@ -446,7 +446,7 @@ public static class TuneChangeReport
         // result reads as "about the same".
         string biasWord = Math.Abs(r.BiasPts ?? 0) <= r.GapFlagPts ? "about the same amount of" : "a different amount of";
         lines.Add($"Across the region the engine actually runs, the tune added {biasWord} fuel the data asked for " +
-            $"(net {P2(r.NetAppliedPct)}% added vs {P2(r.AskedFwPct)}% asked — a {P2(r.BiasPts)} pt difference).");
+            $"(net {SignedOrNa(r.NetAppliedPct)}% added vs {SignedOrNa(r.AskedFwPct)}% asked — a {SignedOrNa(r.BiasPts)} pt difference).");
 
         // An asked change under 0.05% in magnitude matches either direction. An applied change of
         // exactly 0 counts as positive.
@@ -463,11 +463,11 @@ public static class TuneChangeReport
         }
         else
         {
-            lines.Add($"{r.Flags.Count} load row(s) differ from the data by more than {AxV(r.GapFlagPts)} points:");
+            lines.Add($"{r.Flags.Count} load row(s) differ from the data by more than {UpToThreeDecimals(r.GapFlagPts)} points:");
             foreach (var f in r.Flags)
-                lines.Add($"  - At {r.LoadAxis.Name} {AxV(f.Load)}: " +
+                lines.Add($"  - At {r.LoadAxis.Name} {UpToThreeDecimals(f.Load)}: " +
                           $"{(f.Gap < 0 ? "less fuel added than asked; the data still wanted more here" : "more fuel added than asked; left richer than the data suggested")}" +
-                          $" (gap {P2(f.Gap)} pts).");
+                          $" (gap {SignedOrNa(f.Gap)} pts).");
         }
 
         lines.Add("These are the numbers — you decide whether the tune is where you want it or needs another look.");

@@ -192,9 +192,9 @@ public static class UnitConversion
             new UnitDef("bar", new[]{"bar","bara","bar(a)"}, 100, 0),
             new UnitDef("inHg", new[]{"inhg","\"hg"}, 3.386389, 0),
             // Gauge variants: same scale as the absolute unit, offset by atmosphere (kPa_abs = kPa_gauge + 101.325).
-            new UnitDef("kPa (gauge)", new[]{"kpa(g)","kpag","kpa gauge"}, 1, 101.325),
-            new UnitDef("psi (gauge)", new[]{"psi(g)","psig","psi gauge"}, 6.894757, 101.325),
-            new UnitDef("bar (gauge)", new[]{"bar(g)","barg","bar gauge"}, 100, 101.325),
+            new UnitDef("kPa (gauge)", new[]{"kpa(g)","kpag","kpa gauge"}, 1, StandardBaroKPa),
+            new UnitDef("psi (gauge)", new[]{"psi(g)","psig","psi gauge"}, 6.894757, StandardBaroKPa),
+            new UnitDef("bar (gauge)", new[]{"bar(g)","barg","bar gauge"}, 100, StandardBaroKPa),
         }),
         ("Time", new[] { new UnitDef("s", new[]{"s","sec","secs","seconds"}, 1, 0),
                          new UnitDef("ms", new[]{"ms","msec","millisec"}, 1e-3, 0),

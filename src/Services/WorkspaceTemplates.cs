@@ -144,27 +144,27 @@ public static class WorkspaceTemplates
         // The load axis is shown with its high end at the top.
         grid.ReverseY = true;
 
-        (MapDefinition? primary, MapDefinition expected, MapDefinition editPercent, MapDefinition? editedFuel) framePair;
+        (MapDefinition? primary, MapDefinition diff, MapDefinition editPercent, MapDefinition? editedFuel) gridMaps;
         switch (c.System)
         {
             case FuelSystem.AlphaN:
                 grid.AxisY = Axis("TPS", "%", 0, true, tpsAxis);
-                framePair = FuelPair("", "");
+                gridMaps = AddGridMaps("", "");
                 break;
             case FuelSystem.SpeedDensity:
                 grid.AxisY = Axis("MAP", "kPa", 0, true, mapAxis);
-                framePair = FuelPair("", "");
+                gridMaps = AddGridMaps("", "");
                 break;
             case FuelSystem.VE:
                 grid.AxisY = Axis("MAP", "kPa", 0, true, mapAxis);
-                framePair = FuelPair("", "");
+                gridMaps = AddGridMaps("", "");
                 break;
             case FuelSystem.MassAir:
                 // Mass air puts airflow across the top and RPM down the side, which replaces the
                 // RPM X axis set above.
                 grid.AxisX = Axis("MAF", "g/s", 0, true, mafAxis);
                 grid.AxisY = Axis("RPM", "rpm", 0, false, rpmAxis);
-                framePair = FuelPair("", "");
+                gridMaps = AddGridMaps("", "");
                 break;
             default:
                 // Motorcycle-ECU style tables (e.g. the FuelTech Alpha-N and Speed Density tables on
@@ -192,7 +192,7 @@ public static class WorkspaceTemplates
                 // density. If the ECU splits another way (e.g. the blend inverted, a 1/0 switch,
                 // or by throttle and RPM), change each grid's RowFilter.
                 grid.RowFilter = "[AN_BLEND] >= 50";
-                framePair = FuelPair("", "Alpha-N");
+                gridMaps = AddGridMaps("", "Alpha-N");
 
                 // Grid1 uses the same RPM breakpoints as Grid0. ReverseX flips its MAP axis.
                 var sd = new FuelMapTuner.Models.Workspace.GridDefinition
@@ -204,16 +204,16 @@ public static class WorkspaceTemplates
                 ws.Grids.Add(sd);
                 // The tuple returned for Grid1 is discarded. The map tool target and the 3D view
                 // ids set below always come from the first grid's maps.
-                FuelPair(sd.Id, "Speed density");
+                AddGridMaps(sd.Id, "Speed density");
                 break;
         }
 
         // The map tool works on the edited table; the 3D view shows it over the raw ECU data.
-        ws.MapToolTargetMapId = (framePair.editedFuel ?? framePair.editPercent).MapId;
+        ws.MapToolTargetMapId = (gridMaps.editedFuel ?? gridMaps.editPercent).MapId;
         // Mass air has no edited table, so the 3D view falls back to the fuel-error map for both
         // top and bottom.
-        ws.Map3DTopMapId = framePair.editedFuel?.MapId ?? framePair.expected.MapId; // finished table
-        ws.Map3DBottomMapId = framePair.primary?.MapId ?? framePair.expected.MapId; // raw ECU data
+        ws.Map3DTopMapId = gridMaps.editedFuel?.MapId ?? gridMaps.diff.MapId; // finished table
+        ws.Map3DBottomMapId = gridMaps.primary?.MapId ?? gridMaps.diff.MapId; // raw ECU data
 
         // λ shifted later by the exhaust path, so the toolkit's alignment can pull it back.
         cfg.TimeChannels.Add(new TimeChannelDefinition
@@ -221,7 +221,7 @@ public static class WorkspaceTemplates
             Enabled = true,
             Kind = TimeChannelKind.TimeDelay, SourceChannelId = "LAMBDA", OutputChannelName = "LAMBDA",
             OutputMatchesSource = true, DelayMode = TimeDelayMode.FixedMilliseconds, FixedDelayMs = 0,
-            ShowAlignmentPanel = true, AlignmentMapId = framePair.primary?.MapId ?? "",
+            ShowAlignmentPanel = true, AlignmentMapId = gridMaps.primary?.MapId ?? "",
             Description = "The wideband reads the exhaust a little after the fuel went in. "
                           + "Set the delay with Delay Alignment.",
         });
@@ -299,15 +299,15 @@ public static class WorkspaceTemplates
         // One grid's maps: starting fuel, actual and target λ, difference, percent change, edited
         // fuel and samples, plus a Copy-diff action. suffix (when set) tags each map's name, so the
         // two grids of the blend template can't collide.
-        (MapDefinition? primary, MapDefinition expected, MapDefinition editPercent, MapDefinition? editedFuel)
-            FuelPair(string grid, string suffix)
+        (MapDefinition? primary, MapDefinition diff, MapDefinition editPercent, MapDefinition? editedFuel)
+            AddGridMaps(string grid, string suffix)
         {
             // Suffix only when set — base names keep their expected names (Total starting fuel…).
             string Name(string n) => suffix.Length > 0 ? $"{n} ({suffix})" : n;
             const MapReportRole @base = MapReportRole.Base;
             MapDefinition? primary;
-            MapDefinition? secondary = null;
-            MapDefinition? editScale = null;
+            MapDefinition? primaryStart = null;
+            MapDefinition? secondaryStart = null;
 
             // Mass air gets no starting map, so primary stays null and the caller must handle
             // that.
@@ -324,17 +324,15 @@ public static class WorkspaceTemplates
             }
             else if (c.SecondaryInjectors)
             {
-                // Note the naming: secondary holds the "Primary starting fuel" map and editScale
-                // holds the "Secondary starting fuel" map. Total starting fuel is their sum, so
-                // both tables must share the grid and units.
-                secondary = Map(Name("Primary starting fuel"), MapSourceKind.UserEntered, fuelDec,
+                // Total starting fuel is their sum, so both tables must share the grid and units.
+                primaryStart = Map(Name("Primary starting fuel"), MapSourceKind.UserEntered, fuelDec,
                     grid: grid, nulls: FormulaNullHandling.TreatAsZero);
-                editScale = Map(Name("Secondary starting fuel"), MapSourceKind.UserEntered, fuelDec,
+                secondaryStart = Map(Name("Secondary starting fuel"), MapSourceKind.UserEntered, fuelDec,
                     grid: grid, nulls: FormulaNullHandling.TreatAsZero);
                 // The base fuel and its edit feed the report, so one edit moves both injectors'
                 // fuel by the same percentage.
                 primary = Map(Name("Total starting fuel"), MapSourceKind.Computed, fuelDec,
-                    grid: grid, formula: $"[{secondary.MapId}] + [{editScale.MapId}]",
+                    grid: grid, formula: $"[{primaryStart.MapId}] + [{secondaryStart.MapId}]",
                     role: @base, nulls: FormulaNullHandling.TreatAsZero);
             }
             else
@@ -383,7 +381,7 @@ public static class WorkspaceTemplates
                 // = 10 %. The starting cell must be non-zero for this to give a number.
                 editedFuel.InverseFormula = $"(([{editedFuel.MapId}] / [{primary.MapId}]) - 1) * 100";
 
-                if (secondary != null && editScale != null)
+                if (primaryStart != null && secondaryStart != null)
                 {
                     var scale = Map(Name("Distribution (% primary)"), MapSourceKind.UserEntered, 1,
                         grid: grid, nulls: FormulaNullHandling.TreatAsZero);

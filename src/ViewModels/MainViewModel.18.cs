@@ -123,7 +123,7 @@ public sealed partial class MainViewModel : NotifyBase
         // is not positive, which keeps the ratio finite.
         if (result.Error is not null || result.PeakHp <= 0 || dynoPeak <= 0)
             return null;
-        double estimatedPeak = PowerTorque.P(result.PeakHp, PowerSettings);
+        double estimatedPeak = PowerTorque.ToDisplayPower(result.PeakHp, PowerSettings);
         // The BSFC is scaled by estimated/dyno. Example: 0.500 with an estimate of 220 against a
         // dyno figure of 200 gives 0.550. The result is rounded to 3 decimals, so repeated
         // calibrations can drift by rounding.
