@@ -38,11 +38,11 @@ namespace FuelMapTuner.ViewModels {
                 axis.Changed += OnChanged;
                 // Marking one axis as load clears the flag on the other, so at most one axis is
                 // load at a time. Clearing the flag does nothing further.
-                axis.LoadChanged += Changed => {
-                    if (!Changed.IsLoad)
+                axis.LoadChanged += changedAxis => {
+                    if (!changedAxis.IsLoad)
                         return;
 
-                    var other = Changed == X ? Y : X;
+                    var other = changedAxis == X ? Y : X;
                     other.IsLoad = false;
                 };
             }
@@ -66,8 +66,8 @@ namespace FuelMapTuner.ViewModels {
         public string MapsOnGrid {
             get {
                 var names = _vm.WorkspaceMaps
-                    .Where(mode => _vm.Workspace.GridOf(mode) == Grid)
-                    .Select(mode => mode.Name)
+                    .Where(map => _vm.Workspace.GridOf(map) == Grid)
+                    .Select(map => map.Name)
                     .ToList();
 
                 return names.Count == 0

@@ -200,8 +200,7 @@ public sealed partial class MainViewModel : NotifyBase
         // axis direction flips.
         if (e.PropertyName == "ReverseYAxis")
         {
-            var breakpointsForAxisEdit = Workspace.AxisY.Breakpoints;
-            RefreshGridDisplay(rebuildRows: true, yBreakpoints: breakpointsForAxisEdit);
+            RefreshGridDisplay(rebuildRows: true, yBreakpoints: Workspace.AxisY.Breakpoints);
             MarkDirty();
         }
         else if (e.PropertyName == "TimelineTailLength")

@@ -289,8 +289,7 @@ namespace FuelMapTuner.ViewModels
 
             // Info findings do not count as problems, so "looks good" can sit alongside info rows.
             // It goes at index 0 so it heads the list.
-            bool anyProblem = findings.Any(f => f.Severity == DiagnosticSeverity.Problem || f.Severity == DiagnosticSeverity.Warning);
-            if (!anyProblem)
+            if (!findings.Any(f => f.Severity == DiagnosticSeverity.Problem || f.Severity == DiagnosticSeverity.Warning))
                 findings.Insert(0, new DiagnosticFinding
                 {
                     Severity = DiagnosticSeverity.Ok,

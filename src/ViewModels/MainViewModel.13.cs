@@ -118,7 +118,7 @@ public sealed partial class MainViewModel : NotifyBase
     public void RefreshGraphChannels()
     {
         var meta = ChannelMeta();
-        var persisted = GraphChannels.ToDictionary(r => r.ChannelKey, r => r, StringComparer.OrdinalIgnoreCase);
+        var existingRows = GraphChannels.ToDictionary(r => r.ChannelKey, r => r, StringComparer.OrdinalIgnoreCase);
         var settings = Workspace.GraphChannels
             .ToDictionary(g => NormalizeKey(g.ChannelId), g => g, StringComparer.OrdinalIgnoreCase);
         var timeKey = TimeChannelKey();
@@ -178,7 +178,7 @@ public sealed partial class MainViewModel : NotifyBase
             .ToList();
 
         // The list is cleared before rebuilding, which is why reused rows come from the snapshot
-        // taken into "persisted" above.
+        // taken into "existingRows" above.
         GraphChannels.Clear();
         foreach (var (field, _, _, category) in eligible)
         {
@@ -192,21 +192,21 @@ public sealed partial class MainViewModel : NotifyBase
             // A row is reused only while its display name is unchanged. If the name changed, the
             // row is rebuilt from the workspace settings, so a renamed channel picks up fresh
             // units and unit options.
-            if (persisted.TryGetValue(key, out var existing) && existing.DisplayName == displayName)
+            if (existingRows.TryGetValue(key, out var existing) && existing.DisplayName == displayName)
             {
-                /* Keep the persisted row object; only its category is
+                /* Keep the existing row object; only its category is
                    refreshed in place. */
                 existing.Category = category;
                 GraphChannels.Add(existing);
             }
             else
             {
-                var source = meta.TryGetValue(key, out var src) ? src.unit : "";
+                var sourceUnit = meta.TryGetValue(key, out var src) ? src.unit : "";
                 var row = new GraphChannelRow
                 {
                     ChannelKey = key, DisplayName = displayName,
-                    SourceUnit = source, DisplayUnit = source,
-                    UnitOptions = UnitConversion.FamilyUnits(source),
+                    SourceUnit = sourceUnit, DisplayUnit = sourceUnit,
+                    UnitOptions = UnitConversion.FamilyUnits(sourceUnit),
                     Category = category,
                 };
                 // Rows with no saved setting keep their defaults and are never styled here. Their
@@ -335,8 +335,7 @@ public sealed partial class MainViewModel : NotifyBase
         {
             // Channels missing from a row yield null, so ys always has exactly one entry per
             // prepared-log row, aligned with Times.
-            double? v = pl.Rows[i].TryGetValue(key, out var val) ? val : null;
-            ys[i] = v;
+            ys[i] = pl.Rows[i].TryGetValue(key, out var val) ? val : null;
         }
 
         return (pl.Times, ys);

@@ -85,21 +85,20 @@ namespace FuelMapTuner.ViewModels
         {
             foreach (var (map, arr, old) in moved)
             {
-                // This is the grid the map sits on now, despite the variable name; the captured
-                // layout in old describes the grid it came from.
-                var oldGrid = Workspace.GridOf(map);
-                using (UseGrid(oldGrid.Id))
+                // The captured layout in old describes the grid the map came from.
+                var currentGrid = Workspace.GridOf(map);
+                using (UseGrid(currentGrid.Id))
                 {
                     if (_cells.Length == 0) continue; // same guard as the capture
                     var toWrite = arr;
                     // Resampling needs the same two signals in the same order and a breakpoint
                     // count that matches the captured array's size; otherwise the raw array is
                     // written cell for cell.
-                    if (NormalizeKey(old.X) == NormalizeKey(oldGrid.AxisX.ChannelId)
-                        && NormalizeKey(old.Y) == NormalizeKey(oldGrid.AxisY.ChannelId)
+                    if (NormalizeKey(old.X) == NormalizeKey(currentGrid.AxisX.ChannelId)
+                        && NormalizeKey(old.Y) == NormalizeKey(currentGrid.AxisY.ChannelId)
                         && old.Bx.Count == arr.GetLength(1) && old.By.Count == arr.GetLength(0))
                         toWrite = GridResample.Resample(arr, old.Bx, old.By, old.RevY,
-                            oldGrid.AxisX.Breakpoints, oldGrid.AxisY.Breakpoints, oldGrid.ReverseY, false);
+                            currentGrid.AxisX.Breakpoints, currentGrid.AxisY.Breakpoints, currentGrid.ReverseY, false);
                     ApplyArrayToCells(toWrite, (c, v) => c.SetLayerValue(map.MapId, v, true));
                 }
             }
@@ -453,16 +452,16 @@ namespace FuelMapTuner.ViewModels
             foreach (CellViewModel cell in _cells)
                 texts.Add(cell.DisplayText);
 
-            // The 9 pixels added to each measured width leave padding around the text; cells are
-            // never narrower than 24.
-            double valueWidth = Widest(texts, s => Measure(s, typeface)) + 9;
+            // The GridCellHorizontalPad and GridHeaderHorizontalPad pixels added to each measured
+            // width leave padding around the text; cells are never narrower than 24.
+            double valueWidth = Widest(texts, s => Measure(s, typeface)) + GridCellHorizontalPad;
             int columns = _cells.GetLength(1);
-            double headerWidth = Widest(Enumerable.Range(0, columns).Select(i => GetXHeader(i)), s => Measure(s, bold)) + 9;
+            double headerWidth = Widest(Enumerable.Range(0, columns).Select(i => GetXHeader(i)), s => Measure(s, bold)) + GridHeaderHorizontalPad;
             double cellWidth = Math.Ceiling(Math.Max(Math.Max(valueWidth, headerWidth), 24));
             double rowHeaderWidth = Math.Ceiling(Math.Max(
                 Widest(GridRows.Select(r => r.RowHeader ?? ""), s => Measure(s, bold)) + GridRowHeaderHorizontalPad,
-                Measure(_grid.Columns[0].Header as string ?? "", bold) + 9));
-            double rowHeight = Math.Ceiling(_grid.FontFamily.LineSpacing * size + 4);
+                Measure(_grid.Columns[0].Header as string ?? "", bold) + GridHeaderHorizontalPad));
+            double rowHeight = Math.Ceiling(_grid.FontFamily.LineSpacing * size + GridRowVerticalPad);
 
             // Sizes are only written when they differ by more than half a pixel, or were never
             // set, to avoid needless relayout.
@@ -478,13 +477,13 @@ namespace FuelMapTuner.ViewModels
             }
 
             bool allMatch = true;
-            for (int i = 1; i < _grid.Columns.Count && allMatch; i++)
+            for (int i = GridXOffset; i < _grid.Columns.Count && allMatch; i++)
                 allMatch = _grid.Columns[i].Width.IsAbsolute && _grid.Columns[i].Width.Value == cellWidth;
             // When every value column already has the target width, nothing is written.
             if (allMatch && Math.Abs(cellWidth - _gridCellWidth) < 0.5) return;
 
             _gridCellWidth = cellWidth;
-            for (int i = 1; i < _grid.Columns.Count; i++)
+            for (int i = GridXOffset; i < _grid.Columns.Count; i++)
                 _grid.Columns[i].Width = new DataGridLength(cellWidth);
         }
 

@@ -27,12 +27,9 @@ public sealed partial class MainViewModel : NotifyBase
             // rewrites it whenever the log changes, so it never earns an undo entry.
             if (StateSnapshot.ChangedNames(before, now).Any(n => n != nameof(HealthRuleDefinition.IsAvailable)))
             {
-                // Captured into a local so the undo and redo closures hold this rule, not the loop
-                // variable.
-                var target = rule;
                 UndoHistory.Push($"edit health rule '{rule.Name}'",
-                    () => StateSnapshot.Restore(target, before),
-                    () => StateSnapshot.Restore(target, now));
+                    () => StateSnapshot.Restore(rule, before),
+                    () => StateSnapshot.Restore(rule, now));
                 MarkDirty();
             }
         }

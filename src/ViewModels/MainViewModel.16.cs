@@ -28,16 +28,16 @@ namespace FuelMapTuner.ViewModels
             }
             // Reuses the setup already in progress when there is one, so guesses are added to the
             // user's current work instead of replacing it.
-            LogSetupViewModel? set = CurrentOrNewLogSetup();
+            LogSetupViewModel? setup = CurrentOrNewLogSetup();
             var applied = new List<string>();
             var problems = new List<string>();
             foreach (AiLinkSuggestion s in links)
             {
                 // A missing column or signal name is looked up as an empty string rather than
                 // null, so it simply finds nothing and is reported.
-                LogColumnItem? column = set.ColumnNamed(s.Column ?? "");
+                LogColumnItem? column = setup.ColumnNamed(s.Column ?? "");
                 if (column == null) { problems.Add(s.Signal + ": '" + s.Column + "' isn't a column of this log."); continue; }
-                SignalLinkItem? row = set.ItemFor(s.Signal ?? "");
+                SignalLinkItem? row = setup.ItemFor(s.Signal ?? "");
                 if (row == null)
                 {
                     // A signal the car's vocabulary doesn't name (AFR2, Fuel_Press): make one in "My signals"
@@ -61,10 +61,10 @@ namespace FuelMapTuner.ViewModels
                         Category = "My signals",
                         Description = "Suggested by the AI assistant."
                     };
-                    set.AddSignalForColumn(defn, isNew: true, column, column.HeaderUnit);
+                    setup.AddSignalForColumn(defn, isNew: true, column, column.HeaderUnit);
                     // Looked up again by the new id so the rest of the loop works on the row that
                     // was just made.
-                    row = set.ItemFor(defn.Id);
+                    row = setup.ItemFor(defn.Id);
                 }
                 string unitGuess;
                 if (!string.IsNullOrWhiteSpace(s.ColumnUnit))
@@ -79,26 +79,26 @@ namespace FuelMapTuner.ViewModels
                     }
                 }
                 else unitGuess = GuessColumnUnit(row!.Signal, column.Name);
-                set.AiSuggest(row!, column, unitGuess, (s.Reason ?? "").Trim());
+                setup.AiSuggest(row!, column, unitGuess, (s.Reason ?? "").Trim());
                 // The conversion is shown only when the column's unit differs from the signal's,
                 // e.g. "AFR ← Lambda1 (lambda→afr)".
                 applied.Add(row.Token + " ← " + column.Name + (unitGuess.Length > 0 && UnitConversion.Canonical(unitGuess) != UnitConversion.Canonical(row.Unit) ? $" ({unitGuess}→{row.Unit})" : ""));
             }
             foreach (string signal in notInLog)
             {
-                SignalLinkItem? row = set.ItemFor(signal);
+                SignalLinkItem? row = setup.ItemFor(signal);
                 if (row == null) { problems.Add(signal + ": no such signal."); continue; }
                 // Never unravel a signal the user (or an imported car file) wired up just because the chat
                 // names no column for it — only a guess can be moved along
                 if (row.Column != null && !row.IsGuess) { problems.Add(row.Token + ": already set to " + row.Column.Name + "; left as it is."); continue; }
                 // A guess is unlinked before marking not-in-log so the row doesn't show both a
                 // column and "not in this log".
-                if (row.Column != null) set.Disconnect(row);
+                if (row.Column != null) setup.Disconnect(row);
                 row.NotInLog = true;
                 applied.Add(row.Token + ": not in this log");
             }
             // Go straight to Connect signals rather than making the user click through to the suggestions
-            set.Step = 2;
+            setup.Step = 2;
             // An already open Log Setup just shows the new guesses; otherwise the window is handed the setup
             bool open = OpenLogSetup != null;
             if (!open)
@@ -107,9 +107,9 @@ namespace FuelMapTuner.ViewModels
                 {
                     // The window learns of it by being pushed the setup. Clear the mailbox first
                     PendingLogSetup = null;
-                    ShowLogSetupFor(set);
+                    ShowLogSetupFor(setup);
                 }
-                else PendingLogSetup = set;   // Nobody is listening yet — the window picks it up when it next appears
+                else PendingLogSetup = setup;   // Nobody is listening yet — the window picks it up when it next appears
             }
             string line = $"{applied.Count} suggestion(s) are in Log Setup as amber AI guesses for the user to check" +
                           (open ? "." : " (Log Setup opened on Connect signals).") +
@@ -522,6 +522,6 @@ namespace FuelMapTuner.ViewModels
         /// <summary>
         /// Unparseable text reads as 0, not as an error.
         /// </summary>
-        private static double D(string s) => double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out double v) ? v : 0;
+        private static double ParseNumberOrZero(string s) => double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out double v) ? v : 0;
     }
 }

@@ -77,7 +77,7 @@ public sealed partial class MainViewModel : NotifyBase
                         {
                             case "fill":
                                 // One discrete, undoable edit (typing into cells registers one each time).
-                                RecordMapEdit("Fill cells", () => FillSelection(D(s.Get("value")), additive: s.Get("additive") == "true"));
+                                RecordMapEdit("Fill cells", () => FillSelection(ParseNumberOrZero(s.Get("value")), additive: s.Get("additive") == "true"));
                                 RequestRecomputeAfterEdit();
                                 break;
                             case "copy":
@@ -102,10 +102,10 @@ public sealed partial class MainViewModel : NotifyBase
                                         OpenSmartFill(); // modal: runs the adjacent-cell fill on its Fill button, then closes
                                         break;
                                     case "add":
-                                        AdjustSelection(D(s.Get("value")));
+                                        AdjustSelection(ParseNumberOrZero(s.Get("value")));
                                         break;
                                     case "multiply":
-                                        MultiplySelection(D(s.Get("value")));
+                                        MultiplySelection(ParseNumberOrZero(s.Get("value")));
                                         break;
                                     default:
                                         // An unknown tool returns from inside the try, and the
@@ -147,7 +147,7 @@ public sealed partial class MainViewModel : NotifyBase
                     RecordMapEdit("Edit cells", () =>
                     {
                         foreach (var p in cells)
-                            _cells![int.Parse(p[0]), int.Parse(p[1])].SetLayerValue(layer, D(p[2]));
+                            _cells![int.Parse(p[0]), int.Parse(p[1])].SetLayerValue(layer, ParseNumberOrZero(p[2]));
                         RefreshGridDisplay();
                     });
                     // Manual grid edits feed the decoded tables like every other map edit does — a macro that writes
@@ -406,36 +406,36 @@ public sealed partial class MainViewModel : NotifyBase
         var n = 1;
         // Each step's number comes from n, so a step that refers back to an earlier one uses n -
         // 1, the number of the read_map step just written.
-        void Ctx(string text) => sb.AppendLine($"{n++}. {text}");
+        void AddNumberedStep(string text) => sb.AppendLine($"{n++}. {text}");
         sb.AppendLine("ONE TUNING ROUND — follow in order, one step at a time. After each step, tell me in one line what happened.");
         sb.AppendLine("Stop and ask me if a step fails or the result looks wrong. Don't do anything that isn't listed.");
         sb.AppendLine();
         if (Macros.Count > 0)
             sb.AppendLine("(Recorded macros exist: " + string.Join(", ", Macros.Select(m => $"\"{m.Name}\"")) + ". If one is the whole round, just do macro(action:\"run\", name:\"…\") and report the result instead of the steps below.)").AppendLine();
-        Ctx("health_scan(show:false). If any Critical rule found events, list the worst 3 (time and value) and ask me whether to continue.");
-        Ctx("check_setup(show:false). If it reports any Problem, stop and tell me.");
-        Ctx(filters.Count > 0
+        AddNumberedStep("health_scan(show:false). If any Critical rule found events, list the worst 3 (time and value) and ask me whether to continue.");
+        AddNumberedStep("check_setup(show:false). If it reports any Problem, stop and tell me.");
+        AddNumberedStep(filters.Count > 0
             ? "Row filters that should be ON: " + string.Join(", ", filters.Select(f => $"\"{f}\"")) + ". Don't change filters."
             : "No row filters are enabled. Don't add any unless I ask.");
         if (actions.Count > 0)
             foreach (var a in actions)
-                Ctx($"map_action_run(name:\"{a.Name}\")  — writes to \"{RoleLabel(a.TargetMap)}\".");
+                AddNumberedStep($"map_action_run(name:\"{a.Name}\")  — writes to \"{RoleLabel(a.TargetMap)}\".");
         else
-            Ctx("(No map actions in this config — add the step that creates the correction here.)");
+            AddNumberedStep("(No map actions in this config — add the step that creates the correction here.)");
         foreach (var target in targets)
         {
-            Ctx($"read_map(\"{target.Name}\") once.");
+            AddNumberedStep($"read_map(\"{target.Name}\") once.");
             // The smooth is limited to the block with data so that no-data zero cells are not
             // blended into the corrections.
-            Ctx($"Smooth only the block that has data: from step {n - 1}, find the lowest/highest X and Y values with non-zero cells, then " +
+            AddNumberedStep($"Smooth only the block that has data: from step {n - 1}, find the lowest/highest X and Y values with non-zero cells, then " +
                 $"map_tool(tool:\"smooth\", target:\"{target.Name}\", xMin:<low X>, xMax:<high X>, yMin:<low Y>, yMax:<high Y>). " +
                 "One call. Never smooth the whole map (it would blend the no-data zeros into the corrections) and don't edit cells by hand.");
         }
         if (ReportRolesValid())
-            Ctx("tune_quality_report(show:true). Summarize it in 3 lines" + (ReportGrids().Count > 1 ? " per grid, and one line for all grids together." : "."));
+            AddNumberedStep("tune_quality_report(show:true). Summarize it in 3 lines" + (ReportGrids().Count > 1 ? " per grid, and one line for all grids together." : "."));
         else
-            Ctx("tune_quality_report(show:true) — set the Base/Edited/Data maps first (Workspace Designer → Maps → Report role, on each grid). Summarize it in 3 lines.");
-        Ctx("Tell me what changed and what to copy back to the ECU, then prompt_user_save(). Stop there.");
+            AddNumberedStep("tune_quality_report(show:true) — set the Base/Edited/Data maps first (Workspace Designer → Maps → Report role, on each grid). Summarize it in 3 lines.");
+        AddNumberedStep("Tell me what changed and what to copy back to the ECU, then prompt_user_save(). Stop there.");
         return sb.ToString().TrimEnd();
     }
 

@@ -24,14 +24,14 @@ public sealed partial class MainViewModel : NotifyBase
         // These are names the workspace defines itself: map ids, math channel names, and time
         // channel outputs that differ from their source. A rename keyed by one of these would
         // redirect the workspace's own output, so such names are never renamed.
-        HashSet<string> reservedCsv = new(StringComparer.OrdinalIgnoreCase);
-        foreach (MapDefinition map2 in Workspace?.Maps ?? new())
-            reservedCsv.Add(NormalizeKey(map2.MapId));
-        foreach (MathChannelDefinition tile in MathChannels)
-            reservedCsv.Add(NormalizeKey(tile.Name));
+        HashSet<string> reservedNames = new(StringComparer.OrdinalIgnoreCase);
+        foreach (MapDefinition workspaceMap in Workspace?.Maps ?? new())
+            reservedNames.Add(NormalizeKey(workspaceMap.MapId));
+        foreach (MathChannelDefinition mathChannel in MathChannels)
+            reservedNames.Add(NormalizeKey(mathChannel.Name));
         foreach (TimeChannelDefinition time in TimeChannels)
             if (!time.OutputMatchesSource)
-                reservedCsv.Add(NormalizeKey(time.OutputChannelName));
+                reservedNames.Add(NormalizeKey(time.OutputChannelName));
         if (ActiveLogProfile != null)
             foreach (SignalMapping mapping in ActiveLogProfile.Mappings)
             {
@@ -39,7 +39,7 @@ public sealed partial class MainViewModel : NotifyBase
                 SignalDefinition? definition = FindSignal(mapping.ChannelId);
                 // A mapping is skipped when its column is blank, its channel id does not resolve
                 // in the effective library, or its column is a reserved name.
-                if (key.Length > 0 && definition != null && !reservedCsv.Contains(key))
+                if (key.Length > 0 && definition != null && !reservedNames.Contains(key))
                     map[key] = new SignalRename(key, definition.Id, mapping.Units, definition.Unit);
             }
         // Also any name a filter, health rule or limit refers to that's still unknown.
@@ -49,7 +49,7 @@ public sealed partial class MainViewModel : NotifyBase
             // A reference is skipped when it is blank, already has a rename from a log mapping, is
             // reserved, or already resolves as a signal id. Only names that are still unknown fall
             // through to alias matching.
-            if (key.Length == 0 || map.ContainsKey(key) || reservedCsv.Contains(key) || FindSignal(key) != null)
+            if (key.Length == 0 || map.ContainsKey(key) || reservedNames.Contains(key) || FindSignal(key) != null)
                 continue;
             string norm = SignalMatcher.NormalizeName(name);
             // Learned aliases are checked before declared ones, and the first effective signal
@@ -143,16 +143,16 @@ public sealed partial class MainViewModel : NotifyBase
         => BuildSignalMigrationPlan(BuildSignalRenames());
 
     /// <summary>
-    /// The unit-change half of the plan: the changes ARE the rename map (column → FTT
-    /// signal + changed unit), nothing else gets decided. Only items that change numbers
-    /// are kept.
+    /// The unit-change half of the plan: the changes ARE the rename map (each signal id onto
+    /// itself, from its old unit to its new one), nothing else gets decided. Only items that
+    /// change numbers are kept.
     /// </summary>
     public List<SignalMigrationItem> BuildUnitChangePlan(
-        IEnumerable<(string Column, string ChannelId, string Unit)> changes)
+        IEnumerable<(string SignalId, string FromUnit, string ToUnit)> changes)
     {
         Dictionary<string, SignalRename> renames = new(StringComparer.OrdinalIgnoreCase);
-        foreach ((string column, string channelId, string unit) in changes)
-            renames[NormalizeKey(column)] = new SignalRename(NormalizeKey(column), column, channelId, unit);
+        foreach ((string signalId, string fromUnit, string toUnit) in changes)
+            renames[NormalizeKey(signalId)] = new SignalRename(NormalizeKey(signalId), signalId, fromUnit, toUnit);
         // Plan items that only rename, with no numeric conversion, are dropped. A unit edit
         // therefore reports only the places whose numbers change.
         return BuildSignalMigrationPlan(renames)
@@ -172,91 +172,80 @@ public sealed partial class MainViewModel : NotifyBase
         // began.
         foreach (GridDefinition grid in workspace.AllGrids.ToList())
         {
-            GridDefinition capturedGrid = grid;
             // The grid label prefixes the axis entries only when the workspace has extra grids.
             // With a single grid, the entry reads just "X axis channel".
             string where = workspace.Grids.Count == 0 ? "" : $"{grid.Label} ";
-            Change($"{where}X axis channel", grid.AxisX.ChannelId, v => capturedGrid.AxisX.ChannelId = v);
-            Change($"{where}Y axis channel", grid.AxisY.ChannelId, v => capturedGrid.AxisY.ChannelId = v);
-            Change($"{grid.Label} row filter", grid.RowFilter, v => capturedGrid.RowFilter = v);
+            Change($"{where}X axis channel", grid.AxisX.ChannelId, v => grid.AxisX.ChannelId = v);
+            Change($"{where}Y axis channel", grid.AxisY.ChannelId, v => grid.AxisY.ChannelId = v);
+            Change($"{grid.Label} row filter", grid.RowFilter, v => grid.RowFilter = v);
         }
         foreach (MapDefinition map in workspace.Maps)
         {
-            MapDefinition captured = map;
-            Change($"Map \"{map.Name}\" log channel", map.LogValueChannelId, v => captured.LogValueChannelId = v);
-            Change($"Map \"{map.Name}\" formula", map.Formula, v => captured.Formula = v);
+            Change($"Map \"{map.Name}\" log channel", map.LogValueChannelId, v => map.LogValueChannelId = v);
+            Change($"Map \"{map.Name}\" formula", map.Formula, v => map.Formula = v);
             Change($"Map \"{map.Name}\" inverse formula", map.InverseFormula,
-                v => captured.InverseFormula = v);
+                v => map.InverseFormula = v);
         }
         foreach (MapAction action in MapActions)
         {
-            MapAction captured = action;
-            Change($"Map action \"{action.Name}\"", action.Formula, v => captured.Formula = v);
+            Change($"Map action \"{action.Name}\"", action.Formula, v => action.Formula = v);
         }
         foreach (MathChannelDefinition channel in MathChannels)
         {
-            MathChannelDefinition captured = channel;
-            Change($"Math channel \"{channel.Name}\"", channel.Expression, v => captured.Expression = v);
+            Change($"Math channel \"{channel.Name}\"", channel.Expression, v => channel.Expression = v);
         }
         foreach (CustomFilterDefinition filter in CustomFilters)
         {
-            CustomFilterDefinition captured = filter;
-            Change($"Filter \"{filter.Name}\"", filter.Expression, v => captured.Expression = v);
+            Change($"Filter \"{filter.Name}\"", filter.Expression, v => filter.Expression = v);
         }
         foreach (HealthRuleDefinition rule in HealthRules)
         {
-            HealthRuleDefinition captured = rule;
-            Change($"Health rule \"{rule.Name}\" condition", rule.Condition, v => captured.Condition = v);
-            Change($"Health rule \"{rule.Name}\" value", rule.Measure, v => captured.Measure = v);
+            Change($"Health rule \"{rule.Name}\" condition", rule.Condition, v => rule.Condition = v);
+            Change($"Health rule \"{rule.Name}\" value", rule.Measure, v => rule.Measure = v);
         }
         foreach (TimeChannelDefinition time in TimeChannels)
         {
-            TimeChannelDefinition captured = time;
             string tag = $"Time channel \"{time.OutputChannelName}\"";
-            Change($"{tag} source", time.SourceChannelId, v => captured.SourceChannelId = v);
-            Change($"{tag} RPM channel", time.RpmChannelId, v => captured.RpmChannelId = v);
+            Change($"{tag} source", time.SourceChannelId, v => time.SourceChannelId = v);
+            Change($"{tag} RPM channel", time.RpmChannelId, v => time.RpmChannelId = v);
         }
         foreach (ScatterPlotDefinition plot in ScatterPlots)
         {
-            ScatterPlotDefinition captured = plot;
-            Change($"Scatter plot \"{plot.Name}\" X", plot.XChannelId, v => captured.XChannelId = v);
-            Change($"Scatter plot \"{plot.Name}\" Y", plot.YChannelId, v => captured.YChannelId = v);
-            Change($"Scatter plot \"{plot.Name}\" Z", plot.ZChannelId, v => captured.ZChannelId = v);
+            Change($"Scatter plot \"{plot.Name}\" X", plot.XChannelId, v => plot.XChannelId = v);
+            Change($"Scatter plot \"{plot.Name}\" Y", plot.YChannelId, v => plot.YChannelId = v);
+            Change($"Scatter plot \"{plot.Name}\" Z", plot.ZChannelId, v => plot.ZChannelId = v);
         }
         foreach (ScatterPlot3DDefinition plot in ScatterPlots3D)
         {
-            ScatterPlot3DDefinition captured = plot;
-            Change($"3D plot \"{plot.Name}\" X", plot.XChannelId, v => captured.XChannelId = v);
-            Change($"3D plot \"{plot.Name}\" Y", plot.YChannelId, v => captured.YChannelId = v);
-            Change($"3D plot \"{plot.Name}\" Z", plot.ZChannelId, v => captured.ZChannelId = v);
-            Change($"3D plot \"{plot.Name}\" color", plot.ColorChannelId, v => captured.ColorChannelId = v);
+            Change($"3D plot \"{plot.Name}\" X", plot.XChannelId, v => plot.XChannelId = v);
+            Change($"3D plot \"{plot.Name}\" Y", plot.YChannelId, v => plot.YChannelId = v);
+            Change($"3D plot \"{plot.Name}\" Z", plot.ZChannelId, v => plot.ZChannelId = v);
+            Change($"3D plot \"{plot.Name}\" color", plot.ColorChannelId, v => plot.ColorChannelId = v);
         }
         foreach (GraphChannelSetting graph in workspace.GraphChannels)
         {
-            GraphChannelSetting captured = graph;
             // Graph channel ids are stored normalised, unlike every other field in this method, so
             // the new value is normalised before it is stored.
-            Change($"Data Graph channel", graph.ChannelId, v => captured.ChannelId = NormalizeKey(v));
+            Change($"Data Graph channel", graph.ChannelId, v => graph.ChannelId = NormalizeKey(v));
         }
         foreach (MacroDefinition macro in Macros)
             foreach (MacroStep step in macro.Steps.Where(s => s.Kind == "set_prop"))
             {
-                MacroStep capturedStep = step;
                 string tag = $"Macro \"{macro.Name}\" step \"{step.Description}\"";
                 // A time-channel step's key is rewritten only when it names a time channel that
                 // reuses its source name. Otherwise the key is the channel's own output name,
                 // which is reserved.
                 if (step.Get("kind") == "time_channel"
                     && TimeChannels.FirstOrDefault(t => t.OutputMatchesSource
-                        && NormalizeKey(t.SourceChannelId) == NormalizeKey(capturedStep.Get("key"))) != null)
-                    Change($"{tag} (channel)", step.Get("key"), v => capturedStep.Set("key", v));
+                        && NormalizeKey(t.SourceChannelId) == NormalizeKey(step.Get("key"))) != null)
+                    Change($"{tag} (channel)", step.Get("key"), v => step.Set("key", v));
                 string prop = step.Get("prop");
                 // Expression-valued properties and id-valued properties take the same rewrite
                 // here. PlanValue receives the raw step value either way.
                 if (prop is "Expression" or "Condition" or "Measure" or "Formula" or "InverseFormula")
-                    Change($"{tag} (value)", step.Get("value"), v => capturedStep.Set("value", v));
+                    Change($"{tag} (value)", step.Get("value"), v => step.Set("value", v));
                 else if (prop is "SourceChannelId" or "RpmChannelId" or "LogValueChannelId" or "ChannelId")
-                    Change($"{tag} (value)", step.Get("value"), v => capturedStep.Set("value", v));
+                    Change($"{tag} (value)", step.Get("value"), v => step.Set("value", v));
             }
 
         return plan;
@@ -288,18 +277,18 @@ public sealed partial class MainViewModel : NotifyBase
     public bool AppliedSignalMigration { get; set; }
 
     /// <summary>The text the first apply writes for an item: its renames with the accepted number changes.</summary>
-    private static string ApplyDictionary(SignalMigrationItem item) => item.Final;
+    private static string FirstApplyText(SignalMigrationItem item) => item.Final;
 
     /// <summary>
     /// Writes each item's text (chosen by <paramref name="value"/>) through its setter, then
-    /// refreshes what reads those names. applyJson: the first apply also adopts the signals'
+    /// refreshes what reads those names. canonicalizeIds: the first apply also adopts the signals'
     /// own spellings for the ids it wrote; undo and redo replay only the stored texts.
     /// </summary>
-    private void ApplyParams(IReadOnlyList<SignalMigrationItem> plan, Func<SignalMigrationItem, string> value, bool applyJson)
+    private void ApplyMigrationTexts(IReadOnlyList<SignalMigrationItem> plan, Func<SignalMigrationItem, string> value, bool canonicalizeIds)
     {
         foreach (SignalMigrationItem item in plan)
             item.Set(value(item));
-        if (applyJson)
+        if (canonicalizeIds)
             CanonicalizeSignalIds();
         AfterChannelChange();
     }
@@ -315,20 +304,18 @@ public sealed partial class MainViewModel : NotifyBase
         // AppliedSignalMigration.
         if (plan.Count == 0)
             return;
-        // This list is built but not read further in this method.
-        List<string> finals = plan.Select(p => p.Final).ToList();
         // The flag is captured before applying, so undo can restore the value it had before this
         // step; redo sets it again.
         bool converted = AppliedSignalMigration;
-        // The first apply goes through ApplyDictionary with JSON application enabled. Undo and
-        // redo replay the stored Final or Original strings with JSON application disabled.
-        ApplyParams(plan, ApplyDictionary, applyJson: true);
+        // The first apply goes through FirstApplyText with id canonicalization enabled. Undo and
+        // redo replay the stored Final or Original strings with id canonicalization disabled.
+        ApplyMigrationTexts(plan, FirstApplyText, canonicalizeIds: true);
         AppliedSignalMigration = true;
         // The whole plan is pushed as a single undo entry, however many items it holds, so one
         // Undo reverts all of them.
         UndoHistory.Push(label,
-            () => { ApplyParams(plan, r => r.Original, applyJson: false); AppliedSignalMigration = converted; },
-            () => { ApplyParams(plan, r => r.Final, applyJson: false); AppliedSignalMigration = true; });
+            () => { ApplyMigrationTexts(plan, r => r.Original, canonicalizeIds: false); AppliedSignalMigration = converted; },
+            () => { ApplyMigrationTexts(plan, r => r.Final, canonicalizeIds: false); AppliedSignalMigration = true; });
         StatusText = $"{label}: {plan.Count} changes (Edit → Undo reverts them all).";
     }
 
@@ -477,12 +464,12 @@ public sealed partial class MainViewModel : NotifyBase
                 continue;
             // What gets pinned is the base definition of the resolved signal, not the instance
             // that was referenced.
-            SignalDefinition? mine = FindSignal(resolved.BaseId);
+            SignalDefinition? baseSignal = FindSignal(resolved.BaseId);
             // The stored set is updated as the loop goes, so a base shared by several references
             // is copied only once.
-            if (mine == null || stored.ContainsKey(NormalizeKey(mine.Id)))
+            if (baseSignal == null || stored.ContainsKey(NormalizeKey(baseSignal.Id)))
                 continue;
-            SignalDefinition copy = mine.Clone();
+            SignalDefinition copy = baseSignal.Clone();
             // Learned aliases are always stripped. A built-in loses all of its aliases, because
             // the library already supplies them.
             copy.LearnedAliases.Clear();

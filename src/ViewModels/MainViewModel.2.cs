@@ -358,9 +358,8 @@ namespace FuelMapTuner.ViewModels
             if (yh is null) return new { available = false, reason = $"Y axis channel '{ActiveGrid.AxisY.ChannelId}' isn't in the log. Channels: " + hdrs };
             if (vh is null) return new { available = false, reason = $"Channel '{channel}' isn't in the log. Channels: " + hdrs };
 
-            int floor = 1;
             // The minimum sample count is never below 1. It is 2 when no cell filters are set.
-            int minSamplesEff = Math.Max(floor, CellFilters?.EffectiveMinSamples ?? 2);
+            int minSamplesEff = Math.Max(1, CellFilters?.EffectiveMinSamples ?? 2);
             string analysis = DataMapAnalyzer.Analyze(
                 PreparedRowsForLog(xh, yh, vh), xBp, yBp, xh, yh, vh, minSamplesEff, _csvLog.Rows.Count);
             return new { available = true, channel = vh, xChannel = xh, yChannel = yh, analysis };

@@ -57,20 +57,20 @@ public sealed partial class MainViewModel : NotifyBase
     /// (shared columns over all columns of both, at least 0.8), else null.</summary>
     public static FuelMapTuner.Models.Workspace.LogProfile? FindLogProfile(IEnumerable<string> headers)
     {
-        var have = new HashSet<string>(headers.Select(SignalMatcher.NormalizeName).Where(c => c.Length > 0));
+        var logColumns = new HashSet<string>(headers.Select(SignalMatcher.NormalizeName).Where(c => c.Length > 0));
         LogProfile? best = null;
         double bestScore = 0;
-        foreach (var d in SignalLibrary.LogProfiles)
+        foreach (var profile in SignalLibrary.LogProfiles)
         {
             // A profile with no columns is skipped; it would otherwise score 0 and could never
             // match.
-            if (d.Columns.Count == 0) continue;
-            var haveD = new HashSet<string>(d.Columns);
+            if (profile.Columns.Count == 0) continue;
+            var profileColumns = new HashSet<string>(profile.Columns);
             // Jaccard overlap of normalised column names: e.g. 8 shared of 10 distinct across both
             // sets gives 0.8, which still matches. Only a strictly higher score replaces the best,
             // so on a tie the earlier profile wins.
-            double score = (double)haveD.Count(have.Contains) / haveD.Union(have).Count();
-            if (score > bestScore) { bestScore = score; best = d; }
+            double score = (double)profileColumns.Count(logColumns.Contains) / profileColumns.Union(logColumns).Count();
+            if (score > bestScore) { bestScore = score; best = profile; }
         }
         // With no profiles, or none reaching 0.8, bestScore stays below the threshold and null is
         // returned.
@@ -310,6 +310,6 @@ public sealed partial class MainViewModel : NotifyBase
             && maps.Any(m => NormalizeKey(m.MapId) == NormalizeKey(id))) id = $"{baseId}_{n++}";
         return id;
     }
-    static double R3(double v) => Math.Round(v, 3);
+    static double Round3(double v) => Math.Round(v, 3);
 
 }

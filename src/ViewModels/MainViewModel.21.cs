@@ -329,7 +329,7 @@ public sealed partial class MainViewModel : NotifyBase
         edit();
         var after = CaptureAllGrids();
         // A no-op edit leaves the history untouched, so Undo never steps over an empty entry.
-        if (!AllGridsDiffer(before, after)) return;
+        if (!AnyGridDiffers(before, after)) return;
         // restore every grid, then refresh
         UndoHistory.Push(label,
             () => { RestoreAllGrids(before); PostMapEditRefresh(); },
@@ -355,7 +355,7 @@ public sealed partial class MainViewModel : NotifyBase
     /// <summary>
     /// This is true when any grid was added, removed, or differs cell by cell.
     /// </summary>
-    private static bool AllGridsDiffer(Dictionary<string, Dictionary<string, double?>[,]> a, Dictionary<string, Dictionary<string, double?>[,]> b)
+    private static bool AnyGridDiffers(Dictionary<string, Dictionary<string, double?>[,]> a, Dictionary<string, Dictionary<string, double?>[,]> b)
     {
         if (a.Count != b.Count) return true;
         foreach (var (id, sa) in a)

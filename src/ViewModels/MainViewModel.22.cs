@@ -51,7 +51,7 @@ public sealed partial class MainViewModel : NotifyBase
         var after = CaptureAllGrids();
         // An edit that left every grid unchanged pushes nothing, which keeps no-op entries out of
         // the history.
-        if (!AllGridsDiffer(before, after))
+        if (!AnyGridDiffers(before, after))
             return;
         // Only the current grid's cells feed RecordCellEdits; the undo entry itself restores every
         // captured grid.

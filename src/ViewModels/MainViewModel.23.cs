@@ -41,9 +41,8 @@ public sealed partial class MainViewModel : NotifyBase
             // A second Dispose finds the reference already cleared and returns, so the depth is
             // never decremented twice for one scope.
             if (_vm == null) return;
-            var m = _vm;
-            int next = m._busyDepth - 1;
-            m._busyDepth = next;
+            int next = _vm._busyDepth - 1;
+            _vm._busyDepth = next;
             // Depth is reset to zero before clearing, so an extra unmatched dispose cannot leave
             // it negative. It clears the busy flag, text, detail and the cursor override together.
             if (next <= 0)

@@ -418,11 +418,9 @@ namespace FuelMapTuner.ViewModels
 
                     // A filter expression with no bracketed inputs counts as available, since All
                     // over an empty sequence is true.
-                    bool ok = inputs.All(i =>
+                    f.IsAvailable = inputs.All(i =>
                         csvFieldSet.Contains(i) ||
                         availableChannels.Contains(i));
-
-                    f.IsAvailable = ok;
                 }
             }
             finally

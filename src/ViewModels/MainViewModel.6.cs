@@ -684,12 +684,11 @@ namespace FuelMapTuner.ViewModels
             if (xBreaks.Count < 2 || yBreaks.Count < 2)
                 return;
 
-            var rows = _cells;
-            foreach (var cell in rows)
+            foreach (var cell in _cells)
             {
                 foreach (var m in WorkspaceMaps)
                     if (m.SourceKind == MapSourceKind.LogDerived && !UsesFormula(m) && logDerivedMapIds.Contains(m.MapId))
-                        cell.SetLayerValue(m.MapId!, (double?)null, false);
+                        cell.SetLayerValue(m.MapId!, null, false);
 
                 cell.ClearAccumulators(false);
             }
@@ -743,8 +742,7 @@ namespace FuelMapTuner.ViewModels
                 cell.AddBinSample();
             }
 
-            rows = _cells;
-            foreach (var cell in rows)
+            foreach (var cell in _cells)
                 cell.FinalizeAverages(false, cellFilters);
         }
 

@@ -74,7 +74,7 @@ public sealed partial class MainViewModel : NotifyBase
                 var r = row + dr;
                 var c = col + dc;
                 var value = r < 0 || r >= values.GetLength(0) || c < 0 || c >= values.GetLength(1)
-                    ? (double?)null
+                    ? null
                     : values[r, c];
                 var weight = kernel[smoothWindow + dr, smoothWindow + dc];
 
@@ -124,8 +124,6 @@ public sealed partial class MainViewModel : NotifyBase
             return;
         }
 
-        const int gaussianSmoothWindow = 2;
-
         // The target becomes the controller map before any values are written. This happens even
         // when the selection yields no updates.
         _controllerMapId = targetMapId;
@@ -133,7 +131,7 @@ public sealed partial class MainViewModel : NotifyBase
         var (left, right, top, bottom) = rect.Value;
         var rows = _cells.GetLength(0);
         var cols = _cells.GetLength(1);
-        var kernel = CalculateGaussianKernel(gaussianSmoothWindow);
+        var kernel = CalculateGaussianKernel(SmoothWindow);
 
         // The whole grid is snapshotted, not just the selection, so cells just outside the
         // selection still feed the blur at its edges.
@@ -160,9 +158,9 @@ public sealed partial class MainViewModel : NotifyBase
                     sourceValues,
                     row,
                     col,
-                    gaussianSmoothWindow,
+                    SmoothWindow,
                     kernel,
-                    ignoreZeros: true);
+                    ignoreZeros: SmoothIgnoreZeros);
             }
         }
 
@@ -175,8 +173,7 @@ public sealed partial class MainViewModel : NotifyBase
             {
                 if (sourceValues[row, col] is null) continue;
 
-                var value = sourceValues[row, col]!.Value;
-                _cells[row, col].SetLayerValue(targetMapId, value, true);
+                _cells[row, col].SetLayerValue(targetMapId, sourceValues[row, col]!.Value, true);
                 updated++;
             }
         }
@@ -187,7 +184,7 @@ public sealed partial class MainViewModel : NotifyBase
             ScheduleRecomputeMaps(50, "Smooth");
         }
 
-        var smoothInfo = $"Gaussian window {gaussianSmoothWindow}, ignore zeros: on";
+        var smoothInfo = $"Gaussian window {SmoothWindow}, ignore zeros: on";
         StatusText = $"Smoothed {updated} cells in {targetMapId} ({smoothInfo}).";
     }
 

@@ -170,8 +170,7 @@ public sealed partial class MainViewModel : NotifyBase
             breaks = AxisX.ParseBreakpoints(out _);
         if (x is >= 0 && x < breaks.Count)
         {
-            var d = breaks[x];
-            return d.ToString(AxisLabelFormat(ActiveGrid.AxisX?.DecimalPlaces ?? 2), CultureInfo.InvariantCulture);
+            return breaks[x].ToString(AxisLabelFormat(ActiveGrid.AxisX?.DecimalPlaces ?? 2), CultureInfo.InvariantCulture);
         }
         return $"X{x}";
     }
@@ -321,7 +320,7 @@ public sealed partial class MainViewModel : NotifyBase
 
             // If the commit did not close the edit, the refresh is retried at Background priority,
             // up to five times. Only one retry is queued at a time.
-            if (_gridRefreshDeferralCount < 5)
+            if (_gridRefreshDeferralCount < MaxGridRefreshDeferrals)
             {
                 _gridRefreshDeferred = true;
                 _gridRefreshDeferralCount++;
@@ -368,7 +367,7 @@ public sealed partial class MainViewModel : NotifyBase
     {
         // Subtracting 1 skips the row-header column. For example, grid display index 1 is display
         // column 0, and index 0 (the header) gives null.
-        var displayCol = gridDisplayIndex - 1;
+        var displayCol = gridDisplayIndex - GridXOffset;
         var width = _cells.GetLength(1);
         if (displayCol < 0 || displayCol >= width)
             return null;
@@ -385,7 +384,7 @@ public sealed partial class MainViewModel : NotifyBase
         // Because the reverse mapping is its own inverse, the same helper turns x back into a
         // display column. Finding the column by DisplayIndex rather than by position keeps this
         // correct if the columns are reordered.
-        var targetDisplayIndex = XOfDisplayColumn(x, width) + 1;
+        var targetDisplayIndex = XOfDisplayColumn(x, width) + GridXOffset;
         return _grid.Columns.FirstOrDefault(c => c.DisplayIndex == targetDisplayIndex);
     }
 
@@ -498,8 +497,7 @@ public sealed partial class MainViewModel : NotifyBase
             var y = GridRows.IndexOf(row);
             if (y < 0)
                 continue;
-            var displayIndex = info.Column.DisplayIndex;
-            var x = MapXFromGridDisplayIndex(displayIndex);
+            var x = MapXFromGridDisplayIndex(info.Column.DisplayIndex);
             if (x is not { } xCol || xCol < 0 || xCol >= width || y < 0 || y >= height)
                 continue;
             if (xCol < minX) minX = xCol;

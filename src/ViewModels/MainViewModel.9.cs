@@ -295,8 +295,7 @@ public sealed partial class MainViewModel : NotifyBase
     /// <summary>Load a config JSON from <paramref name="path"/> and record it as this tune's config file.</summary>
     private void LoadConfigFromPath(string path)
     {
-        var cfg = FuelMapTuner.Models.AppConfig.Load(path);
-        LoadConfigFrom(cfg, path: path);
+        LoadConfigFrom(FuelMapTuner.Models.AppConfig.Load(path), path: path);
     }
 
     /// <summary>Install an already-loaded AppConfig + the file path it came from.</summary>

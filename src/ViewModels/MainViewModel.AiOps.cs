@@ -52,7 +52,7 @@ public sealed partial class MainViewModel : NotifyBase
         // Only columns with at least one numeric value are listed with their range and median;
         // columns with no values are counted separately as unmatchableNumeric.
         var unused = others.Where(h => stats[h].Count > 0 && stats[h].IsNumeric)
-            .Select(h => $"{h} [{R3(stats[h].Min)}..{R3(stats[h].Max)}, median {R3(stats[h].Median)}]").ToList();
+            .Select(h => $"{h} [{Round3(stats[h].Min)}..{Round3(stats[h].Max)}, median {Round3(stats[h].Median)}]").ToList();
 
         var provided = MappedSignalIds().ToHashSet(StringComparer.OrdinalIgnoreCase);
         // Signals the formulas reference but no mapping provides; unknown keys are reported as
@@ -142,15 +142,15 @@ public sealed partial class MainViewModel : NotifyBase
             created = true;
         }
 
-        string columnUnit_ = "";
+        string resolvedColumnUnit = "";
         if (column.Length > 0)
         {
             if (!string.IsNullOrWhiteSpace(columnUnit))
             {
-                columnUnit_ = UnitConversion.Canonical(columnUnit!);
+                resolvedColumnUnit = UnitConversion.Canonical(columnUnit!);
                 // The unit check only runs when the signal has a unit and its quantity has a unit
                 // list, since otherwise there is nothing to convert between.
-                if (def.Unit.Length > 0 && UnitConversion.UnitsOf(def.Quantity).Count > 0 && !UnitConversion.CanConvert(columnUnit_, def.Unit))
+                if (def.Unit.Length > 0 && UnitConversion.UnitsOf(def.Quantity).Count > 0 && !UnitConversion.CanConvert(resolvedColumnUnit, def.Unit))
                     return Fail($"A column in '{columnUnit}' can't feed {def.Id} ({def.Quantity}, {def.Unit}). Units it accepts: {string.Join(", ", UnitConversion.UnitsOf(def.Quantity))}.");
             }
             else
@@ -158,24 +158,24 @@ public sealed partial class MainViewModel : NotifyBase
                 var columnStats = ColumnStatsFor(column);
                 // With no column statistics, the column is taken to be in the signal's own unit,
                 // so no conversion is applied.
-                columnUnit_ = columnStats == null
+                resolvedColumnUnit = columnStats == null
                     ? def.Unit
                     : SignalMatcher.InferUnit(def, columnStats, UnitConversion.ParseHeader(column).Item2).Item1; // inferred from the signal and the log
             }
         }
 
         // An empty migration list: choosing a column does not rewrite any formula numbers.
-        ApplySignalEdits(new[] { new SignalEdit(def, def.Unit, column, columnUnit_, created) }, new List<SignalMigrationItem>());
+        ApplySignalEdits(new[] { new SignalEdit(def, def.Unit, column, resolvedColumnUnit, created) }, new List<SignalMigrationItem>());
 
         if (column.Length == 0) return OkResult($"{def.Id} no longer reads any column of this log type.");
         double? first = FirstValue(column);
         // The sample is shown converted only when a conversion exists; otherwise the raw value is
         // shown under the signal's unit.
         string sample = first == null
-            ? "" : $" First value {R3(UnitConversion.CanConvert(columnUnit_, def.Unit) ? UnitConversion.Convert(first.Value, columnUnit_, def.Unit) : first.Value)} {def.Unit} (log: {R3(first.Value)} {columnUnit_}).";
+            ? "" : $" First value {Round3(UnitConversion.CanConvert(resolvedColumnUnit, def.Unit) ? UnitConversion.Convert(first.Value, resolvedColumnUnit, def.Unit) : first.Value)} {def.Unit} (log: {Round3(first.Value)} {resolvedColumnUnit}).";
         return OkResult($"{(created ? "Created " : "")}[{def.Id}] ← {column}"
-            + (columnUnit_.Length > 0 && UnitConversion.Canonical(columnUnit_) != UnitConversion.Canonical(def.Unit)
-                ? $" ({columnUnit_} converted to {def.Unit})." : ".")
+            + (resolvedColumnUnit.Length > 0 && UnitConversion.Canonical(resolvedColumnUnit) != UnitConversion.Canonical(def.Unit)
+                ? $" ({resolvedColumnUnit} converted to {def.Unit})." : ".")
             + sample + " Learned for later logs. Undoable.");
     }
 

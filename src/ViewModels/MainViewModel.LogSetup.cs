@@ -334,7 +334,7 @@ public sealed partial class MainViewModel
         foreach (var ns in r.NewSignals) SignalLibrary.AddOrReplace(ns);
         // The library additions are not part of the before/after state this history entry
         // restores.
-        foreach (var (token, unit) in r.Learn) SignalLibrary.LearnSpelling(token, unit);
+        foreach (var (signalId, column) in r.Learn) SignalLibrary.LearnSpelling(signalId, column);
         // The lists are copied with ToList, so later edits to the profile's lists cannot change
         // the saved "before" state.
         var before = (profile.Name, profile.FuelModel,
@@ -344,8 +344,8 @@ public sealed partial class MainViewModel
             r.FuelModel, r.Mappings.ToList(), r.NotInLog.ToList());
         // The new state is applied first. The history entry then holds both directions, so undo
         // and redo replay whole snapshots.
-        LogSetupState(after);
-        UndoHistory.Push("Log setup", () => LogSetupState(before), () => LogSetupState(after));
+        SetLogProfileState(after);
+        UndoHistory.Push("Log setup", () => SetLogProfileState(before), () => SetLogProfileState(after));
         // This is computed after the new mappings are in place, so the status lists what is still
         // unconnected after the save.
         var missing = LogSetupMissingSignals();
@@ -356,7 +356,7 @@ public sealed partial class MainViewModel
 
     /// <summary>Puts a snapshot of the active log profile back (name, fuel model, mappings and
     /// NotInLog), saves the library and re-reads the log through the mappings.</summary>
-    private void LogSetupState((string Name, string FuelModel, List<SignalMapping> Mappings, List<string> NotInLog) state)
+    private void SetLogProfileState((string Name, string FuelModel, List<SignalMapping> Mappings, List<string> NotInLog) state)
     {
         var profile = ActiveLogProfile;
         if (profile is null) return;

@@ -144,8 +144,8 @@ namespace FuelMapTuner.ViewModels
             for (int i = 0; i < oy; i++)
                 for (int j = 0; j < ox; j++)
                     inTable[from.ReverseY ? oy - 1 - i : i, j] = old[i, j];
-            var rows = from.X.Breakpoints;
-            var cols = from.Y.Breakpoints;
+            var oldX = from.X.Breakpoints;
+            var oldY = from.Y.Breakpoints;
             // With swapped axes the matrix is transposed and the source breakpoint lists
             // exchanged, so X and Y line up with the incoming axes.
             if (swapped)
@@ -156,11 +156,11 @@ namespace FuelMapTuner.ViewModels
                         t[j, i] = inTable[i, j];
                 inTable = t;
                 (oy, ox) = (ox, oy);
-                (rows, cols) = (cols, rows);
+                (oldX, oldY) = (oldY, oldX);
             }
             if (mode == RegridMode.Interpolate)
                 return GridResample.Resample(
-                    inTable, rows, cols, false,
+                    inTable, oldX, oldY, false,
                     to.X.Breakpoints, to.Y.Breakpoints, to.ReverseY, false);
             // KeepCells copies by index into the overlap only; e.g. a 10×10 table moved to 8×12
             // keeps rows 0–7 and columns 0–9, and the two extra columns are null.

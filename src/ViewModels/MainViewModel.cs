@@ -347,8 +347,8 @@ public sealed partial class MainViewModel : NotifyBase
         for (int i = 0; i < n; i++)
         {
             var row = log.Rows[i];
-            rpmS[i] = Finite(row.TryGetValue(rpmKey, out var r) ? r : (double?)null);
-            var l = Finite(row.TryGetValue(loadKey, out var lv) ? lv : (double?)null);
+            rpmS[i] = Finite(row.TryGetValue(rpmKey, out var r) ? r : null);
+            var l = Finite(row.TryGetValue(loadKey, out var lv) ? lv : null);
             // Load samples are re-based so 0 is the lowest-load end and span is the highest,
             // whichever way the axis runs. For example, with breakpoints 20..100 and high load at
             // the low end, a reading of 30 becomes 70.
@@ -358,7 +358,7 @@ public sealed partial class MainViewModel : NotifyBase
             var v = csvHeader != null && i < _csvLog.Rows.Count
                     && _csvLog.Rows[i].TryGetValue(csvHeader, out var cv)
                 ? cv
-                : (row.TryGetValue(delayKey, out var rd) ? rd : (double?)null);
+                : (row.TryGetValue(delayKey, out var rd) ? rd : null);
             lam[i] = Finite(v);
         }
         // Because load was re-based to 0..span, this keeps only samples in the top quarter of the
