@@ -46,8 +46,8 @@ public sealed partial class AutomationController
         if (bsfc is not null) st.Bsfc = bsfc.Value;
         else if (changed) st.Bsfc = FuelMapTuner.Services.PowerTorque.TypicalBsfcMid(st.Fuel, st.Induction);
 
-        bool? firesEverym = ArgBool(a, "fires_every_rev");
-        if (firesEverym is not null) st.FiresEveryRev = firesEverym.Value;
+        bool? firesEveryRev = ArgBool(a, "fires_every_rev");
+        if (firesEveryRev is not null) st.FiresEveryRev = firesEveryRev.Value;
         string? flowUnit = ArgStr(a, "flow_unit");
         // Any unit starting with "lb" becomes lb/hr; everything else, including empty text,
         // becomes cc/min.
@@ -152,8 +152,8 @@ public sealed partial class AutomationController
     /// its own name, else its x:Name, its shown text, its accessible name or the label before it.
     private static string? TargetId(FrameworkElement fe)
     {
-        string? get = AutoId.GetId(fe);
-        if (!string.IsNullOrEmpty(get)) return get;
+        string? autoId = AutoId.GetId(fe);
+        if (!string.IsNullOrEmpty(autoId)) return autoId;
         bool named = fe is System.Windows.Controls.Primitives.ButtonBase or System.Windows.Controls.TextBox
             or System.Windows.Controls.ComboBox or System.Windows.Controls.Slider or System.Windows.Controls.TabItem
             or System.Windows.Controls.ListBox or System.Windows.Controls.Expander or System.Windows.Controls.MenuItem;
@@ -212,7 +212,7 @@ public sealed partial class AutomationController
             var label = UiAutomationHelpers.ItemText(item, owner);
             // When the item text is empty or only the type name from ToString, the 1-based
             // position is used instead, e.g. the third item becomes "row 3".
-            return !string.IsNullOrWhiteSpace(label) && label != item.GetType().ToString() ? label : $"row {((System.Windows.Data.CollectionView)owner.Items).IndexOf(item) + 1}";
+            return !string.IsNullOrWhiteSpace(label) && label != item.GetType().ToString() ? label : $"row {owner.Items.IndexOf(item) + 1}";
         }
         return null;
     }
@@ -243,21 +243,21 @@ public sealed partial class AutomationController
 
     private static string? ShownText(object? content) => content switch
     {
-        string s => Has(s),
-        System.Windows.Controls.TextBlock tb => Has(tb.Text),
+        string s => NonBlank(s),
+        System.Windows.Controls.TextBlock tb => NonBlank(tb.Text),
         DependencyObject dob => JoinText(dob),
         _ => null,
     };
 
     /// <summary>The text trimmed, or null when it is blank.</summary>
-    private static string? Has(string? text) => string.IsNullOrWhiteSpace(text) ? null : text.Trim();
+    private static string? NonBlank(string? text) => string.IsNullOrWhiteSpace(text) ? null : text.Trim();
 
     private static string? JoinText(DependencyObject root)
     {
         var words = new List<string>();
         void Collect(DependencyObject node)
         {
-            if (node is System.Windows.Controls.TextBlock tb && Has(tb.Text) is { } t) words.Add(t);
+            if (node is System.Windows.Controls.TextBlock tb && NonBlank(tb.Text) is { } t) words.Add(t);
             // Walks the logical tree, so text in templates that is not part of the logical content
             // is not collected.
             foreach (var child in System.Windows.LogicalTreeHelper.GetChildren(node).OfType<DependencyObject>()) Collect(child);
@@ -281,7 +281,7 @@ public sealed partial class AutomationController
             for (int i = panel.Children.IndexOf(uie) - 1; i >= 0; i--)
             {
                 var sib = panel.Children[i];
-                if (sib is System.Windows.Controls.TextBlock tb && Has(tb.Text) is { } t) return t;
+                if (sib is System.Windows.Controls.TextBlock tb && NonBlank(tb.Text) is { } t) return t;
                 if (sib is System.Windows.Controls.Panel or System.Windows.Controls.Decorator or System.Windows.Controls.ContentControl
                     && JoinText(sib) is { } t2) return t2;
             }
@@ -360,11 +360,11 @@ public sealed partial class AutomationController
         if (ArgBool(a, "everywhere") ?? false) return UiMap(ArgStr(a, "area"));
 
         string? window = ArgStr(a, "window");
-        var popups = string.IsNullOrWhiteSpace(window)
-            ? PopupRoots().Select(r => (window: "(open menu or list, on top)", active: false, root: (DependencyObject)r))
+        var roots = string.IsNullOrWhiteSpace(window)
+            ? PopupRoots().Select(r => (window: "(open menu or list, on top)", active: false, root: r))
                 .Concat(WindowsFor(window).Select(w => (window: w.Title, active: w == Main, root: (DependencyObject)w)))
             : WindowsFor(window).Select(w => (window: w.Title, active: w == Main, root: (DependencyObject)w));
-        var groups = popups.Select(x => new
+        var groups = roots.Select(x => new
         {
             window = x.window,
             activeWindow = x.active,

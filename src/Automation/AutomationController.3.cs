@@ -350,12 +350,12 @@ public sealed partial class AutomationController
 
                 // Close the context menu the item sits in, so it doesn't stay open over whatever
                 // the command opens.
-                DependencyObject? qp = mi;
+                DependencyObject? ancestor = mi;
                 // The logical parent can be null inside a popup, so the walk falls back to the
                 // visual parent to reach the ContextMenu.
-                while (qp != null && qp is not ContextMenu)
-                    qp = LogicalTreeHelper.GetParent(qp) ?? System.Windows.Media.VisualTreeHelper.GetParent(qp);
-                if (qp is ContextMenu ctx)
+                while (ancestor != null && ancestor is not ContextMenu)
+                    ancestor = LogicalTreeHelper.GetParent(ancestor) ?? System.Windows.Media.VisualTreeHelper.GetParent(ancestor);
+                if (ancestor is ContextMenu ctx)
                     ctx.IsOpen = false;
 
                 InvokeLater(new System.Windows.Automation.Peers.MenuItemAutomationPeer(mi),
@@ -475,8 +475,8 @@ public sealed partial class AutomationController
     /// else the text it shows or the label before it.</summary>
     private static string DescribedBy(FrameworkElement fe)
         => ShownText(fe.ToolTip)
-           ?? Has(System.Windows.Automation.AutomationProperties.GetHelpText(fe))
-           ?? Has(System.Windows.Automation.AutomationProperties.GetName(fe))
+           ?? NonBlank(System.Windows.Automation.AutomationProperties.GetHelpText(fe))
+           ?? NonBlank(System.Windows.Automation.AutomationProperties.GetName(fe))
            ?? ShownTextOf(fe)
            ?? LabelBefore(fe)
            ?? "";

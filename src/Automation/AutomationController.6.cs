@@ -56,7 +56,7 @@ public sealed partial class AutomationController
                 var rows = EfiCalc.Electrical(spec, rpms, bins).Rows;
                 // Each row's inputs come from the bin that matches its exact rpm. A row whose rpm
                 // has no bin gets null inputs instead of failing.
-                signature = new { log = logSummary, rows = rows.Select(r => new { row = r, inputs = bins.TryGetValue(r.Rpm, out var x) ? x : (EfiCalc.LogInputs?)null }) };
+                signature = new { log = logSummary, rows = rows.Select(r => new { row = r, inputs = bins.TryGetValue(r.Rpm, out var x) ? x : null }) };
             }
             return Ok($"Electrical use over the log: {EfiCalc.Fmt(log.AmpHours, 4)} Ah.", null, new { log, signature });
         }
@@ -93,7 +93,7 @@ public sealed partial class AutomationController
         return Ok("Loaded the log.", GetState(), vm.LogInfo());
     }
 
-    /// <summary>The loaded log's info. The AI follow-up: <c>log_read_series</c> for the actual values.</summary>
+    /// <summary>The loaded log's info. The AI follow-up: <c>read_log_series</c> for the actual values.</summary>
     private AutoResponse GetLogInfo() => Ok("Loaded-log info.", GetState(), VmOrThrow().LogInfo());
 
     private AutoResponse GetLogPath() => Ok("Loaded-log path(s).", GetState(), VmOrThrow().LogPathInfo());

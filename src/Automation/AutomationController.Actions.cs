@@ -329,8 +329,7 @@ public sealed partial class AutomationController
         var req = ArgStr(a, "map");
         if (!string.IsNullOrEmpty(req))
         {
-            var target = FindTarget("Map.DisplayedMap", null).Item1;
-            if (target is not ComboBox cb) return AutoResponse.Fail("The Displayed Map dropdown isn't on screen.");
+            if (FindTarget("Map.DisplayedMap", null).fe is not ComboBox cb) return AutoResponse.Fail("The Displayed Map dropdown isn't on screen.");
             var match = cb.Items.Cast<object>().FirstOrDefault(o => Eq(UiAutomationHelpers.ItemText(o, cb), req.Trim()));
             if (match is null) return AutoResponse.Fail($"No map '{req}'. Maps: {string.Join(", ", cb.Items.Cast<object>().Select(o => UiAutomationHelpers.ItemText(o, cb)))}");
             // The dropdown is only changed when a different map is requested, so asking for the

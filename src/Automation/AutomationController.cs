@@ -491,11 +491,11 @@ public sealed partial class AutomationController
             if (match.MapId == null) { bad = true; return null; }
             return match.MapId;
         }
-        var baseId = Resolve(ArgStr(a, "base_map"), out var bB);
-        var editedId = Resolve(ArgStr(a, "edited_map"), out var bE);
-        var dataId = Resolve(ArgStr(a, "data_map"), out var bD);
+        var baseId = Resolve(ArgStr(a, "base_map"), out var badBase);
+        var editedId = Resolve(ArgStr(a, "edited_map"), out var badEdited);
+        var dataId = Resolve(ArgStr(a, "data_map"), out var badData);
         // Any one unknown name fails the whole call before roles are applied.
-        if (bB || bE || bD)
+        if (badBase || badEdited || badData)
             return AutoResponse.Fail("Unknown map. Enabled maps: "
                 + string.Join(", ", choices.Select(c => c.Name)));
         // Roles are written before the validity check, so a failing ReportRolesValid still leaves

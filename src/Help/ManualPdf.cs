@@ -62,9 +62,9 @@ public static class ManualPdf
             if (edge == null) return null;
 
             // GUID names keep concurrent runs from sharing a temp page or profile.
-            var dataTemp = Path.Combine(Path.GetTempPath(),
-                                        "ftt-print-" + Guid.NewGuid().ToString("N") + ".html");
-            File.WriteAllText(dataTemp, html, new UTF8Encoding(false));
+            var tempHtmlPath = Path.Combine(Path.GetTempPath(),
+                                            "ftt-print-" + Guid.NewGuid().ToString("N") + ".html");
+            File.WriteAllText(tempHtmlPath, html, new UTF8Encoding(false));
             var userData = Path.Combine(Path.GetTempPath(),
                                         "ftt-edge-" + Guid.NewGuid().ToString("N"));
             var psi = new ProcessStartInfo(edge)
@@ -81,7 +81,7 @@ public static class ManualPdf
             psi.ArgumentList.Add("--no-pdf-header-footer");
             psi.ArgumentList.Add("--print-to-pdf=" + pdfPath);
             // A file URI percent-encodes spaces and other characters in the temp path.
-            psi.ArgumentList.Add(new Uri(dataTemp).AbsoluteUri);
+            psi.ArgumentList.Add(new Uri(tempHtmlPath).AbsoluteUri);
             try
             {
                 using var p = Process.Start(psi);
@@ -98,7 +98,7 @@ public static class ManualPdf
             {
                 // Cleanup runs after a normal exit, a timeout or a start failure alike.
                 try { if (Directory.Exists(userData)) Directory.Delete(userData, true); } catch { }
-                try { File.Delete(dataTemp); } catch { }
+                try { File.Delete(tempHtmlPath); } catch { }
             }
 
             // Success is judged only by a file existing at pdfPath.
