@@ -112,9 +112,9 @@ public partial class EfiCalculatorWindow : Window
     {
         // Units.Find returns the category as its first item, which is reused for the conversion.
         // Only the unit is taken from the second lookup.
-        var (cell, u) = Units.Find(fromUnit, cat);
+        var (category, u) = Units.Find(fromUnit, cat);
         var to = Units.Find(toUnit, cat).Item2;
-        return Units.Convert(v, cell, u, to);
+        return Units.Convert(v, category, u, to);
     }
 
     private static string[] FuelNames(bool withBlend)
@@ -1451,7 +1451,7 @@ public partial class EfiCalculatorWindow : Window
             // With channels picked, the table follows the log's current averages.
             ElectricalLogSeries? series = null;
             Dictionary<double, LogInputs>? bins = null;
-            LogSummary? sum = null;
+            LogSummary? summary = null;
             var rpmCh = Ch(c, "LogRpm");
             // Bins are built only when an RPM channel is picked and a log is loaded. Picked dwell,
             // voltage or pulse width channels are ignored without an RPM channel, because the log
@@ -1461,31 +1461,31 @@ public partial class EfiCalculatorWindow : Window
                 series = _vm.ElectricalLogSeries(new MainViewModel.ElectricalChannels(
                     rpmCh, Ch(c, "LogDwell"), Ch(c, "LogPw"), Ch(c, "LogDuty"),
                     Ch(c, "LogV"), Ch(c, "LogFan")));
-                (bins, sum) = EfiCalc.BinLogInputs(rpms, series, BinRpm);
+                (bins, summary) = EfiCalc.BinLogInputs(rpms, series, BinRpm);
             }
             else if (rpmCh != null)
                 o.Notes.Add("Load a log to use the picked channels — typed values are used until then.");
             else if (logKeys.Skip(1).Any(k => Ch(c, k) != null))
                 o.Notes.Add("Pick the RPM channel too — log values are matched to RPM.");
 
-            var at = EfiCalc.Electrical(spec, rpms, bins);
-            o.Row("Coils", $"{at.Coils} × {Sel(c, "Spark").ToLowerInvariant()}");
+            var electrical = EfiCalc.Electrical(spec, rpms, bins);
+            o.Row("Coils", $"{electrical.Coils} × {Sel(c, "Spark").ToLowerInvariant()}");
             o.Row("Energy drawn per spark",
-                $"{Fmt(at.EnergyPerSparkJ * 1000, 3)} mJ  (avg {Fmt(at.CoilAvgDuringDwellA, 3)} A × "
+                $"{Fmt(electrical.EnergyPerSparkJ * 1000, 3)} mJ  (avg {Fmt(electrical.CoilAvgDuringDwellA, 3)} A × "
                 + $"{Fmt(spec.Volts, 3)} V × {Fmt(spec.DwellMs, 3)} ms typed)");
             o.Gap();
             // The last row is shown big and is the fallback load for the battery budget. This
             // assumes Electrical returns at least one row; an empty RPM list would make this index
             // throw something other than ArgumentException, which Recompute does not catch.
-            var topRow = at.Rows[^1];
-            foreach (var row in at.Rows)
+            var topRow = electrical.Rows[^1];
+            foreach (var row in electrical.Rows)
             {
                 // A bin with zero samples counts as no log data, so that row shows the "no
                 // samples" note and uses the typed values.
                 var samples = bins != null && bins.TryGetValue(row.Rpm, out var lp) && lp.Samples > 0
                     ? lp : null;
                 var inj = spec.Injectors > 0 ? $" · injectors {Fmt(row.InjectorAmps, 3)} A ({Fmt(row.InjDutyPct, 3)}% duty)" : "";
-                var ofans = (spec.FanAmps > 0 ? $" · fan {Fmt(row.FanAmps, 3)} A" : "")
+                var fanAndOther = (spec.FanAmps > 0 ? $" · fan {Fmt(row.FanAmps, 3)} A" : "")
                           + (spec.OtherAmps > 0 ? $" · other {Fmt(row.OtherAmps, 3)} A" : "");
                 var from = "";
                 if (samples != null)
@@ -1503,7 +1503,7 @@ public partial class EfiCalculatorWindow : Window
                     from = "\n   log: no samples near this RPM — typed values";
                 o.Row(row.Rpm.ToString("N0", CultureInfo.InvariantCulture) + " RPM" + (row.DwellTooLong ? "  ⚠" : ""),
                     $"{Fmt(row.TotalAmps, 3)} A · {Fmt(row.Watts, 3)} W   (dwell {Fmt(row.DwellDutyPct, 3)}% of "
-                    + $"{Fmt(row.SparkPeriodMs, 3)} ms · {Fmt(row.AmpsPerCoil, 3)} A/coil · coils {Fmt(row.CoilAmps, 3)} A{inj}{ofans}){from}",
+                    + $"{Fmt(row.SparkPeriodMs, 3)} ms · {Fmt(row.AmpsPerCoil, 3)} A/coil · coils {Fmt(row.CoilAmps, 3)} A{inj}{fanAndOther}){from}",
                     big: row == topRow);
             }
 
@@ -1518,7 +1518,7 @@ public partial class EfiCalculatorWindow : Window
                     $"{Fmt(logRes.CoilAh, 3)} / {Fmt(logRes.InjectorAh, 3)} / {Fmt(logRes.FanAh, 3)} / {Fmt(logRes.OtherAh, 3)} Ah");
                 o.Row("  engine running",
                     $"{HealthScan.FormatTime(logRes.RunningSeconds)} of {HealthScan.FormatTime(logRes.LogSeconds)} "
-                    + $"· average {Fmt(sum!.AvgRunningRpm, 4)} RPM · {Fmt(logRes.AvgAmpsRunning, 3)} A");
+                    + $"· average {Fmt(summary!.AvgRunningRpm, 4)} RPM · {Fmt(logRes.AvgAmpsRunning, 3)} A");
                 if (logRes.FanOnSeconds is { } fs)
                     o.Row("  fan on", HealthScan.FormatTime(fs));
                 o.Row("  peak current",
@@ -1569,7 +1569,7 @@ public partial class EfiCalculatorWindow : Window
                     o.Row("Battery would last", Fmt(runtime, 3) + " min at that load");
             }
 
-            o.Notes.InsertRange(0, at.Notes);
+            o.Notes.InsertRange(0, electrical.Notes);
             if (bins != null)
                 o.Notes.Add("Per-RPM rows use the log's average of each picked channel among "
                           + "running samples nearest that RPM (up to halfway to the next listed "

@@ -66,7 +66,7 @@ public partial class HealthScanWindow : Window
         // A scan from an earlier window is shown again; with no scan and no rules, the summary
         // points the user to where rules are added.
         if (vm.LastHealthScan != null)
-            Show(vm.LastHealthScan);
+            ShowResult(vm.LastHealthScan);
         else if (vm.HealthRules.Count == 0)
             SummaryText.Text = "No health rules — open the Rules tab and click "
                 + "Add Standard Rules, or Add Rule.";
@@ -87,7 +87,7 @@ public partial class HealthScanWindow : Window
         if (System.Windows.Input.Keyboard.FocusedElement is TextBox focused)
             focused.GetBindingExpression(TextBox.TextProperty)?.UpdateSource();
         var result = _vm.RunHealthScan();
-        Show(result);
+        ShowResult(result);
         // Switches to Results even when the run was started from the Rules tab.
         Tabs.SelectedIndex = 0;   // the log just produced the scan: show it
         return result;
@@ -97,7 +97,7 @@ public partial class HealthScanWindow : Window
         string Events, string Total, string Worst, string Message,
         HealthScan.RuleResult Source);
 
-    private void Show(HealthScan.Result r)
+    private void ShowResult(HealthScan.Result r)
     {
         SummaryText.Text = r.Summary;
         // Skipped and clear rules get their status icon whatever their severity; only rules that
@@ -239,8 +239,7 @@ public partial class HealthScanWindow : Window
     private void AddRule_Click(object sender, RoutedEventArgs e)
     {
         // Track the new rule in the edit session.
-        var def = _vm.AddNewHealthRule();
-        _vm.BeginHealthEditSessionFor(def);
+        _vm.BeginHealthEditSessionFor(_vm.AddNewHealthRule());
     }
 
     private void AddStandard_Click(object sender, RoutedEventArgs e)

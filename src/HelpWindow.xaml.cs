@@ -25,9 +25,9 @@ public partial class HelpWindow : Window
     /// </summary>
     private static HelpWindow? _open;
 
-    private static Brush Freeze(Color c) { var b = new SolidColorBrush(c); b.Freeze(); return b; }
+    private static Brush Frozen(Color c) { var b = new SolidColorBrush(c); b.Freeze(); return b; }
 
-    private static readonly Brush HighlightBrush = Freeze(Color.FromArgb(0x99, 0xFF, 0xD5, 0x4F));
+    private static readonly Brush HighlightBrush = Frozen(Color.FromArgb(0x99, 0xFF, 0xD5, 0x4F));
 
     private string _query = "";
     private readonly Dictionary<ManualBlock, TextBlock> _headings = new();

@@ -118,8 +118,7 @@ public partial class MacroEditorWindow : Window
     private void NewEmpty_Click(object sender, RoutedEventArgs e)
     {
         if (_vm.IsRecordingMacro || _vm.IsPlayingMacro) return;
-        MacroDefinition macro = _vm.NewEmptyMacro();
-        MacroList.SelectedItem = macro;
+        MacroList.SelectedItem = _vm.NewEmptyMacro();
         Banner.Text = "New empty macro. Name it, then add steps: ● Record steps here records what you do in the " +
                       "app until you click Stop; Insert pause adds a step that waits for you.";
         Banner.Visibility = Visibility.Visible;

@@ -615,7 +615,7 @@ public partial class MainWindow : Window
                 continue;
             }
 
-            var rowIndex = ((CollectionView)MapGrid.Items).IndexOf(info.Item);
+            var rowIndex = MapGrid.Items.IndexOf(info.Item);
             // Subtracting the offset gives -1 for the row-axis column, which the filter below
             // drops.
             var columnIndex = MapGrid.Columns.IndexOf(info.Column) - MapGridDataColumnOffset;
@@ -942,7 +942,6 @@ public partial class MainWindow : Window
         if (DataContext is not MainViewModel vm) return;
 
         var source = e.OriginalSource as DependencyObject;
-        DataGridCell? clickedCell = null;
         // The walk up from the click stops at the first cell or at the DataGrid itself, so clicks
         // on headers and empty space never find a cell.
         while (source != null && source is not DataGridCell && source is not DataGrid)
@@ -952,10 +951,9 @@ public partial class MainWindow : Window
 
         if (source is DataGridCell cell)
         {
-            clickedCell = cell;
             // A double-click on the row-axis column (display index 0) opens the axis editor; other
             // cells go on to normal editing.
-            if (clickedCell.Column?.DisplayIndex == 0)
+            if (cell.Column?.DisplayIndex == 0)
             {
                 e.Handled = true;
                 vm.EditDisplayedGridAxes();
@@ -1128,8 +1126,8 @@ public partial class MainWindow : Window
                 }
 
                 double xPos = ((vm.TimelineTimes[i] - minTime) / (maxTime - minTime)) * plotWidth;
-                double yPos = ((dv.Value - axisMin) / axisRange);
-                double y = (1.0 - yPos) * plotHeight;
+                double yFraction = ((dv.Value - axisMin) / axisRange);
+                double y = (1.0 - yFraction) * plotHeight;
                 // Points are clamped to one pixel inside the canvas so the end samples don't land
                 // on the clipped edge.
                 xPos = Math.Clamp(xPos, 0, Math.Max(0, plotWidth - 1));
@@ -1607,7 +1605,7 @@ public partial class MainWindow : Window
             AddLabel(Project(1.1, -0.05, z), info.ZLabels[i], tickBrush, false, 2, 0);
         }
 
-        double[] ticks = ScatterPlotRenderer.CalculateTicks(new AxisRange(info.MinValue, info.MaxValue), 7);
+        double[] ticks = ScatterPlotRenderer.CalculateTicks(new AxisRange(info.MinValue, info.MaxValue), ScatterPlotRenderer.TargetTickCount);
         double valueRange = Math.Max(1e-9, info.MaxValue - info.MinValue);
         foreach (double tick in ticks)
         {

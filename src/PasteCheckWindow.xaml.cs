@@ -45,13 +45,13 @@ public partial class PasteCheckWindow : Window
     /// <summary>
     /// Every button ends here, so DialogResult is only set once Choice holds the picked option.
     /// </summary>
-    private void Close(MainViewModel.PasteChoice c)
+    private void Choose(MainViewModel.PasteChoice c)
     {
         Choice = c;
         DialogResult = true;
     }
 
-    private void Proposed_Click(object sender, RoutedEventArgs e) => Close(MainViewModel.PasteChoice.Proposed);
-    private void AsCopied_Click(object sender, RoutedEventArgs e) => Close(MainViewModel.PasteChoice.AsCopied);
-    private void EditAxes_Click(object sender, RoutedEventArgs e) => Close(MainViewModel.PasteChoice.EditAxes);
+    private void Proposed_Click(object sender, RoutedEventArgs e) => Choose(MainViewModel.PasteChoice.Proposed);
+    private void AsCopied_Click(object sender, RoutedEventArgs e) => Choose(MainViewModel.PasteChoice.AsCopied);
+    private void EditAxes_Click(object sender, RoutedEventArgs e) => Choose(MainViewModel.PasteChoice.EditAxes);
 }

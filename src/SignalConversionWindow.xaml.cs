@@ -8,7 +8,7 @@ using FuelMapTuner.ViewModels;
 namespace FuelMapTuner;
 
 /// <summary>
-/// B27d: one vote of "sorry, this workspace won't work on your car" offers the Convert.
+/// One vote of "sorry, this workspace won't work on your car" offers the Convert.
 /// If FTT saw your names from a log, the same conversion is safe and reversible.
 /// </summary>
 public partial class SignalConversionWindow : Window

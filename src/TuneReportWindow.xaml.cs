@@ -100,11 +100,11 @@ public partial class TuneReportWindow : Window
     /// <summary>
     /// Redraws from scratch every time; Clear stops resizes from piling up old shapes.
     /// </summary>
-    private void RenderChart(Canvas ChartCanvas, TuneChangeReport.Result r)
+    private void RenderChart(Canvas canvas, TuneChangeReport.Result r)
     {
-        ChartCanvas.Children.Clear();
+        canvas.Children.Clear();
         var rows = r.PerLoad;
-        double w = ChartCanvas.ActualWidth, h = ChartCanvas.ActualHeight;
+        double w = canvas.ActualWidth, h = canvas.ActualHeight;
         // Below these sizes the layout arithmetic gives zero or negative room. The first
         // SizeChanged redraws once the canvas is laid out.
         if (rows.Count == 0 || w < 40 || h < 20) return;
@@ -117,9 +117,9 @@ public partial class TuneReportWindow : Window
 
         // Layout: a narrow load-label column, then the zero line, then two bars growing out
         // of it — right for a positive change, left for a negative one, asked directly beneath applied.
-        double labelW = 52, right = w - labelW - 8;
-        // Example: width 500 gives right 440 and cx 272, leaving 220 px on each side of zero.
-        double cx = labelW + right / 2;            // the zero line sits dead centre
+        double labelW = 52, plotW = w - labelW - 8;
+        // Example: width 500 gives plotW 440 and cx 272, leaving 220 px on each side of zero.
+        double cx = labelW + plotW / 2;            // the zero line sits dead centre
         // Rows never go shorter than 10 px, so many rows can overflow the 220 px canvas;
         // ClipToBounds hides the excess.
         double rowH = Math.Max(10, (h - 16) / rows.Count);
@@ -127,7 +127,7 @@ public partial class TuneReportWindow : Window
         double barH = Math.Min(7, rowH / 2 - 1);
 
         var zero = new System.Windows.Shapes.Line { X1 = cx, X2 = cx, Y1 = 8, Y2 = h - 8, Stroke = ZeroBrush, StrokeThickness = 1 };
-        ChartCanvas.Children.Add(zero);
+        canvas.Children.Add(zero);
 
         for (int i = 0; i < rows.Count; i++)
         {
@@ -136,14 +136,14 @@ public partial class TuneReportWindow : Window
 
             var label = new TextBlock { Text = p.Load.ToString("0.#", CultureInfo.InvariantCulture), Foreground = LabelBrush, FontSize = 10 };
             Canvas.SetLeft(label, 2); Canvas.SetTop(label, y + rowH / 2 - 8);
-            ChartCanvas.Children.Add(label);
+            canvas.Children.Add(label);
 
-            AddBar(ChartCanvas, p.AppliedPct, maxAbs, cx, right, y + 1, barH, AppliedBrush);
-            AddBar(ChartCanvas, p.AskedFwPct, maxAbs, cx, right, y + 1 + barH + 1, barH, AskedBrush);
+            AddBar(canvas, p.AppliedPct, maxAbs, cx, plotW, y + 1, barH, AppliedBrush);
+            AddBar(canvas, p.AskedFwPct, maxAbs, cx, plotW, y + 1 + barH + 1, barH, AskedBrush);
         }
     }
 
-    private static void AddBar(Canvas ChartCanvas, double value, double maxAbs, double cx, double plotW, double y, double barH, Brush brush)
+    private static void AddBar(Canvas canvas, double value, double maxAbs, double cx, double plotW, double y, double barH, Brush brush)
     {
         double half = plotW / 2;
         // Clamped to the half-width, so a bar never crosses the label column or the right edge.
@@ -153,7 +153,7 @@ public partial class TuneReportWindow : Window
         // Negative bars end at the zero line: they start len to the left of it.
         Canvas.SetLeft(rect, value >= 0 ? cx : cx - len);
         Canvas.SetTop(rect, y);
-        ChartCanvas.Children.Add(rect);
+        canvas.Children.Add(rect);
     }
 
     // ---- notes + copy --------------------------------------------------
@@ -224,7 +224,7 @@ public partial class TuneReportWindow : Window
         if (!Automation.SaveAs.Ask(dlg)) return;
 
         bool several = _results.Count > 1;
-        var chartHtml = string.Concat(_results.Select(r => TryRenderChartHtml(r, several)));
+        var chartHtml = string.Concat(_results.Select(r => RenderChartHtml(r, several)));
 
         // A single grid shows its base-to-edited pair; several show the grid names.
         var first = _results.FirstOrDefault();
@@ -265,7 +265,7 @@ public partial class TuneReportWindow : Window
     /// <see cref="AddBar"/> draws on screen, so the PDF shows the same per-load picture.
     /// Kept self-contained (no external resources).
     /// </summary>
-    private static string TryRenderChartHtml(TuneChangeReport.Result r, bool titled)
+    private static string RenderChartHtml(TuneChangeReport.Result r, bool titled)
     {
         var rows = r.PerLoad;
         if (rows == null || rows.Count == 0) return "";

@@ -51,10 +51,10 @@ public partial class UpdateWindow : Window
             HeadlineText.Text = "Downloading update…";
         });
 
-        UpdateService.UpdateCheck outcome;
+        UpdateService.UpdateCheck check;
         try
         {
-            outcome = await UpdateService.CheckAndStageAsync(progress, _cancellation.Token);
+            check = await UpdateService.CheckAndStageAsync(progress, _cancellation.Token);
         }
         catch (OperationCanceledException)
         {
@@ -68,16 +68,16 @@ public partial class UpdateWindow : Window
         // Hidden before every outcome, including a failure after part of a download.
         DownloadProgress.Visibility = Visibility.Collapsed;
 
-        switch (outcome.Outcome)
+        switch (check.Outcome)
         {
             case UpdateService.UpdateOutcome.Ready:
-                PresentReady(outcome.Version);
+                PresentReady(check.Version);
                 break;
             case UpdateService.UpdateOutcome.UpToDate:
                 HeadlineText.Text = "You're up to date.";
-                DetailText.Text = outcome.Version == null
+                DetailText.Text = check.Version == null
                     ? "This is the newest version."
-                    : $"Version {outcome.Version} is the newest version.";
+                    : $"Version {check.Version} is the newest version.";
                 break;
             case UpdateService.UpdateOutcome.NotInstalled:
                 HeadlineText.Text = "Updates aren't available for this copy.";
@@ -93,9 +93,9 @@ public partial class UpdateWindow : Window
             // is not at fault, so users don't mistake a network failure for a licence problem.
             default:
                 HeadlineText.Text = "We couldn't check for updates.";
-                DetailText.Text = string.IsNullOrWhiteSpace(outcome.Detail)
+                DetailText.Text = string.IsNullOrWhiteSpace(check.Detail)
                     ? "The update server didn't answer. This is not a problem with your licence — try again later."
-                    : $"The update server didn't answer: {outcome.Detail}";
+                    : $"The update server didn't answer: {check.Detail}";
                 break;
         }
     }

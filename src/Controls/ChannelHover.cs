@@ -114,7 +114,7 @@ public static class ChannelHover
                 // rejects.
                 token = BracketTokenAt(text, tb.GetCharacterIndexFromPoint(p, false));
             }
-            else if (((FrameworkElement)tb).TemplatedParent is ComboBox box
+            else if (tb.TemplatedParent is ComboBox box
                      && IsChannelList(box.ItemsSource))
             {
                 // Here the whole trimmed text is the channel name; no brackets are expected.

@@ -24,7 +24,7 @@ namespace FuelMapTuner.Controls
     {
         private MainViewModel? _vm;
 
-        /// <summary>Use Major/Minor style ticks: each minor grid line is (step / 10) inside a major step.</summary>
+        /// <summary>Magnitude ratio at which channels of one category split onto a new axis cluster.</summary>
         private const double SplitRatio = 10.0;
 
         // ---- plot geometry / cached series ----
@@ -302,28 +302,27 @@ namespace FuelMapTuner.Controls
 
             // Y axes stack left to right, each AxisW wide, plus a 6 px gap before the plot. Three
             // groups put the plot's left edge at 168 px.
-            double rightAxes = _groups.Count * AxisW + 6;
-            double plotLeft = rightAxes;
-            double plotW = w - rightAxes - RightPad;
-            double plotH = (h - 12 - BotPad);
+            double plotLeft = _groups.Count * AxisW + 6;
+            double plotW = w - plotLeft - RightPad;
+            double plotH = (h - TopPad - BotPad);
             // Too many axes for the width leave no room for a plot, so nothing beyond the legend
             // is drawn.
             if (plotW < 20 || plotH < 20) { RefreshLegendStructure(); UpdateLegend(); return; }
 
             // frame
-            AddLine(plotLeft, 12, plotLeft, 12 + plotH, GridBrush, 1);       // left frame
-            AddLine(plotLeft, 12 + plotH, plotLeft + plotW, 12 + plotH, GridBrush, 1); // bottom frame
+            AddLine(plotLeft, TopPad, plotLeft, TopPad + plotH, GridBrush, 1);       // left frame
+            AddLine(plotLeft, TopPad + plotH, plotLeft + plotW, TopPad + plotH, GridBrush, 1); // bottom frame
 
             double majorX = MajorStep(vis0, vis1, 6);
-            DrawMinorTicksX(vis0, vis1, majorX, plotLeft, plotW, yBottom: 12 + plotH);
+            DrawMinorTicksX(vis0, vis1, majorX, plotLeft, plotW, yBottom: TopPad + plotH);
 
             // time grid (visible range)
             foreach (var ts in NiceTicks(vis0, vis1, 6))
             {
                 double x = plotLeft + (ts - vis0) / (vis1 - vis0) * plotW;
-                AddLine(x, 12, x, 12 + plotH, GridBrushFaint, 1);
-                AddLine(x, 12 + plotH - 5, x, 12 + plotH, AxisTextBrush, 1);
-                AddText(FormatTime(ts), x - 16, 12 + plotH + 4, AxisTextBrush, 9);
+                AddLine(x, TopPad, x, TopPad + plotH, GridBrushFaint, 1);
+                AddLine(x, TopPad + plotH - 5, x, TopPad + plotH, AxisTextBrush, 1);
+                AddText(FormatTime(ts), x - 16, TopPad + plotH + 4, AxisTextBrush, 9);
             }
 
             // per-group axes (y) + unit caption + its channels
@@ -334,16 +333,16 @@ namespace FuelMapTuner.Controls
                 // over.
                 g.X0 = gi * AxisW; g.X1 = g.X0 + AxisW;
                 double axisLineX = g.X1 - 2;
-                AddLine(axisLineX, 12, axisLineX, 12 + plotH, g.Color, 1);
+                AddLine(axisLineX, TopPad, axisLineX, TopPad + plotH, g.Color, 1);
                 // The span guard keeps the value-to-y mapping finite.
                 double gspan = g.Max - g.Min; if (gspan <= 0) gspan = 1;
                 double majorGY = MajorStep(g.Min, g.Max, 6);
-                DrawMinorTicksY(g.Min, g.Max, majorGY, axisLineX, plotTop: 12, plotH: plotH);
+                DrawMinorTicksY(g.Min, g.Max, majorGY, axisLineX, plotTop: TopPad, plotH: plotH);
                 foreach (var vs in NiceTicks(g.Min, g.Max, 6))
                 {
                     // Screen y grows downward, so the fraction is inverted: g.Min sits at the
                     // bottom edge, g.Max at the top.
-                    double y = 12 + (1 - (vs - g.Min) / gspan) * plotH;
+                    double y = TopPad + (1 - (vs - g.Min) / gspan) * plotH;
                     AddLine(axisLineX - 4, y, axisLineX, y, g.Color, 1);
                     // Only the first axis draws full-width grid lines. Grids from several axes
                     // with different scales would not line up.
@@ -376,7 +375,7 @@ namespace FuelMapTuner.Controls
                         // point count by plot width for long recordings, at the cost of hiding
                         // spikes within one column.
                         if (pix == lastPix) continue; // batch multiple values in the same pixel
-                        double yv = 12 + (1 - (v.Value - g.Min) / gspan) * plotH;
+                        double yv = TopPad + (1 - (v.Value - g.Min) / gspan) * plotH;
                         seg.Points.Add(new Point(x, yv));
                         lastPix = pix;
                     }
@@ -387,11 +386,11 @@ namespace FuelMapTuner.Controls
             // or any axis has a manual y range.
             if (_viewMin > _dataMin + 1e-6 || _viewMax < _dataMax - 1e-6 || _yView.Count > 0)
                 AddText("zoomed — wheel over plot: time · wheel over an axis: that axis · right-drag: pan · dbl-click: reset",
-                        plotLeft + 4, 12 + plotH + 12, AxisTextBrush, 9);
+                        plotLeft + 4, TopPad + plotH + 12, AxisTextBrush, 9);
 
             // These cached values are what RenderCursor, mouse hit-testing and zoom use between
             // renders. They are valid only when _hasScale is true.
-            _hasScale = true; _times = times; _plotLeft = plotLeft; _plotW = plotW; _topPad = 12; _plotH = plotH;
+            _hasScale = true; _times = times; _plotLeft = plotLeft; _plotW = plotW; _topPad = TopPad; _plotH = plotH;
             RefreshLegendStructure();
             RenderCursor();
         }
@@ -899,10 +898,10 @@ namespace FuelMapTuner.Controls
             return NiceNum(NiceNum(max - min, false) / (target - 1), true);
         }
 
-        /// <summary>Minor-tick (sub-division) marks for a horizontal axis: every <c>major/SplitRatio</c>.</summary>
+        /// <summary>Minor-tick (sub-division) marks for a horizontal axis: every <c>major/MinorPerMajor</c>.</summary>
         private void DrawMinorTicksX(double min, double max, double step, double plotLeft, double plotW, double yBottom)
         {
-            double minor = step / SplitRatio;
+            double minor = step / MinorPerMajor;
             // A degenerate step or range draws nothing, which also prevents an endless loop.
             if (minor <= 1e-12 || max <= min) return;
             for (double v = Math.Ceiling(min / minor) * minor; v <= max + minor * 0.5; v += minor)
@@ -915,7 +914,7 @@ namespace FuelMapTuner.Controls
         /// <summary>Minor-tick marks for a vertical axis (per-group y-axis).</summary>
         private void DrawMinorTicksY(double gMin, double gMax, double step, double axisLineX, double plotTop, double plotH)
         {
-            double span = gMax - gMin, minor = step / SplitRatio;
+            double span = gMax - gMin, minor = step / MinorPerMajor;
             if (minor <= 1e-12 || span <= 0) return;
             for (double v = Math.Ceiling(gMin / minor) * minor; v <= gMax + minor * 0.5; v += minor)
             {

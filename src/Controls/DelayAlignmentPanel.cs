@@ -133,8 +133,8 @@ namespace FuelMapTuner.Controls
             OverlayCanvas.Children.Clear();
             if (VM == null || Channel == null) { FitText.Text = ""; return; }
 
-            var shifted = VM.BuildAlignmentCurves(Channel, DelaySlider.Value);
-            if (shifted == null) { FitText.Text = "load a log and pick a map"; return; }
+            var curves = VM.BuildAlignmentCurves(Channel, DelaySlider.Value);
+            if (curves == null) { FitText.Text = "load a log and pick a map"; return; }
 
             var w = OverlayCanvas.ActualWidth; var h = OverlayCanvas.ActualHeight;
             // Before the first layout the size is zero; SizeChanged redraws once it is known.
@@ -142,12 +142,12 @@ namespace FuelMapTuner.Controls
 
             // Each series is scaled to its own range, so only shape and timing are compared, not
             // magnitude.
-            DrawSeries(shifted.MapRipple, System.Windows.Media.Color.FromRgb(0xF5, 0xB7, 0x31), w, h);
-            DrawSeries(shifted.LambdaRipple, System.Windows.Media.Color.FromRgb(0x00, 0xE5, 0xFF), w, h);
+            DrawSeries(curves.MapRipple, System.Windows.Media.Color.FromRgb(0xF5, 0xB7, 0x31), w, h);
+            DrawSeries(curves.LambdaRipple, System.Windows.Media.Color.FromRgb(0x00, 0xE5, 0xFF), w, h);
 
-            FitText.Text = double.IsNaN(shifted.Correlation)
+            FitText.Text = double.IsNaN(curves.Correlation)
                 ? "not enough data"
-                : $"alignment {shifted.Correlation:0.00}";
+                : $"alignment {curves.Correlation:0.00}";
         }
 
         /// <summary>One normalised (min–max over the finite values) line; NaN breaks it.</summary>

@@ -594,7 +594,7 @@ namespace FuelMapTuner.Controls
                 if (text == "") continue;
                 // Y pixels grow downward, so the value is flipped. For example, with Y from 0 to
                 // 50 and Height 101, tick 25 lands at 100 - 25 * 100 / 50 = 50.
-                double value = render.Height - 1 - (tick - render.Y.Min) * (render.Height - 1) / render.Y.Span;
+                double y = render.Height - 1 - (tick - render.Y.Min) * (render.Height - 1) / render.Y.Span;
                 var label = new TextBlock
                 {
                     Text = text ?? Format(tick),
@@ -602,7 +602,7 @@ namespace FuelMapTuner.Controls
                     FontSize = 10
                 };
                 label.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));
-                double top = value - label.DesiredSize.Height / 2;
+                double top = y - label.DesiredSize.Height / 2;
                 // A label is kept only if its bottom sits more than 2 px above the top of the last
                 // label that was kept.
                 if (top + label.DesiredSize.Height > lastTop - 2)
@@ -763,8 +763,7 @@ namespace FuelMapTuner.Controls
 
         private void ScatterPlotPane_MouseMove(object sender, MouseEventArgs e)
         {
-            Point position = e.GetPosition(PlotImage);
-            UpdateReadout(position);
+            UpdateReadout(e.GetPosition(PlotImage));
         }
 
         private void ScatterPlotPane_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)

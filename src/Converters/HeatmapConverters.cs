@@ -132,10 +132,10 @@ public sealed class HeatmapValueToForegroundConverter : IMultiValueConverter
             && TryGetDouble(values[0], out var value)
             && TryGetDouble(values[1], out var min)
             && TryGetDouble(values[2], out var max)
-            && HeatmapValueToBrushConverter.TryCreateColor(value, min, max, out var t))
+            && HeatmapValueToBrushConverter.TryCreateColor(value, min, max, out var color))
         {
             // ITU-R BT.601 perceived luma — decides which of black/white reads on this colour.
-            var luma = 0.299 * t.R + 0.587 * t.G + 0.114 * t.B;
+            var luma = 0.299 * color.R + 0.587 * color.G + 0.114 * color.B;
             // Example: yellow (255, 255, 0) has luma about 226, so the text is black; blue (0, 0,
             // 255) has luma about 29, so the text is white.
             return luma > 150.0 ? Brushes.Black : Brushes.White;
