@@ -195,6 +195,24 @@ public class ViewModelJobsTests
         Assert.Equal((0, 1), (placed.Row, placed.Col));
     }
 
+    [Fact]
+    public void PasteCheck_WrongLabelsOrNoRoom_IsMismatch()
+    {
+        var wrongX = new double[,] { { double.NaN, 1000, 2000, 4000 }, { 20, 1, 2, 3 }, { 40, 4, 5, 6 } };
+        var r = PasteCheck.Analyze(wrongX, X, Y, new double?[2, 3], null, "Grid0");
+        Assert.Equal(PasteCheck.Outcome.Mismatch, r.Outcome);
+        Assert.Contains(r.Findings, f => f.Contains("Grid0's X breakpoints"));
+
+        // a partial table needs a selected cell to start from, and room there
+        var part = new double[,] { { 7, 8 } };
+        Assert.Equal(PasteCheck.Outcome.Mismatch, PasteCheck.Analyze(part, X, Y, new double?[2, 3], null).Outcome);
+        Assert.Equal(PasteCheck.Outcome.Mismatch, PasteCheck.Analyze(part, X, Y, new double?[2, 3], (1, 2)).Outcome);
+        var placed = PasteCheck.Analyze(part, X, Y, new double?[2, 3], (1, 1));
+        Assert.Equal(PasteCheck.Outcome.Fits, placed.Outcome);
+        Assert.Equal((1, 1), (placed.Row, placed.Col));
+        Assert.False(placed.FillsMap);
+    }
+
     // ---------------------------------------------------------------- edit map cells by hand
 
     [Fact]
@@ -213,24 +231,6 @@ public class ViewModelJobsTests
         {
             System.Globalization.CultureInfo.CurrentCulture = culture;
         }
-    }
-
-    [Fact]
-    public void PasteCheck_WrongLabelsOrNoRoom_IsMismatch()
-    {
-        var wrongX = new double[,] { { double.NaN, 1000, 2000, 4000 }, { 20, 1, 2, 3 }, { 40, 4, 5, 6 } };
-        var r = PasteCheck.Analyze(wrongX, X, Y, new double?[2, 3], null, "Grid0");
-        Assert.Equal(PasteCheck.Outcome.Mismatch, r.Outcome);
-        Assert.Contains(r.Findings, f => f.Contains("Grid0's X breakpoints"));
-
-        // a partial table needs a selected cell to start from, and room there
-        var part = new double[,] { { 7, 8 } };
-        Assert.Equal(PasteCheck.Outcome.Mismatch, PasteCheck.Analyze(part, X, Y, new double?[2, 3], null).Outcome);
-        Assert.Equal(PasteCheck.Outcome.Mismatch, PasteCheck.Analyze(part, X, Y, new double?[2, 3], (1, 2)).Outcome);
-        var placed = PasteCheck.Analyze(part, X, Y, new double?[2, 3], (1, 1));
-        Assert.Equal(PasteCheck.Outcome.Fits, placed.Outcome);
-        Assert.Equal((1, 1), (placed.Row, placed.Col));
-        Assert.False(placed.FillsMap);
     }
 
     // ---------------------------------------------------------------- undo / redo
