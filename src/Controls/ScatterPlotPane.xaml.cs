@@ -461,12 +461,12 @@ namespace FuelMapTuner.Controls
             }
 
             // The bitmap is reused while the pixel size is unchanged and is rebuilt only on a
-            // resize.
+            // resize. It is set as the image source each time, since the empty state clears it.
             if (_bitmap == null || _bitmap.PixelWidth != width || _bitmap.PixelHeight != height)
             {
                 _bitmap = new WriteableBitmap(width, height, 96, 96, PixelFormats.Bgra32, null);
-                PlotImage.Source = _bitmap;
             }
+            PlotImage.Source = _bitmap;
 
             // The stride is width * 4 because Bgra32 uses 4 bytes per pixel. For example, a 400 px
             // wide plot has a stride of 1600 bytes.
