@@ -670,6 +670,15 @@ namespace FuelMapTuner.ViewModels
             var logDerivedMapIds = MapsOnGrid(ActiveGrid.Id).Select(m => m.MapId)
                 .ToHashSet(StringComparer.OrdinalIgnoreCase);
 
+            foreach (var cell in _cells)
+            {
+                foreach (var m in WorkspaceMaps)
+                    if (m.SourceKind == MapSourceKind.LogDerived && !UsesFormula(m) && logDerivedMapIds.Contains(m.MapId))
+                        cell.SetLayerValue(m.MapId!, null, false);
+
+                cell.ClearAccumulators(false);
+            }
+
             var xChannel = NormalizeKey(ActiveGrid.AxisX.ChannelId!);
             var yChannel = NormalizeKey(ActiveGrid.AxisY.ChannelId!);
 
@@ -683,15 +692,6 @@ namespace FuelMapTuner.ViewModels
             // cleared cells empty.
             if (xBreaks.Count < 2 || yBreaks.Count < 2)
                 return;
-
-            foreach (var cell in _cells)
-            {
-                foreach (var m in WorkspaceMaps)
-                    if (m.SourceKind == MapSourceKind.LogDerived && !UsesFormula(m) && logDerivedMapIds.Contains(m.MapId))
-                        cell.SetLayerValue(m.MapId!, null, false);
-
-                cell.ClearAccumulators(false);
-            }
 
             var rowFilter = string.IsNullOrWhiteSpace(ActiveGrid.RowFilter) ? null : NormalizeFormula(ActiveGrid.RowFilter!);
 
